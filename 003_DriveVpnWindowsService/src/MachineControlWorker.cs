@@ -1,0 +1,413 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Drive.Vpn.Windows;
+using Drive.Vpn.Windows.Contracts;
+
+namespace Drive.Vpn.Windows.Service;
+
+/// <summary>
+/// Runs administrator-approved client updates for this machine. Update execution, authority
+/// recovery and governance observation are serialized by one semaphore.
+/// </summary>
+public sealed class MachineClientUpdateCoordinator
+{
+    private readonly MachineManagementIdentityStore identityStore;
+    private readonly MachineWireGuardKeyStore keyStore;
+    private readonly ClientUpdateInstaller installer;
+    private readonly ClientUpdateActivityStore activity;
+    private readonly MachineControlWakeSignal wake;
+    private readonly ILogger<MachineClientUpdateCoordinator> logger;
+    private readonly SemaphoreSlim clientUpdateLock = new(1, 1);
+
+    public MachineClientUpdateCoordinator(MachineManagementIdentityStore identityStore, MachineWireGuardKeyStore keyStore,
+        ClientUpdateInstaller clientUpdateInstaller, ClientUpdateActivityStore activity, MachineControlWakeSignal wake,
+        ILogger<MachineClientUpdateCoordinator> logger)
+    {
+        this.identityStore = identityStore;
+        this.keyStore = keyStore;
+        installer = clientUpdateInstaller;
+        this.activity = activity;
+        this.wake = wake;
+        this.logger = logger;
+    }
+
+    public void CompleteReconnect(bool succeeded, string message)
+    {
+        var current = activity.Get();
+        // Only an activity left in the "Reconnecting" stage is finished here; any other stage is
+        // left as it is.
+        if (current is not { Stage: "Reconnecting" }) return;
+        activity.Set(current with
+        {
+            Stage = succeeded ? "Success" : "Needs attention",
+            Message = message,
+            ObservedAtUtc = DateTimeOffset.UtcNow
+        });
+        // Every enrolled organization is asked to refresh, not only the one that issued the
+        // update.
+        foreach (var enrollment in identityStore.GetEnrollments())
+            if (enrollment.DeploymentId is { } deploymentId)
+                wake.RequestOrganizationRefresh(deploymentId);
+    }
+
+    public async Task<TunnelServiceResponse> RecoverAuthorityAsync(
+        Guid deploymentId, string actor, CancellationToken cancellationToken)
+    {
+        // A zero timeout turns this into a try-acquire, so recovery is refused rather than queued
+        // behind a running update.
+        if (!await clientUpdateLock.WaitAsync(0, cancellationToken))
+            return new(false, "An update is in progress; retry after it completes.");
+        try
+        {
+            if (installer.IsRunning)
+                return new(false, "An installer is running; wait for completion.");
+            await identityStore.RecoverUpdateAuthorityAsync(deploymentId, actor, cancellationToken);
+            logger.LogWarning(
+                "Local administrator {Actor} recovered update authority to deployment {DeploymentId}.",
+                actor, deploymentId);
+            return new(true, "Update authority recovered. The new authority will receive confirmation at machine check-in.");
+        }
+        catch (InvalidOperationException exception)
+        {
+            return new(false, exception.Message);
+        }
+        finally
+        {
+            clientUpdateLock.Release();
+        }
+    }
+
+    public async Task ObserveAsync(
+        Guid enrollmentId, ClientUpdateGovernanceResponse response, CancellationToken cancellationToken)
+    {
+        // Unlike the other entry points, this waits for the gate, so an observation is delayed
+        // rather than dropped.
+        await clientUpdateLock.WaitAsync(cancellationToken);
+        try
+        {
+            // While an installer is running, the directive is removed before recording so that no
+            // new directive is stored mid-install.
+            await identityStore.ObserveUpdateGovernanceAsync(enrollmentId,
+                installer.IsRunning && response is not null ? response with { Directive = null } : response,
+                cancellationToken);
+        }
+        finally
+        {
+            clientUpdateLock.Release();
+        }
+    }
+
+    /// <summary>
+    /// Reports exactly one verdict for the command, then launches a staged installer if there is
+    /// one. A command from a removed enrollment, or whose deployment no longer matches, is refused
+    /// as not deferred.
+    /// </summary>
+    internal async Task ExecuteAsync(Guid enrollmentId, HubConnection sourceConnection,
+        ClientUpdateCommand command, CancellationToken cancellationToken)
+    {
+        string? stagedInstallerPath = null;
+        var issuingEnrollment = (await identityStore.GetEnrollmentContextsAsync(cancellationToken)).SingleOrDefault(
+            item => item.EnrollmentId == enrollmentId);
+        if (issuingEnrollment is null || issuingEnrollment.DeploymentId != command.DeploymentId)
+        {
+            var refused = new ClientUpdateCommandResult(command.CommandId, false,
+                "The issuing organization enrollment no longer exists.", false);
+            if (sourceConnection.State == HubConnectionState.Connected)
+                await sourceConnection.SendAsync("ReportClientUpdateCommandResult", refused, cancellationToken);
+            return;
+        }
+
+        // Try-acquire: a concurrent request is answered as deferred instead of waiting.
+        var lockAcquired = await clientUpdateLock.WaitAsync(0, cancellationToken);
+        ClientUpdateCommandResult result;
+        if (!lockAcquired)
+        {
+            result = new ClientUpdateCommandResult(command.CommandId, false,
+                "A client update is already in progress; this request will be consolidated after check-in.", true);
+        }
+        else
+        {
+            try
+            {
+                var policyRefusal = await identityStore.CheckClientUpdateAsync(
+                    enrollmentId, command.TargetVersion, cancellationToken);
+                // A running installer overrides whatever the policy check returned.
+                if (installer.IsRunning)
+                    policyRefusal = "A client update installer is already running.";
+                if (policyRefusal is not null)
+                {
+                    result = new ClientUpdateCommandResult(command.CommandId, false, policyRefusal, true);
+                }
+                else
+                {
+                    (result, stagedInstallerPath) = await DownloadAndStageClientUpdateAsync(
+                        issuingEnrollment, command, sourceConnection, cancellationToken);
+                }
+            }
+            catch (Exception exception)
+            {
+                logger.LogError(exception, "Machine-driven client update {CommandId} failed.", command.CommandId);
+                result = new ClientUpdateCommandResult(command.CommandId, false, exception.Message, false);
+            }
+
+            // Only failures are recorded here; the successful path records its own stages while
+            // staging.
+            if (!result.Succeeded)
+                SetActivity(command, result.Deferred ? "Deferred" : "Failed", result.Message);
+        }
+
+        // Report the verdict before handing control to a child installer or releasing the
+        // machine-wide update gate.
+        try
+        {
+            if (sourceConnection.State == HubConnectionState.Connected)
+                await sourceConnection.SendAsync("ReportClientUpdateCommandResult", result, cancellationToken);
+        }
+        finally
+        {
+            try
+            {
+                if (stagedInstallerPath is not null)
+                {
+                    // Policy is checked again because downloading, staging and the report above
+                    // take time, and a refusal raised meanwhile must still stop the launch.
+                    var refusal = await identityStore.CheckClientUpdateAsync(
+                        enrollmentId, command.TargetVersion, cancellationToken);
+                    var preLaunch = refusal is not null
+                        ? new TunnelServiceResponse(
+                            false, refusal, null, null, null, null, null, null, null, null, null, null, false,
+                            "Indeterminate")
+                        : installer.LaunchStaged(
+                            stagedInstallerPath, command.TargetVersion, command.Repair);
+                    if (!preLaunch.Succeeded)
+                    {
+                        SetActivity(command, "Failed", preLaunch.Message);
+                        logger.LogError("{Message}", preLaunch.Message);
+                        if (sourceConnection.State == HubConnectionState.Connected)
+                        {
+                            await sourceConnection.SendAsync("ReportClientUpdateCommandResult",
+                                new ClientUpdateCommandResult(command.CommandId, false, preLaunch.Message),
+                                cancellationToken);
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                // Release only what this call acquired; a deferred call never held the gate.
+                if (lockAcquired) clientUpdateLock.Release();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns the staged installer path only when staging succeeded; every other outcome returns
+    /// null.
+    /// </summary>
+    private async Task<(ClientUpdateCommandResult Result, string? StagedInstallerPath)> DownloadAndStageClientUpdateAsync(
+        MachineControlEnrollmentContext issuingEnrollment,
+        ClientUpdateCommand command, HubConnection sourceConnection, CancellationToken cancellationToken)
+    {
+        var installedVersion = WindowsProductVersion.For<MachineControlWorker>();
+        if (!TryParseVersion(installedVersion, out var installed) || !TryParseVersion(
+                command.TargetVersion, out var target))
+        {
+            return (new ClientUpdateCommandResult(command.CommandId, false, "The client update version is invalid."), null);
+        }
+        var comparison = target.CompareTo(installed);
+        // With Repair set, the same version is reinstalled; without it, an equal version counts as
+        // success.
+        if (comparison == 0 && !command.Repair)
+            return (new ClientUpdateCommandResult(command.CommandId, true,
+                $"Client version {command.TargetVersion} is already installed."), null);
+        if (comparison < 0)
+            return (new ClientUpdateCommandResult(command.CommandId, false,
+                $"Client downgrade from {installedVersion} to {command.TargetVersion} is not permitted."), null);
+        // The version is restricted to 64 ASCII letters, digits and ". - + _" because it becomes
+        // part of the file name below. A SHA-256 digest is 32 bytes, so the hex form is 64
+        // characters.
+        if (string.IsNullOrWhiteSpace(command.TargetVersion) || command.TargetVersion.Length > 64
+            || !command.TargetVersion.All(character =>
+                char.IsAsciiLetterOrDigit(character) || character is '.' or '-' or '+' or '_')
+            || command.Sha256.Length != 64 || !command.Sha256.All(Uri.IsHexDigit))
+        {
+            return (new ClientUpdateCommandResult(command.CommandId, false,
+                "The administrator supplied invalid client update metadata."), null);
+        }
+        var downloadUri = new Uri(
+            new Uri(issuingEnrollment.ServerAddress), "/downloads/drive-vpn-client-win-x64.exe");
+        var directory = Path.Combine(keyStore.StateDirectory, "updates", "download");
+        Directory.CreateDirectory(directory);
+        var downloadPath = Path.Combine(
+            directory, $"drive-vpn-{command.TargetVersion}-win-x64.exe");
+        try
+        {
+            SetActivity(command, "Downloading", "Downloading the approved release.", 0);
+            await ReportProgressAsync(sourceConnection, command.CommandId, "Downloading",
+                "The machine service is downloading the approved release.", cancellationToken);
+            await DownloadClientUpdateAsync(downloadUri, downloadPath, async (total, length) =>
+            {
+                // This is null when the length is unknown or zero. It is capped at 100 because the
+                // body can exceed the declared length. For example, 30 MiB of 60 MiB gives 50.
+                int? percentage = length is > 0 ? (int)Math.Min(100, total * 100 / length.Value) : null;
+                // Sizes use integer MiB, so 1,500,000 bytes shows as 1 MiB.
+                var message = percentage is { } measured
+                    ? $"Downloaded {measured}% ({total / 1_048_576} MiB)."
+                    : $"Downloaded {total / 1_048_576} MiB.";
+                SetActivity(command, "Downloading", message, percentage);
+                await ReportProgressAsync(sourceConnection, command.CommandId, "Downloading", message, cancellationToken);
+            }, cancellationToken);
+            SetActivity(command, "Verifying", "Verifying package hash, version and publisher.");
+            await ReportProgressAsync(sourceConnection, command.CommandId, "Verifying",
+                "Verifying package hash, version and publisher.", cancellationToken);
+            // The hash stream is closed before staging, so the file is not held open while the
+            // installer stages it.
+            await using (var hashStream = File.OpenRead(downloadPath))
+            {
+                var hash = await System.Security.Cryptography.SHA256.HashDataAsync(
+                    hashStream, cancellationToken);
+                // Convert.ToHexString returns uppercase, while the supplied digest may be in
+                // either case.
+                if (!string.Equals(
+                        Convert.ToHexString(hash), command.Sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    return (new ClientUpdateCommandResult(command.CommandId, false,
+                        "The downloaded client update failed SHA-256 verification."), null);
+                }
+            }
+            await ReportProgressAsync(sourceConnection, command.CommandId,
+                "Installing", "Verifying and staging the installer; completion requires a restarted service check-in.",
+                cancellationToken);
+            var staged = await installer.StageAsync(new ClientUpdateInstallation(
+                downloadPath, command.TargetVersion, command.Sha256, command.Repair), cancellationToken);
+            if (staged.Succeeded)
+                SetActivity(command, "Installing",
+                    "Installing; VPN connections will briefly disconnect and revalidate afterward.");
+            return (new ClientUpdateCommandResult(command.CommandId, staged.Succeeded, staged.Message, false),
+                staged.StagedInstallerPath);
+        }
+        finally
+        {
+            // The downloaded copy is always removed, even after success; staging yields its own
+            // path. Cleanup errors are swallowed so they cannot replace the result.
+            try { if (File.Exists(downloadPath)) File.Delete(downloadPath); }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+        }
+    }
+
+    private void SetActivity(
+        ClientUpdateCommand command, string stage, string message, int? percent = null)
+    {
+        activity.Set(new ClientUpdateActivity(
+            command.DeploymentId!.Value, command.TargetVersion, stage,
+            message[..Math.Min(message.Length, 1800)], DateTimeOffset.UtcNow, percent));
+        foreach (var enrollment in identityStore.GetEnrollments())
+            if (enrollment.DeploymentId is { } deploymentId)
+                wake.RequestOrganizationRefresh(deploymentId);
+    }
+
+    private async Task ReportProgressAsync(
+        HubConnection connection, Guid commandId, string stage, string message,
+        CancellationToken cancellationToken)
+    {
+        if (connection.State != HubConnectionState.Connected) return;
+        try
+        {
+            await connection.SendAsync("ReportClientUpdateProgress", new
+            {
+                CommandId = commandId, Stage = stage, Message = message
+            }, cancellationToken);
+        }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            logger.LogDebug(exception, "Update progress report could not be delivered.");
+        }
+    }
+
+    private async Task DownloadClientUpdateAsync(
+        Uri downloadUri, string downloadPath,
+        Func<long, long?, Task> progress, CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, downloadUri);
+        // ResponseHeadersRead streams the body to disk instead of buffering up to 256 MiB in
+        // memory.
+        using var response = await ClientUpdateHttpClient.SendAsync(
+            request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException("The organization client update could not be downloaded.");
+        await using var responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        await using var fileStream = File.Create(downloadPath);
+        var buffer = new byte[256 * 1024];
+        long totalBytes = 0;
+        var lastReport = DateTimeOffset.MinValue;
+        while (true)
+        {
+            var read = await responseStream.ReadAsync(buffer, cancellationToken);
+            if (read == 0) break;
+            await fileStream.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+            totalBytes += read;
+            // The limit is checked after each write, so the file can exceed 256 MiB by up to one
+            // 256 KiB buffer before the exception.
+            if (totalBytes > 256 * 1024 * 1024) throw new IOException("The client update exceeds the 256 MiB limit.");
+            var now = DateTimeOffset.UtcNow;
+            // Progress is throttled to one report per 2 seconds. Because lastReport starts at
+            // MinValue, the first chunk always reports.
+            if (progress is not null && now - lastReport >= TimeSpan.FromSeconds(2))
+            {
+                lastReport = now;
+                await progress(totalBytes, response.Content.Headers.ContentLength);
+            }
+        }
+        await fileStream.FlushAsync(cancellationToken);
+        // Data is forced to disk before the file is reopened for hashing and staging.
+        fileStream.Flush(flushToDisk: true);
+    }
+
+    private static readonly HttpClient ClientUpdateHttpClient = new()
+    {
+        Timeout = TimeSpan.FromMinutes(10)
+    };
+
+    /// <summary>
+    /// Reads dotted decimal versions by numeric component so a release ordinal greater than nine
+    /// participates in anti-downgrade decisions. Semantic prerelease metadata is ignored.
+    /// </summary>
+    private static bool TryParseVersion(string? value, out Version version)
+    {
+        version = new Version();
+        if (string.IsNullOrWhiteSpace(value)) return false;
+        // Suffixes after '-' or '+' are dropped, so "1.10.0-beta" parses as 1.10.0 and compares
+        // above 1.9.0. Version.TryParse needs two to four components, so "7" fails.
+        return Version.TryParse(value.Split('-', '+')[0], out version);
+    }
+}
+
+/// <summary>
+/// Provides machine-wide mutual exclusion for machine control commands.
+/// </summary>
+public sealed class MachineControlAuthorityGate
+{
+    private readonly SemaphoreSlim gate = new(1, 1);
+
+    /// <returns>A disposable token; disposing releases the gate.</returns>
+    public async Task<IDisposable> EnterAsync(CancellationToken cancellationToken)
+    {
+        await gate.WaitAsync(cancellationToken);
+        return new Releaser(gate);
+    }
+
+    private sealed class Releaser(SemaphoreSlim gate) : IDisposable
+    {
+        private SemaphoreSlim? heldGate = gate;
+
+        /// <summary>
+        /// Exchange makes Dispose idempotent; a second Dispose finds null and releases nothing.
+        /// </summary>
+        public void Dispose() =>
+            Interlocked.Exchange(ref heldGate, null)?.Release();
+    }
+}

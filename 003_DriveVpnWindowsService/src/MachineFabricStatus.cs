@@ -1,0 +1,33 @@
+namespace Drive.Vpn.Windows.Service;
+
+public sealed class MachineFabricStatus
+{
+    public Drive.Vpn.Windows.Contracts.FabricState State { get; private set; } = Drive.Vpn.Windows.Contracts.FabricState.Unknown;
+    public string Detail { get; private set; } = "Fabric detection has not completed.";
+    public Drive.Vpn.Windows.Contracts.FabricDetectionObservation? Observation { get; private set; }
+
+    public void Update(Drive.Vpn.Windows.Contracts.FabricDetectionResult result, System.Guid? deploymentId = null)
+    {
+        State = result.State;
+        // Detail is rebuilt from the state, and result.Detail is used only for states other than
+        // Trusted and NotTrusted.
+        Detail = result.State switch
+        {
+            Drive.Vpn.Windows.Contracts.FabricState.Trusted => result.MatchingRule is null ? "A trusted fabric rule matched." : $"Trusted fabric: {result.MatchingRule.DisplayName}",
+            Drive.Vpn.Windows.Contracts.FabricState.NotTrusted => "No trusted fabric rule matched.",
+            _ => result.Detail ?? "The network location could not be determined.",
+        };
+        // When the result has no observation, one is built from the current time and the values
+        // just computed.
+        var observation = result.Observation ?? new Drive.Vpn.Windows.Contracts.FabricDetectionObservation(
+            System.DateTimeOffset.UtcNow,
+            State.ToString(),
+            Detail,
+            result.MatchingRule?.RuleId,
+            [],
+            [],
+            null);
+        // The deployment id is always replaced, even with null.
+        Observation = observation with { DeploymentId = deploymentId };
+    }
+}
