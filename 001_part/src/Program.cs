@@ -1,6 +1,8 @@
 using System.Text.Json;
 
 internal class Program {
+    private static Task<int> Main(string[] args) => ConnectionCommands.RunAsync(args);
+
     /// <summary>
     /// Nested objects and arrays print a header line, then their contents two spaces deeper.
     /// </summary>

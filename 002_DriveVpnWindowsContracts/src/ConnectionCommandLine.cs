@@ -21,28 +21,28 @@ public static class ConnectionCommandLine
             return id;
         }
         if (args is ["connections"])
-            return new(TunnelServiceCommand.ListConnections);
+            return new(TunnelServiceCommand.ListOrganizationConnections);
         if (args is ["connect", var organization, var profile])
         {
-            return new(TunnelServiceCommand.Connect, ProfileId: Id(profile),
-                ConnectionReason: "UserManual", OrganizationDeploymentId: Id(organization));
+            return new(TunnelServiceCommand.ConnectOrganizationProfile, ProfileId: Id(profile),
+                ConnectionOrigin: "UserManual", DeploymentId: Id(organization));
         }
         if (args is ["disconnect", var target])
-            return new(TunnelServiceCommand.Disconnect, OrganizationDeploymentId: Id(target));
+            return new(TunnelServiceCommand.DisconnectOrganization, DeploymentId: Id(target));
         if (args is ["disconnect-all"])
-            return new(TunnelServiceCommand.DisconnectAll);
+            return new(TunnelServiceCommand.DisconnectAllUserConnections);
         // Only the exact lowercase "on" or "off" match. Any other value falls through to the usage
         // error.
         if (args is ["auto-connect", var autoOrganization, var autoValue] && autoValue is "on" or "off")
-            return new(TunnelServiceCommand.AutoConnect, OrganizationDeploymentId: Id(autoOrganization),
-                AutoConnectEnabled: autoValue == "on");
+            return new(TunnelServiceCommand.SetOrganizationAutoConnect, DeploymentId: Id(autoOrganization),
+                AutoConnectAllowed: autoValue == "on");
         if (args is ["keep-connected", var keepOrganization, var keepProfile, var keepValue] &&
             keepValue is "on" or "off")
-            return new(TunnelServiceCommand.KeepProfileConnected,
-                OrganizationDeploymentId: Id(keepOrganization), ProfileId: Id(keepProfile),
-                ProfileKeepConnected: keepValue == "on");
+            return new(TunnelServiceCommand.SetPersistentConnection,
+                DeploymentId: Id(keepOrganization), ProfileId: Id(keepProfile),
+                KeepConnected: keepValue == "on");
         if (args is ["disable-concurrency"])
-            return new(TunnelServiceCommand.DisableConcurrency);
+            return new(TunnelServiceCommand.DisableConcurrentConnections);
         throw new ArgumentException("Usage: drivevpn connections | connect <organization-guid> <profile-guid> | disconnect <organization-guid> | disconnect-all | auto-connect <organization-guid> on|off | keep-connected <organization-guid> <profile-guid> on|off | disable-concurrency [--json]");
     }
 }

@@ -62,3 +62,18 @@ public sealed record FabricDetectionResult(
     public static FabricDetectionResult Indeterminate(string detail) =>
         new(FabricState.Indeterminate, null, detail);
 }
+
+/// <summary>
+/// One fabric detection as reported to the control plane: when it ran, what it concluded, the rule
+/// that matched, the rules it evaluated and the addresses it saw. DeploymentId names the
+/// organization whose rules were evaluated.
+/// </summary>
+public sealed record FabricDetectionObservation(
+    DateTimeOffset ObservedAtUtc,
+    string State,
+    string Detail,
+    Guid? MatchingRuleId,
+    IReadOnlyList<Guid> EvaluatedRuleIds,
+    IReadOnlyList<string> LocalAddresses,
+    string? NetworkName,
+    Guid? DeploymentId = null);

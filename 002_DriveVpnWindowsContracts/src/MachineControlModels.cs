@@ -1,5 +1,3 @@
-using Drive.Vpn.Shared.Vpn;
-
 namespace Drive.Vpn.Windows.Contracts;
 
 /// <summary>

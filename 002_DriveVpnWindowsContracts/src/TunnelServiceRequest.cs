@@ -20,3 +20,13 @@ public sealed record TunnelServiceRequest(
     Guid? DeploymentId = null,
     bool? AutoConnectAllowed = null,
     bool? KeepConnected = null);
+
+/// <summary>
+/// An installer for the service to stage and run: where the client downloaded it, the version it
+/// installs, its SHA-256 hash in hex, and whether it repairs the installed version.
+/// </summary>
+public sealed record ClientUpdateInstallation(
+    string SourcePath,
+    string TargetVersion,
+    string Sha256,
+    bool Repair = false);
