@@ -18,3 +18,9 @@ public sealed record ClientUpdateSchedule(int StartHourUtc = 0, int DurationHour
     public string? BlockReason(DateTimeOffset now) => DeferredUntilUtc > now ? $"Updates deferred until {DeferredUntilUtc:u}." : (now.UtcDateTime.Hour - StartHourUtc + 24) % 24 < DurationHours ? null : $"Waiting for the daily maintenance window at {StartHourUtc:00}:00 UTC ({DurationHours} hours).";
 }
 public sealed record SharedClientUpdateReport(IReadOnlyList<Guid> AllowedDeploymentIds, ClientUpdateSchedule Schedule, ClientUpdateActivity Activity);
+public sealed record ClientUpdateCommand(Guid CommandId, string TargetVersion, string Sha256, Guid? DeploymentId = null, bool Repair = false);
+/// <summary>
+/// CommandId ties this result and each progress report to the ClientUpdateCommand they answer.
+/// Deferred marks a refusal that is retried later rather than a failure.
+/// </summary>
+public sealed record ClientUpdateCommandResult(Guid CommandId, bool Succeeded, string Message, bool Deferred = false);

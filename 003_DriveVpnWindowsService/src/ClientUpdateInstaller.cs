@@ -218,7 +218,7 @@ public sealed partial class ClientUpdateInstaller
                 repair
                     ? $"The verified {targetVersion} installer was launched in background repair mode."
                     : $"The verified {targetVersion} installer was launched in the background.",
-                ProcessId: startedInstaller.Id
+                ClientUpdateProcessId: startedInstaller.Id
             );
         }
         catch (Exception error)

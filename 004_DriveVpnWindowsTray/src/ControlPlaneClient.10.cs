@@ -19,7 +19,7 @@ internal sealed partial class ControlPlaneClient
         bool skipUserAuthentication = false,
         bool allowInteractiveUserAuthentication = false,
         bool bypassOffFabricDetection = false,
-        string connectionOrigin = TunnelConnectionOrigins.TrayUser)
+        string connectionOrigin = TunnelConnectionOrigins.UserManual)
     {
         DevelopmentLog.Write($"Connect requested for profile {profileId}.");
         // SingleOrDefault throws if two delivered profiles share an ID.
@@ -124,7 +124,7 @@ internal sealed partial class ControlPlaneClient
                     rule.IsEnabled))).ConfigureAwait(false);
         // An unknown underlay blocks the connect. The state is not yet Connecting, so only the
         // decision text needs saving.
-        if (detection.State == FabricState.Unknown)
+        if (detection.State == FabricState.Indeterminate)
         {
             state.LastDecision =
                 $"VPN decision is pending because the underlay network could not be evaluated: {detection.Detail}";

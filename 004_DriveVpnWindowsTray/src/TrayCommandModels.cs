@@ -10,11 +10,4 @@ internal sealed record DeviceTunnelCommandResult(Guid CommandId, bool Succeeded,
 
 internal sealed record OffFabricRuleMatch(Guid RuleId, string DisplayName, string RuleType, string Target, int? Port);
 
-internal sealed record ClientUpdateCommand(Guid CommandId, string TargetVersion, string Sha256, Guid? DeploymentId = null, bool Repair = false);
-
-/// <summary>
-/// CommandId ties this result and each progress report to the ClientUpdateCommand they answer.
-/// </summary>
-internal sealed record ClientUpdateCommandResult(Guid CommandId, bool Succeeded, string Message);
-
 internal sealed record ClientUpdateProgressReport(Guid CommandId, string Stage, string Message);
