@@ -9,6 +9,287 @@ using Drive.Vpn.Windows.Contracts;
 namespace Drive.Vpn.Windows.Service;
 
 /// <summary>
+/// Keeps every configured enrollment connected to its control plane and checks in: the selected
+/// enrollment on each wake and at least every minute, the others when their organization asks for
+/// a refresh and at least every five minutes. Check-ins run one at a time.
+/// </summary>
+public sealed class MachineControlWorker : BackgroundService
+{
+    private static readonly TimeSpan ActiveInterval = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan PassiveInterval = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan HubTimeout = TimeSpan.FromSeconds(30);
+    private readonly MachineManagementIdentityStore identityStore;
+    private readonly MachineWireGuardKeyStore keyStore;
+    private readonly MachineProfileCatalog catalogs;
+    private readonly WireGuardTunnelController tunnels;
+    private readonly MachineClientUpdateCoordinator updates;
+    private readonly MachinePostureCollector posture;
+    private readonly MachineSystemInventoryCollector inventory;
+    private readonly WindowsSessionInventoryCollector sessions;
+    private readonly MachineControlSelectionVerifier selectionVerifier;
+    private readonly MachineControlWakeSignal wake;
+    private readonly MachineControlAuthorityGate authorityGate;
+    private readonly ILogger<MachineControlWorker> logger;
+    private readonly SemaphoreSlim checkInLock = new(1, 1);
+    private readonly ConcurrentDictionary<Guid, HubConnection> connections = new();
+    private readonly ConcurrentDictionary<Guid, IReadOnlyList<MachinePostureCheckDefinition>> postureChecks = new();
+    private readonly ConcurrentDictionary<Guid, DateTimeOffset> passiveDue = new();
+
+    public MachineControlWorker(MachineManagementIdentityStore identityStore, MachineWireGuardKeyStore keyStore,
+        MachineProfileCatalog catalogs, WireGuardTunnelController tunnels, MachineClientUpdateCoordinator updates,
+        MachinePostureCollector posture, MachineSystemInventoryCollector inventory,
+        WindowsSessionInventoryCollector sessions, MachineControlSelectionVerifier selectionVerifier,
+        MachineControlWakeSignal wake, MachineControlAuthorityGate authorityGate, ILogger<MachineControlWorker> logger)
+    {
+        this.identityStore = identityStore;
+        this.keyStore = keyStore;
+        this.catalogs = catalogs;
+        this.tunnels = tunnels;
+        this.updates = updates;
+        this.posture = posture;
+        this.inventory = inventory;
+        this.sessions = sessions;
+        this.selectionVerifier = selectionVerifier;
+        this.wake = wake;
+        this.authorityGate = authorityGate;
+        this.logger = logger;
+    }
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        try
+        {
+            await Task.WhenAll(RunAsync(true, stoppingToken), RunAsync(false, stoppingToken));
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
+        }
+        finally
+        {
+            foreach (var connection in connections.Values) await connection.DisposeAsync();
+        }
+    }
+
+    private async Task RunAsync(bool active, CancellationToken stoppingToken)
+    {
+        while (true)
+        {
+            var enrollments = await identityStore.GetEnrollmentContextsAsync(stoppingToken);
+            foreach (var enrollment in enrollments.Where(item => item.IsActive == active))
+            {
+                // The refresh is consumed whether or not it decides this round, so it never
+                // lingers into a later one.
+                var refresh = enrollment.DeploymentId is { } deploymentId && wake.ConsumeOrganizationRefresh(deploymentId);
+                if (!active && !refresh && passiveDue.GetValueOrDefault(enrollment.EnrollmentId) > DateTimeOffset.UtcNow) continue;
+                passiveDue[enrollment.EnrollmentId] = DateTimeOffset.UtcNow + PassiveInterval;
+                await checkInLock.WaitAsync(stoppingToken);
+                try
+                {
+                    await CheckInAsync(enrollment, stoppingToken);
+                }
+                catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
+                {
+                    logger.LogWarning(exception, "Machine check-in for enrollment {EnrollmentId} failed.", enrollment.EnrollmentId);
+                }
+                finally
+                {
+                    checkInLock.Release();
+                }
+            }
+            if (active)
+            {
+                await CloseRemovedAsync(enrollments, stoppingToken);
+                await wake.WaitAsync(ActiveInterval, stoppingToken);
+            }
+            else
+            {
+                await wake.WaitPassiveAsync(PassiveInterval, stoppingToken);
+            }
+        }
+    }
+
+    private async Task CloseRemovedAsync(IReadOnlyList<MachineControlEnrollmentContext> enrollments, CancellationToken stoppingToken)
+    {
+        await checkInLock.WaitAsync(stoppingToken);
+        try
+        {
+            foreach (var enrollmentId in connections.Keys.Where(id => enrollments.All(item => item.EnrollmentId != id)))
+                if (connections.TryRemove(enrollmentId, out var connection))
+                    await connection.DisposeAsync();
+        }
+        finally
+        {
+            checkInLock.Release();
+        }
+    }
+
+    private async Task CheckInAsync(MachineControlEnrollmentContext enrollment, CancellationToken stoppingToken)
+    {
+        try
+        {
+            var connection = await ConnectAsync(enrollment, stoppingToken);
+            var keys = keyStore.GetPublicKeys(enrollment.DeploymentId);
+            var checks = postureChecks.GetValueOrDefault(enrollment.EnrollmentId) ?? [];
+            var (request, response) = await InvokeCheckInAsync(enrollment, connection, keys, checks, stoppingToken);
+            // Keys follow the profiles and evidence follows the checks just received; when either
+            // changed, a second check-in hands them to the server at once.
+            var assignedKeys = await keyStore.EnsureKeysAsync(
+                enrollment.DeploymentId, [.. response.Profiles.Select(profile => profile.ProfileId)], stoppingToken);
+            IReadOnlyList<MachinePostureCheckDefinition> receivedChecks = response.PostureChecks ?? [];
+            postureChecks[enrollment.EnrollmentId] = receivedChecks;
+            if (!assignedKeys.SequenceEqual(keys) || !receivedChecks.SequenceEqual(checks))
+                (request, response) = await InvokeCheckInAsync(enrollment, connection, assignedKeys, receivedChecks, stoppingToken);
+
+            catalogs.ReplaceDeployment(enrollment.DeploymentId ?? Guid.Empty, response);
+            if (MachineProfileCatalog.ConfirmsPendingMachineBinding(response, request.ManagementPublicKey))
+                await identityStore.ConfirmBindingAsync(enrollment.EnrollmentId, stoppingToken);
+            await identityStore.ReportCheckInHealthAsync(enrollment.EnrollmentId, DateTimeOffset.UtcNow, null,
+                response.Profiles.Count(profile => profile.ProvisioningState == "Issued"),
+                response.ProfileCatalogAuthoritative, response.Profiles.Any(profile => profile.AutoConnect),
+                response.RequireExclusiveEnrollment, stoppingToken);
+            selectionVerifier.Confirm(enrollment.EnrollmentId);
+            // The observation waits behind a running update, so it must not hold up check-ins.
+            _ = RunInBackground(() => updates.ObserveAsync(enrollment.EnrollmentId, response.UpdateGovernance!, stoppingToken));
+        }
+        catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
+        {
+            selectionVerifier.Reject(enrollment.EnrollmentId, exception.Message);
+            await identityStore.ReportCheckInHealthAsync(
+                enrollment.EnrollmentId, null, exception.Message, null, null, null, null, stoppingToken);
+            if (exception.Message.Contains(MachineControlProtocol.UnknownRegistrationError, StringComparison.Ordinal))
+                await RemoveUnknownRegistrationAsync(enrollment, stoppingToken);
+            throw;
+        }
+    }
+
+    private async Task<(MachineControlCheckInRequest Request, MachineControlCheckInResponse Response)> InvokeCheckInAsync(
+        MachineControlEnrollmentContext enrollment, HubConnection connection,
+        IReadOnlyList<TunnelPublicKeyRegistration> keys, IReadOnlyList<MachinePostureCheckDefinition> checks,
+        CancellationToken stoppingToken)
+    {
+        var request = await identityStore.CreateCheckInRequestAsync(enrollment.EnrollmentId, keys,
+            posture.Collect(checks), sessions.Collect() ?? [], inventory.Collect(), stoppingToken);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+        timeout.CancelAfter(HubTimeout);
+        return (request, await connection.InvokeAsync<MachineControlCheckInResponse>("CheckIn", request, timeout.Token));
+    }
+
+    /// <summary>
+    /// A registration the control plane no longer knows is removed with its catalog, keys and
+    /// tunnel; the selected one stays, showing the error, until an administrator acts.
+    /// </summary>
+    private async Task RemoveUnknownRegistrationAsync(MachineControlEnrollmentContext enrollment, CancellationToken stoppingToken)
+    {
+        var removal = await identityStore.RemoveEnrollmentByIdAsync(enrollment.EnrollmentId, true, stoppingToken);
+        if (removal is not { Removed: true, RemovedDeploymentId: { } deploymentId }) return;
+        logger.LogWarning("Removed enrollment {EnrollmentId}, which its control plane no longer knows.", enrollment.EnrollmentId);
+        await tunnels.DisconnectOrganizationAsync(deploymentId, stoppingToken);
+        catalogs.RemoveDeployment(deploymentId);
+        await keyStore.RemoveDeploymentAsync(deploymentId, stoppingToken);
+    }
+
+    private async Task<HubConnection> ConnectAsync(MachineControlEnrollmentContext enrollment, CancellationToken stoppingToken)
+    {
+        if (!connections.TryGetValue(enrollment.EnrollmentId, out var connection))
+        {
+            var enrollmentId = enrollment.EnrollmentId;
+            var deploymentId = enrollment.DeploymentId;
+            var created = new HubConnectionBuilder()
+                .WithUrl(new Uri(new Uri(enrollment.ServerAddress), "/hubs/machine-control"))
+                .WithAutomaticReconnect()
+                .Build();
+            // Handlers run on the connection's receive loop; long work there would hold back the
+            // reply to a check-in on the same connection, so commands run in the background.
+            created.On<MachineTunnelCommand>("TunnelCommand", command =>
+                RunInBackground(() => ExecuteTunnelCommandAsync(deploymentId, created, command, stoppingToken)));
+            created.On<ClientUpdateCommand>("ClientUpdateCommand", command =>
+                RunInBackground(() => updates.ExecuteAsync(enrollmentId, created, command, stoppingToken)));
+            created.On<string>("RefreshBootstrapToken", token =>
+                identityStore.RefreshBootstrapTokenAsync(enrollmentId, token, stoppingToken));
+            created.On("RefreshProfiles", () => RequestCheckIn(deploymentId));
+            // The server knows a connection only after it checks in.
+            created.Reconnected += _ => RequestCheckIn(deploymentId);
+            connection = connections[enrollmentId] = created;
+        }
+        if (connection.State == HubConnectionState.Disconnected)
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+            timeout.CancelAfter(HubTimeout);
+            await connection.StartAsync(timeout.Token);
+        }
+        return connection;
+    }
+
+    private Task RequestCheckIn(Guid? deploymentId)
+    {
+        if (deploymentId is { } id) wake.RequestOrganizationRefresh(id);
+        else wake.Set();
+        return Task.CompletedTask;
+    }
+
+    private async Task ExecuteTunnelCommandAsync(
+        Guid? deploymentId, HubConnection sourceConnection, MachineTunnelCommand command, CancellationToken stoppingToken)
+    {
+        MachineTunnelCommandResult result;
+        try
+        {
+            // A command without a deployment applies to the enrollment whose connection carried it.
+            result = deploymentId is not { } id || command.DeploymentId is { } target && target != id
+                ? new(command.CommandId, false, "The command deployment does not match this organization enrollment.")
+                : await RunTunnelCommandAsync(id, command, stoppingToken);
+        }
+        catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
+        {
+            logger.LogError(exception, "Machine tunnel command {CommandId} failed.", command.CommandId);
+            result = new(command.CommandId, false, exception.Message);
+        }
+        if (sourceConnection.State == HubConnectionState.Connected)
+            await sourceConnection.SendAsync("ReportTunnelCommandResult", result, stoppingToken);
+    }
+
+    private async Task<MachineTunnelCommandResult> RunTunnelCommandAsync(
+        Guid deploymentId, MachineTunnelCommand command, CancellationToken stoppingToken)
+    {
+        using var exclusive = await authorityGate.EnterAsync(stoppingToken);
+        switch (command.Action)
+        {
+            case "Connect" when command.ProfileId is { } profileId:
+                // With no signed-in caller, only a leased pre-logon grant lets the machine connect.
+                var snapshot = catalogs.CreateDeploymentSnapshot(deploymentId);
+                if (!snapshot.TryGetLeasedPreLogonProfile(profileId, out var profile))
+                    return new(command.CommandId, false, "The profile is not issued with a current pre-logon grant for this machine.");
+                await tunnels.ConnectOrganizationAsync(deploymentId, profileId, snapshot.AuthoritativeLeaseExpiresAtUtc,
+                    profile.WireGuard, profile.TunnelConfigurationRevision, true, "Administrator", stoppingToken);
+                return new(command.CommandId, true, $"{profile.DisplayName} connected.");
+            case "Disconnect":
+                await tunnels.DisconnectOrganizationAsync(deploymentId, stoppingToken);
+                return new(command.CommandId, true, "The organization connection was disconnected.");
+            case "Cycle":
+                var cycled = await tunnels.CycleAsync(stoppingToken, command.ProfileId, deploymentId);
+                return new(command.CommandId, cycled.Succeeded, cycled.Message);
+            default:
+                return new(command.CommandId, false, "The administrator command is invalid.");
+        }
+    }
+
+    private Task RunInBackground(Func<Task> work)
+    {
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await work();
+            }
+            catch (Exception exception)
+            {
+                logger.LogError(exception, "A machine control operation failed.");
+            }
+        });
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>
 /// Runs administrator-approved client updates for this machine. Update execution, authority
 /// recovery and governance observation are serialized by one semaphore.
 /// </summary>

@@ -2,7 +2,7 @@ namespace Drive.Vpn.Windows.Service;
 
 public sealed class MachineFabricStatus
 {
-    public Drive.Vpn.Windows.Contracts.FabricState State { get; private set; } = Drive.Vpn.Windows.Contracts.FabricState.Unknown;
+    public Drive.Vpn.Windows.Contracts.FabricState State { get; private set; } = Drive.Vpn.Windows.Contracts.FabricState.Indeterminate;
     public string Detail { get; private set; } = "Fabric detection has not completed.";
     public Drive.Vpn.Windows.Contracts.FabricDetectionObservation? Observation { get; private set; }
 
@@ -10,11 +10,11 @@ public sealed class MachineFabricStatus
     {
         State = result.State;
         // Detail is rebuilt from the state, and result.Detail is used only for states other than
-        // Trusted and NotTrusted.
+        // OnFabric and OffFabric.
         Detail = result.State switch
         {
-            Drive.Vpn.Windows.Contracts.FabricState.Trusted => result.MatchingRule is null ? "A trusted fabric rule matched." : $"Trusted fabric: {result.MatchingRule.DisplayName}",
-            Drive.Vpn.Windows.Contracts.FabricState.NotTrusted => "No trusted fabric rule matched.",
+            Drive.Vpn.Windows.Contracts.FabricState.OnFabric => result.MatchingRule is null ? "A trusted fabric rule matched." : $"Trusted fabric: {result.MatchingRule.DisplayName}",
+            Drive.Vpn.Windows.Contracts.FabricState.OffFabric => "No trusted fabric rule matched.",
             _ => result.Detail ?? "The network location could not be determined.",
         };
         // When the result has no observation, one is built from the current time and the values

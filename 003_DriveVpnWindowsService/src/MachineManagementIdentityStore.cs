@@ -321,6 +321,76 @@ public sealed class MachineManagementIdentityStore
     }
 
     /// <summary>
+    /// Adds or updates the enrollment for the configured server or deployment, makes it active and
+    /// returns its management public key. The key is created once and kept; a new enrollment or a
+    /// changed device identifier waits for binding again.
+    /// </summary>
+    public async Task<string> ConfigureAsync(MachineControlConfiguration configuration, CancellationToken cancellationToken)
+    {
+        if (!Uri.TryCreate(configuration.ServerAddress, UriKind.Absolute, out var uri) ||
+            string.IsNullOrWhiteSpace(configuration.DeviceIdentifier))
+        {
+            throw new InvalidOperationException("A server address and a device identifier are required.");
+        }
+        if (configuration.BootstrapToken is not null && !IsBootstrapToken(configuration.BootstrapToken))
+        {
+            throw new InvalidOperationException("The machine-control bootstrap proof is invalid.");
+        }
+
+        var serverAddress = uri.GetLeftPart(UriPartial.Authority);
+        await stateLock.WaitAsync(cancellationToken);
+        var previousCatalog = JsonSerializer.Serialize(catalog);
+        try
+        {
+            var existing = catalog.Enrollments.FirstOrDefault(item =>
+                string.Equals(item.ServerAddress, serverAddress, StringComparison.OrdinalIgnoreCase) ||
+                (configuration.DeploymentId is { } deploymentId && item.DeploymentId == deploymentId));
+            state = existing ?? new MachineControlState { EnrollmentId = Guid.NewGuid() };
+            ApplyDeploymentMetadata(configuration);
+            if (existing is null)
+            {
+                catalog.Enrollments.Add(state);
+            }
+            catalog.ActiveEnrollmentId = state.EnrollmentId;
+            if (existing is null || !string.Equals(state.DeviceIdentifier, configuration.DeviceIdentifier, StringComparison.Ordinal))
+            {
+                state.BindingPending = true;
+            }
+            state.ServerAddress = serverAddress;
+            state.DeviceIdentifier = configuration.DeviceIdentifier;
+            if (string.IsNullOrWhiteSpace(state.ProtectedPrivateKey) || string.IsNullOrWhiteSpace(state.PublicKey))
+            {
+                using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+                state.ProtectedPrivateKey = Convert.ToBase64String(ProtectedData.Protect(
+                    key.ExportPkcs8PrivateKey(), null, DataProtectionScope.LocalMachine));
+                state.PublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+            }
+            // A token for an already bound enrollment is dropped, as RefreshBootstrapTokenAsync does.
+            if (state.BindingPending && configuration.BootstrapToken is not null)
+            {
+                state.ProtectedBootstrapToken = Convert.ToBase64String(ProtectedData.Protect(
+                    System.Text.Encoding.UTF8.GetBytes(configuration.BootstrapToken),
+                    null,
+                    DataProtectionScope.LocalMachine));
+                state.BootstrapTokenExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(15);
+            }
+            await SaveAsync(cancellationToken);
+            return state.PublicKey!;
+        }
+        catch
+        {
+            // Memory goes back to the last saved catalog, so a refused configuration leaves no trace.
+            catalog = JsonSerializer.Deserialize<MachineControlCatalog>(previousCatalog)!;
+            state = GetActiveEnrollment(catalog);
+            throw;
+        }
+        finally
+        {
+            stateLock.Release();
+        }
+    }
+
+    /// <summary>
     /// This accepts exactly 64 characters, each 0-9, a-f or A-F.
     /// </summary>
     private static bool IsBootstrapToken(string? value) =>

@@ -157,7 +157,7 @@ public sealed class WireGuardTunnelController
     {var id=expectedDeploymentId ?? Selected;await mutation.WaitAsync(ct);try{return await runtimes.GetRegistered(id).CycleAsync(ct,expectedProfileId,id);}finally{mutation.Release();}}
     public Task<TunnelNetworkRecoveryResult> RecoverNetworkAsync(bool allowRepair,CancellationToken ct)=>RecoverOrganizationAsync(Selected,allowRepair,ct);
     public async Task<TunnelNetworkRecoveryResult> RecoverOrganizationAsync(Guid id,bool allowRepair,CancellationToken ct)
-    {await mutation.WaitAsync(ct);try{var active=GetAllStatuses().Where(item=>item.ActiveTunnelPreLogon!=true).ToArray();if(active.Length>1){
+    {await mutation.WaitAsync(ct);try{var active=GetAllStatuses().Where(item=>item.ActiveProfileId is not null && item.ActiveTunnelPreLogon!=true).ToArray();if(active.Length>1){
         var conflict=ConcurrentTunnelPolicy.Validate(active.Select(item=>Candidate(item.ActiveDeploymentId!.Value,item.ActiveProfileId!.Value,configurations[item.ActiveDeploymentId.Value])).ToArray(),LocalNetworks());
         if(conflict is not null)
         {var affected=conflict.DeploymentId??id;await runtimes.DisconnectOrganizationAsync(affected,ct);await dns.RemoveAsync(affected,ct);configurations.Remove(affected);return TunnelNetworkRecoveryResult.Exhausted;}

@@ -60,3 +60,8 @@ internal sealed record IndividualCredentialMfaPromptRequest(
 internal sealed record IndividualCredentialMfaPromptResponse(
     string Code,
     bool ApprovedWithEmailLink = false);
+
+/// <summary>
+/// Built in code with no App.xaml, so the build generates no Main; Program.Main creates and runs it.
+/// </summary>
+internal sealed class App : System.Windows.Application;

@@ -63,7 +63,7 @@ internal sealed partial class ControlPlaneClient
             // succeeds.
             if (string.Equals(profile.ExecutionScope, "UserSession", StringComparison.Ordinal))
             {
-                await RequestMachineProfileCatalogRefreshAsync().ConfigureAwait(false);
+                await RefreshMachineSessionAsync().ConfigureAwait(false);
             }
         }
 
@@ -195,7 +195,8 @@ internal sealed partial class ControlPlaneClient
             state.LastDecision = $"{profile.DisplayName} is active. Waiting for secure connection verification.";
             RecordActivity("The tunnel service confirmed the active VPN connection; waiting for peer handshake confirmation.");
             SaveState();
-            await ReportConnectionStateAsync().ConfigureAwait(false);
+            await ReportFabricObservationAsync().ConfigureAwait(false);
+            await EnsureDeviceConnectionStateReportedAsync().ConfigureAwait(false);
             ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
         }
         state.ActiveProfileId = profile.ProfileId;
@@ -223,7 +224,8 @@ internal sealed partial class ControlPlaneClient
             ? $"Tunnel started for {profile.DisplayName}; verifying gateway connectivity."
             : $"Connected to {profile.DisplayName}.");
         SaveState();
-        await ReportConnectionStateAsync().ConfigureAwait(false);
+        await ReportFabricObservationAsync().ConfigureAwait(false);
+        await EnsureDeviceConnectionStateReportedAsync().ConfigureAwait(false);
         // Brokered tunnels wait for handshake confirmation. Other profiles run post-connect
         // commands in the background without being awaited.
         if (requiresServiceBrokeredActivation)
@@ -233,6 +235,7 @@ internal sealed partial class ControlPlaneClient
         }
         else
         {
+            ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
             BackgroundTaskObserver.Observe(
                 RunLifecycleCommandsAsync(profile, ClientLifecycleCommandPhase.PostConnect),
                 "Post-connect lifecycle commands");

@@ -75,6 +75,10 @@ internal sealed partial class ControlPlaneClient
 
     public async Task<ClientOperationResult> AcceptInvitationLinkAsync(string invitationLink)
     {
+        if (TryGetUserInvitationCodeFromLink(invitationLink, out var userInvitationCode))
+        {
+            return await RedeemUserInvitationAsync(userInvitationCode).ConfigureAwait(false);
+        }
         if (!TryGetInvitationCodeFromLink(invitationLink, out var invitationCode))
         {
             return ClientOperationResult.Failure("The invitation link is invalid.");
@@ -323,7 +327,7 @@ internal sealed partial class ControlPlaneClient
         }
         // The check-in runs after the lock is released and never prompts for sign-in. If it fails,
         // the switch still stands and the check-in message is appended.
-        var checkInResult = await CheckInCoreAsync(allowInteractiveEntraRefresh: false, reportFailures: false).ConfigureAwait(false);
+        var checkInResult = await CheckInCoreAsync(allowAutoConnect: false, allowRevokedRevalidation: false).ConfigureAwait(false);
         return checkInResult.Succeeded
             ? ClientOperationResult.Success(response.Message)
             : ClientOperationResult.Failure(response.Message + " " + checkInResult.Message);
@@ -464,7 +468,7 @@ internal sealed partial class ControlPlaneClient
         }
         if (activeDeploymentId is not null)
         {
-            var checkInResult = await CheckInCoreAsync(allowInteractiveEntraRefresh: false, reportFailures: false).ConfigureAwait(false);
+            var checkInResult = await CheckInCoreAsync(allowAutoConnect: false, allowRevokedRevalidation: false).ConfigureAwait(false);
             if (!checkInResult.Succeeded)
             {
                 return ClientOperationResult.Failure(response.Message + " " + checkInResult.Message);

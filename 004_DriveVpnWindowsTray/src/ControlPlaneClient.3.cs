@@ -153,7 +153,7 @@ internal sealed partial class ControlPlaneClient
             }
             // Runs even when the keys did not change, re-persisting the same response without
             // counting it.
-            PersistAcceptedCheckIn(checkIn, usedInvitation: false, incrementCheckInCount: false);
+            PersistAcceptedCheckIn(checkIn, clearInvitation: false, incrementCheckInCount: false);
             if (!string.IsNullOrWhiteSpace(checkIn.MachineControlBootstrapToken))
             {
                 // Stored only as DPAPI-protected base64 for the current user. An empty or
@@ -200,7 +200,7 @@ internal sealed partial class ControlPlaneClient
                 }
                 PersistAcceptedCheckIn(
                     checkIn,
-                    usedInvitation: false,
+                    clearInvitation: false,
                     incrementCheckInCount: false);
                 wireGuardKeySynchronization = await SynchronizeWireGuardKeysAsync(checkIn).ConfigureAwait(false);
                 if (wireGuardKeySynchronization.Changed)
@@ -215,7 +215,7 @@ internal sealed partial class ControlPlaneClient
                     }
                     PersistAcceptedCheckIn(
                         checkIn,
-                        usedInvitation: false,
+                        clearInvitation: false,
                         incrementCheckInCount: false);
                 }
             }
@@ -283,7 +283,8 @@ internal sealed partial class ControlPlaneClient
                 $"Check-in accepted: {state.AuthorizationState}. " +
                 $"Server delivered profiles: {profileSummary}.");
             SaveState();
-            await ReportConnectionStateAsync().ConfigureAwait(false);
+            await ReportFabricObservationAsync().ConfigureAwait(false);
+            await EnsureDeviceConnectionStateReportedAsync().ConfigureAwait(false);
             // Only a key synchronization error fails the call, after state is saved and reported,
             // and it also skips auto-connect. Lease and machine control errors leave the check-in
             // successful.
@@ -461,9 +462,7 @@ internal sealed partial class ControlPlaneClient
         // Non-interactive, so automatic verification never prompts the user.
         var result = await AuthorizeMicrosoftEntraUserAsync(
                 profile: null,
-                allowInteractiveFallback: false,
-                entireTenantScopeConsent: false,
-                persistGeneratedCredentials: false)
+                allowInteractiveFallback: false)
             .ConfigureAwait(false);
         if (!result.Succeeded)
         {
@@ -483,7 +482,7 @@ internal sealed partial class ControlPlaneClient
         state.ClientIdentitySessionActive = true;
         SaveState();
         RecordActivity("Automatic Microsoft Entra verification succeeded for the current Windows account.");
-        await RequestMachineProfileCatalogRefreshAsync().ConfigureAwait(false);
+        await RefreshMachineSessionAsync().ConfigureAwait(false);
         return true;
     }
 
@@ -512,12 +511,12 @@ internal sealed partial class ControlPlaneClient
         await tunnelOperationLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            return await ConnectProfileCoreAsync(
+            return await ConnectAsync(
                 profileId,
-                bypassOffFabricDetection,
-                skipUserAuthentication,
-                allowInteractiveUserAuthentication,
-                connectionOrigin).ConfigureAwait(false);
+                bypassOffFabricDetection: bypassOffFabricDetection,
+                skipUserAuthentication: skipUserAuthentication,
+                allowInteractiveUserAuthentication: allowInteractiveUserAuthentication,
+                connectionOrigin: connectionOrigin).ConfigureAwait(false);
         }
         catch
         {
@@ -617,9 +616,7 @@ internal sealed partial class ControlPlaneClient
         {
             return await AuthorizeMicrosoftEntraUserAsync(
                     profile,
-                    allowInteractiveFallback: allowInteractiveFallback,
-                    entireTenantScopeConsent: false,
-                    persistGeneratedCredentials: false)
+                    allowInteractiveFallback: allowInteractiveFallback)
                 .ConfigureAwait(false);
         }
 
@@ -627,7 +624,7 @@ internal sealed partial class ControlPlaneClient
         {
             return await AuthorizeIndividualCredentialUserAsync(
                     profile,
-                    allowInteractivePrompt: allowInteractiveFallback)
+                    allowInteractiveFallback: allowInteractiveFallback)
                 .ConfigureAwait(false);
         }
 
@@ -658,14 +655,14 @@ internal sealed partial class ControlPlaneClient
         {
             if (attempt == 0)
             {
-                await RequestMachineProfileCatalogRefreshAsync().ConfigureAwait(false);
+                await RefreshMachineSessionAsync().ConfigureAwait(false);
             }
             else
             {
                 await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
                 if (attempt % 3 == 0)
                 {
-                    await RequestMachineProfileCatalogRefreshAsync().ConfigureAwait(false);
+                    await RefreshMachineSessionAsync().ConfigureAwait(false);
                 }
             }
 

@@ -106,7 +106,7 @@ internal sealed partial class ControlPlaneClient
         try
         {
             // Complete identity verification before reporting or synchronizing a usable tunnel connection.
-            return await AuthorizeMicrosoftEntraUserCoreAsync(profile, allowInteractiveFallback, forceInteractive, selectAlternateAccount)
+            return await VerifyMicrosoftEntraUserAsync(profile, forceInteractive, allowInteractiveFallback, selectAlternateAccount)
                 .ConfigureAwait(false);
         }
         catch (TimeoutException exception)
@@ -427,7 +427,8 @@ internal sealed partial class ControlPlaneClient
         state.LastDecision = "The client disconnected the active profile.";
         RecordActivity("Disconnected the active profile.");
         SaveState();
-        await ReportConnectionStateAsync().ConfigureAwait(false);
+        await ReportFabricObservationAsync().ConfigureAwait(false);
+        await EnsureDeviceConnectionStateReportedAsync().ConfigureAwait(false);
 
         if (activeProfile is not null)
         {
@@ -443,44 +444,16 @@ internal sealed partial class ControlPlaneClient
             : activeProfile.DisplayName + " was disconnected.");
     }
 
-    private async Task RunLifecycleCommandsAsync(ClientVpnProfile profile, ClientLifecycleCommandPhase phase)
+    private Task RunLifecycleCommandsAsync(ClientVpnProfile profile, ClientLifecycleCommandPhase phase)
     {
-        // Captures the current state object so a long-running script keeps the server address,
-        // token and deployment of the session that triggered it.
+        // Captures the current state object, so a replaced state ends the run. The runner skips a
+        // hook that is already running for the same deployment, profile and phase.
         var commandState = state;
-        await lifecycleCommandRunner.TryRunAsync(
+        return lifecycleCommandRunner.TryRunAsync(
             commandState.DeploymentId,
             profile.ProfileId,
             phase.ToString(),
-            async () =>
-            {
-                RecordUserNotification(phase + " administrator script is waiting for an elevated execution slot.");
-                ActivityLogChanged?.Invoke(this, EventArgs.Empty);
-                await Task.Run(() =>
-                    ClientLifecycleCommandExecutor.RunAsync(
-                        commandState.ServerAddress,
-                        commandState.ClientAuthenticationToken ?? string.Empty,
-                        commandState.DeploymentId,
-                        profile.ProfileId,
-                        ClientLifecycleCommandScopes.LocalClient,
-                        phase,
-                        description =>
-                        {
-                            RecordLifecycleCommandActivity(FormatLifecycleCommandActivityDescription(phase, description));
-                        },
-                        activityRecorded => RecordLifecycleCommandActivity(BuildScriptActivityRecord(
-                            "Lifecycle",
-                            activityRecorded.ScriptType,
-                            activityRecorded.ScriptName,
-                            activityRecorded.IsSuccessful,
-                            activityRecorded.ExitCode,
-                            activityRecorded.DurationMs,
-                            activityRecorded.StandardOutputRevision,
-                            activityRecorded.StandardErrorRevision))))
-                    .ConfigureAwait(false);
-                RecordUserNotification(phase + " administrator script finished.");
-                ActivityLogChanged?.Invoke(this, EventArgs.Empty);
-            }).ConfigureAwait(false);
+            () => RunLifecycleCommandsAsync(commandState, profile, phase));
     }
 
     private void RecordLifecycleCommandActivity(string message)
@@ -534,7 +507,8 @@ internal sealed partial class ControlPlaneClient
             pendingPostConnectProfileId = profile.ProfileId;
             // Forgets the last reported state so the following report is not treated as a repeat.
             lastReportedConnectionState = null;
-            await ReportConnectionStateAsync().ConfigureAwait(false);
+            await ReportFabricObservationAsync().ConfigureAwait(false);
+            await EnsureDeviceConnectionStateReportedAsync().ConfigureAwait(false);
             // Verification runs in the background after the report, so the reset returns before
             // the gateway handshake is confirmed.
             StartHandshakeConfirmation(profile);
@@ -550,7 +524,7 @@ internal sealed partial class ControlPlaneClient
     public Task<ClientOperationResult> SwitchProfileAsync(Guid profileId, bool bypassOffFabricDetection = false)
     {
         // Switching always forces a connect, even when a profile is already active.
-        return ConnectProfileAsync(profileId, bypassOffFabricDetection, forceConnect: true);
+        return ConnectProfileAsync(profileId, bypassOffFabricDetection);
     }
 
     public Task<ClientOperationResult> ApplyPendingProfileUpdateAsync()

@@ -192,8 +192,8 @@ internal sealed partial class ControlPlaneClient
         var temporaryPath = installerPath + ".download";
         ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
             command.TargetVersion, true, "Downloading the verified client update...", "Downloading", 0));
-        await ReportClientUpdateProgressAsync(
-            command, "Downloading", "Downloading the verified client update...", sourceConnection)
+        await ReportClientUpdateStageAsync(
+            sourceConnection, command, "Downloading", "Downloading the verified client update...")
             .ConfigureAwait(false);
         try
         {
@@ -273,8 +273,8 @@ internal sealed partial class ControlPlaneClient
             File.Move(temporaryPath, installerPath, true);
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
                 command.TargetVersion, true, "Preparing the verified client installer...", "Installing"));
-            await ReportClientUpdateProgressAsync(
-                command, "Installing", "Preparing the verified client installer...", sourceConnection)
+            await ReportClientUpdateStageAsync(
+                sourceConnection, command, "Installing", "Preparing the verified client installer...")
                 .ConfigureAwait(false);
             var normalServiceResult = await tunnelServiceClient.InstallClientUpdateAsync(
                 installerPath, command.TargetVersion, command.Sha256, command.Repair)
@@ -311,59 +311,6 @@ internal sealed partial class ControlPlaneClient
                 DevelopmentLog.WriteException("Client update temporary-file cleanup", exception);
             }
         }
-    }
-
-    private Task ReportClientUpdateProgressAsync(
-        ClientUpdateCommand command, string stage, string message,
-        HubConnection? sourceConnection = null)
-    {
-        // Falls back to the current hub connection. Progress is dropped when neither is connected.
-        var connection = sourceConnection ?? hubConnection;
-        return connection?.State == HubConnectionState.Connected
-            ? SendHubAsync(connection, "ReportClientUpdateProgress", HubInvocationTimeout,
-                new ClientUpdateProgressUpdate(command.CommandId, command.TargetVersion, stage, message))
-            : Task.CompletedTask;
-    }
-
-    private async Task ReportFabricDetectionAsync()
-    {
-        if (hubConnection?.State != HubConnectionState.Connected) return;
-        state.FabricDetectionStatus = FabricDetector.DetectStatus();
-        await SendHubAsync(
-                hubConnection, "ReportFabricDetection", HubInvocationTimeout, state.FabricDetectionStatus)
-            .ConfigureAwait(false);
-    }
-
-    private async Task RefreshServerConnectionStatusAsync()
-    {
-        var previousStatus = state.ServerConnectionStatus;
-        state.ServerConnectionStatus = await GetServerConnectionStatusAsync(new Uri(state.ServerAddress))
-            .ConfigureAwait(false);
-        // StatusChanged fires only when CredentialState changes, compared case-insensitively.
-        if (!string.Equals(previousStatus.CredentialState, state.ServerConnectionStatus.CredentialState,
-                StringComparison.OrdinalIgnoreCase))
-        {
-            StatusChanged?.Invoke(this, EventArgs.Empty);
-        }
-    }
-
-    private async Task ReportConnectionStateAsync()
-    {
-        if (hubConnection?.State != HubConnectionState.Connected) return;
-        var serviceStatus = await tunnelServiceClient.GetStatusAsync().ConfigureAwait(false);
-        if (!serviceStatus.Succeeded) { RecordActivity(serviceStatus.Message); return; }
-        await ReportFabricDetectionAsync().ConfigureAwait(false);
-        state.Connected = serviceStatus.Connected;
-        // Falls back to the local deployment when the service reports none.
-        state.ActiveDeploymentId = serviceStatus.ActiveDeploymentId ?? state.DeploymentId;
-        state.ActiveProfileId = serviceStatus.ActiveProfileId;
-        state.ActiveProtocol = serviceStatus.ActiveProtocol;
-        await SendHubAsync(hubConnection, "ReportConnectionState", HubInvocationTimeout, new DeviceConnectionReport(
-            serviceStatus.Connected, serviceStatus.ActiveProfileId, serviceStatus.ActiveProtocol,
-            serviceStatus.ActiveConfigurationVersion, serviceStatus.LastHandshake, serviceStatus.ServiceTime,
-            serviceStatus.ProfileStatuses, serviceStatus.LocalHealth, serviceStatus.ActiveDeploymentId,
-            serviceStatus.ActiveTargetAddress, serviceStatus.ActiveHostAddress,
-            serviceStatus.ActiveConnectionStatus, serviceStatus.ActiveAutomationPhase)).ConfigureAwait(false);
     }
 
     private async Task DisconnectUnassignedActiveProfileAsync()

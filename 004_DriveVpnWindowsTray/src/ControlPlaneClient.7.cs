@@ -300,6 +300,7 @@ internal sealed partial class ControlPlaneClient
 
     private async Task HandleRegistrationDeletedAsync()
     {
+        var restartRequested = false;
         await tunnelOperationLock.WaitAsync().ConfigureAwait(false);
         try
         {
@@ -314,6 +315,7 @@ internal sealed partial class ControlPlaneClient
                 : $"This device registration was deleted, but machine connection credentials could not be cleared: {machineReset.Message}";
             RecordActivity("The control plane no longer recognizes this device registration. Local state was cleared.");
             SaveState();
+            restartRequested = machineReset.Succeeded;
         }
         finally
         {
@@ -321,6 +323,10 @@ internal sealed partial class ControlPlaneClient
         }
         // Raised after the lock is released, so handlers run outside tunnelOperationLock.
         ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
+        if (restartRequested)
+        {
+            ClientRestartRequested?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     private async Task HandleAuthorizationRevokedAsync()

@@ -138,7 +138,7 @@ internal sealed partial class ControlPlaneClient
     public Guid? ActiveDeploymentId => state.DeploymentId;
 
     public Task<TunnelServiceResponse> GetOrganizationConnectionsAsync() =>
-        tunnelServiceClient.OrganizationCommandAsync(new TunnelServiceRequest(TunnelServiceCommand.GetOrganizations));
+        tunnelServiceClient.OrganizationCommandAsync(new TunnelServiceRequest(TunnelServiceCommand.ListOrganizationConnections));
 
     public Task<TunnelServiceResponse> ControlOrganizationConnectionAsync(TunnelServiceRequest request) =>
         tunnelServiceClient.OrganizationCommandAsync(request);
@@ -377,7 +377,7 @@ internal sealed partial class ControlPlaneClient
         state.MicrosoftEntraSessionActive = true;
         state.ClientIdentitySessionActive = true;
         SaveState();
-        await RequestMachineProfileCatalogRefreshAsync().ConfigureAwait(false);
+        await RefreshMachineSessionAsync().ConfigureAwait(false);
         var result = await CheckInCoreAsync(false, false).ConfigureAwait(false);
         if (!result.Succeeded)
             return ClientOperationResult.Failure("Microsoft Entra user authorized, but profile refresh failed: " + result.Message);
@@ -399,7 +399,7 @@ internal sealed partial class ControlPlaneClient
         state.MicrosoftEntraSessionActive = true;
         state.ClientIdentitySessionActive = true;
         SaveState();
-        await RequestMachineProfileCatalogRefreshAsync().ConfigureAwait(false);
+        await RefreshMachineSessionAsync().ConfigureAwait(false);
         var result = await CheckInCoreAsync(false, false).ConfigureAwait(false);
         if (!result.Succeeded)
             return ClientOperationResult.Failure("Alternate Microsoft Entra account authorized, but profile refresh failed: " + result.Message);
@@ -446,7 +446,7 @@ internal sealed partial class ControlPlaneClient
             if (!IsActiveDeployment(expectedDeploymentId))
                 return OrganizationChangedResult();
             await ControlOrganizationConnectionAsync(new TunnelServiceRequest(
-                    TunnelServiceCommand.SignOutIndividualCredentials,
+                    TunnelServiceCommand.PausePersistentConnections,
                     DeploymentId: expectedDeploymentId))
                 .ConfigureAwait(false);
             // Local identity state is cleared only after the hub confirms sign-out.
@@ -562,7 +562,7 @@ internal sealed partial class ControlPlaneClient
 
         // Profile refresh and check-in run outside the lock and do not affect the returned
         // success.
-        await RequestMachineProfileCatalogRefreshAsync().ConfigureAwait(false);
+        await RefreshMachineSessionAsync().ConfigureAwait(false);
         await CheckInCoreAsync(false, false).ConfigureAwait(false);
         return ClientOperationResult.Success("DRIVE credentials were verified for the selected organization.");
     }

@@ -91,6 +91,9 @@ static class Program
                 BackgroundTaskObserver.Observe(
                     ListenForActivationRequestsAsync(mainWindow),
                     "Activation listener");
+                BackgroundTaskObserver.Observe(
+                    ListenForInvitationLinksAsync(mainWindow),
+                    "Invitation listener");
             }
             if (invitationLink is not null)
             {
@@ -242,6 +245,43 @@ static class Program
             catch (UnauthorizedAccessException)
             {
                 // Backs off instead of retrying in a tight loop when the pipe cannot be created.
+                await Task.Delay(TimeSpan.FromSeconds(5));
+            }
+            catch (InvalidOperationException) when (mainWindow.IsClosed)
+            {
+                break;
+            }
+        }
+    }
+
+    static async Task ListenForInvitationLinksAsync(MainWindow mainWindow)
+    {
+        while (!mainWindow.IsClosed)
+        {
+            try
+            {
+                // A second launch writes its link and closes; the client checks the link.
+                await using var pipe = new NamedPipeServerStream(
+                    InvitationPipeName,
+                    PipeDirection.In,
+                    1,
+                    PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous);
+                await pipe.WaitForConnectionAsync();
+                using var reader = new StreamReader(pipe);
+                var invitationLink = await reader.ReadToEndAsync();
+                if (!string.IsNullOrWhiteSpace(invitationLink))
+                {
+                    BackgroundTaskObserver.Observe(
+                        mainWindow.AcceptInvitationLinkAsync(invitationLink),
+                        "Invitation activation");
+                }
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
                 await Task.Delay(TimeSpan.FromSeconds(5));
             }
             catch (InvalidOperationException) when (mainWindow.IsClosed)

@@ -25,8 +25,8 @@ internal sealed partial class ControlPlaneClient
             activeProfileId: state.ActiveProfileId);
         // An unchanged report is re-sent at most every 15 seconds; any change goes out at once.
         var didReportRecently = lastReportedConnectionState is { } lastReport &&
-            lastReport.isConnected == reportedState.isConnected &&
-            lastReport.activeProfileId == reportedState.activeProfileId &&
+            lastReport.Enabled == reportedState.isConnected &&
+            lastReport.ProfileId == reportedState.activeProfileId &&
             lastConnectionReportAtUtc > DateTimeOffset.UtcNow.AddSeconds(-15);
         if (didReportRecently)
             return;

@@ -28,23 +28,23 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
         SendAsync(request, TimeSpan.FromMinutes(3));
 
     public Task<TunnelServiceResponse> EnsureKeysAsync(IReadOnlyList<Guid> profileIds) =>
-        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.EnsureKeys, profileIds: profileIds));
+        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.EnsureKeys, AssignedProfileIds: profileIds));
 
     public Task<TunnelServiceResponse> ConnectAsync(Guid profileId, DateTimeOffset leaseExpiresAtUtc, WireGuardTunnelConfiguration configuration, string tunnelConfigurationRevision, bool preLogon) =>
-        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.Connect, profileId: profileId, leaseExpiresAtUtc: leaseExpiresAtUtc, configuration: configuration, tunnelConfigurationRevision: tunnelConfigurationRevision, preLogon: preLogon));
+        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.Connect, ProfileId: profileId, EnablementLeaseExpiresAtUtc: leaseExpiresAtUtc, Configuration: configuration, TunnelConfigurationRevision: tunnelConfigurationRevision, PreLogon: preLogon));
 
     public Task<TunnelServiceResponse> ActivateProfileAsync(Guid profileId, string connectionOrigin) =>
         SendAsync(new TunnelServiceRequest(
             TunnelServiceCommand.ActivateProfile,
-            profileId: profileId,
-            connectionOrigin: connectionOrigin));
+            ProfileId: profileId,
+            ConnectionOrigin: connectionOrigin));
 
     public Task<TunnelServiceResponse> DisconnectAsync() =>
         SendAsync(new TunnelServiceRequest(TunnelServiceCommand.Disconnect));
 
     /// <summary>
     /// With no timeout given, the 5-second default applies. When a deployment is active, this is
-    /// sent as GetDeploymentStatus.
+    /// sent as GetOrganizationStatus.
     /// </summary>
     public Task<TunnelServiceResponse> GetStatusAsync(TimeSpan? timeoutDuration = null) =>
         SendAsync(new TunnelServiceRequest(TunnelServiceCommand.GetStatus), timeoutDuration);
@@ -58,8 +58,8 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
         Guid? deploymentId = null) =>
         SendAsync(new TunnelServiceRequest(
             TunnelServiceCommand.CycleTunnelRuntime,
-            profileId: profileId,
-            deploymentId: deploymentId));
+            ProfileId: profileId,
+            DeploymentId: deploymentId));
 
     public Task<TunnelServiceResponse> CycleClientAppAsync() =>
         SendAsync(new TunnelServiceRequest(TunnelServiceCommand.CycleClientApp));
@@ -67,8 +67,8 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
     public Task<TunnelServiceResponse> RenewLeaseAsync(Guid profileId, DateTimeOffset leaseExpiresAtUtc) =>
         SendAsync(new TunnelServiceRequest(
             TunnelServiceCommand.RenewLease,
-            profileId: profileId,
-            leaseExpiresAtUtc: leaseExpiresAtUtc));
+            ProfileId: profileId,
+            EnablementLeaseExpiresAtUtc: leaseExpiresAtUtc));
 
     public Task<TunnelServiceResponse> InstallClientUpdateAsync(
         string sourcePath,
@@ -77,13 +77,13 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
         bool repair = false) =>
         SendAsync(new TunnelServiceRequest(
             TunnelServiceCommand.InstallClientUpdate,
-            clientUpdate: new ClientUpdateInstallation(sourcePath, targetVersion, sha256, repair)));
+            ClientUpdate: new ClientUpdateInstallation(sourcePath, targetVersion, sha256, repair)));
 
     public Task<TunnelServiceResponse> CancelClientUpdateAsync() =>
         SendAsync(new TunnelServiceRequest(TunnelServiceCommand.CancelClientUpdate));
 
     public Task<TunnelServiceResponse> UninstallClientAsync(bool purgeMachineState) =>
-        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.UninstallClient, purgeMachineState: purgeMachineState));
+        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.UninstallClient, PurgeMachineState: purgeMachineState));
 
     public Task<TunnelServiceResponse> ConfigureMachineControlAsync(
         string serverAddress,
@@ -93,7 +93,7 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
         string? organizationName = null) =>
         SendAsync(new TunnelServiceRequest(
             TunnelServiceCommand.ConfigureMachineControl,
-            machineControl: new MachineControlConfiguration(
+            MachineControl: new MachineControlConfiguration(
                 serverAddress,
                 deviceIdentifier,
                 bootstrapToken,
@@ -115,7 +115,7 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
     public Task<TunnelServiceResponse> EnrollMachineAsync(string serverAddress, string invitationCode) =>
         SendAsync(new TunnelServiceRequest(
             TunnelServiceCommand.EnrollMachine,
-            machineEnrollment: new MachineEnrollmentConfiguration(serverAddress, invitationCode)),
+            MachineEnrollment: new MachineEnrollmentConfiguration(serverAddress, invitationCode)),
             TimeSpan.FromSeconds(30));
 
     public Task<TunnelServiceResponse> ListMachineEnrollmentsAsync() =>
@@ -125,10 +125,10 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
     /// The deployment is passed explicitly, so the provider is never consulted for this request.
     /// </summary>
     public Task<TunnelServiceResponse> SelectMachineEnrollmentAsync(Guid deploymentId) =>
-        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.SelectMachineEnrollment, deploymentId: deploymentId));
+        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.SelectMachineEnrollment, DeploymentId: deploymentId));
 
     public Task<TunnelServiceResponse> RemoveMachineEnrollmentAsync(Guid deploymentId) =>
-        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.RemoveMachineEnrollment, deploymentId: deploymentId));
+        SendAsync(new TunnelServiceRequest(TunnelServiceCommand.RemoveMachineEnrollment, DeploymentId: deploymentId));
 
     /// <returns>
     /// A failure response when the service is not installed, is unavailable,
@@ -153,21 +153,21 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
             {
                 request = request with
                 {
-                    Command = TunnelServiceCommand.GetDeploymentStatus
+                    Command = TunnelServiceCommand.GetOrganizationStatus
                 };
             }
             else if (request.Command == TunnelServiceCommand.ActivateProfile)
             {
                 request = request with
                 {
-                    Command = TunnelServiceCommand.ActivateDeploymentProfile
+                    Command = TunnelServiceCommand.ConnectOrganizationProfile
                 };
             }
             else if (request.Command == TunnelServiceCommand.Disconnect)
             {
                 request = request with
                 {
-                    Command = TunnelServiceCommand.DisconnectDeployment
+                    Command = TunnelServiceCommand.DisconnectOrganization
                 };
             }
         }
@@ -183,8 +183,8 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
                 PipeDirection.InOut,
                 PipeOptions.Asynchronous);
             // An explicit timeout always wins. Otherwise each command gets its own default, and
-            // anything not listed gets 5 seconds. That includes GetDeploymentStatus and
-            // DisconnectDeployment, while ActivateDeploymentProfile shares the 4 minutes of
+            // anything not listed gets 5 seconds. That includes GetOrganizationStatus and
+            // DisconnectOrganization, while ConnectOrganizationProfile shares the 4 minutes of
             // ActivateProfile. The same token limits both connecting and waiting for the reply.
             using var cancellation = new CancellationTokenSource(
                 timeoutDuration ?? (request.Command == TunnelServiceCommand.InstallClientUpdate
@@ -193,7 +193,7 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
                         or TunnelServiceCommand.Connect
                         ? TimeSpan.FromSeconds(30)
                          : request.Command is TunnelServiceCommand.ActivateProfile
-                             or TunnelServiceCommand.ActivateDeploymentProfile
+                             or TunnelServiceCommand.ConnectOrganizationProfile
                             ? TimeSpan.FromMinutes(4)
                             : request.Command == TunnelServiceCommand.CycleTunnelRuntime
                                 ? TimeSpan.FromSeconds(30)
