@@ -10,6 +10,8 @@ public sealed class MachineControlWakeSignal
     /// </summary>
     private readonly SemaphoreSlim signal = new(0, 1);
     private readonly SemaphoreSlim passiveSignal = new(0, 1);
+    // The tunnel upkeep has its own wake, so it never takes one meant for the check-in loops.
+    private readonly SemaphoreSlim tunnelSignal = new(0, 1);
     private readonly ConcurrentDictionary<Guid, byte> organizationRefreshes = new();
 
     public void RequestOrganizationRefresh(Guid deploymentId)
@@ -43,6 +45,18 @@ public sealed class MachineControlWakeSignal
         catch (SemaphoreFullException)
         {
         }
+        try
+        {
+            tunnelSignal.Release();
+        }
+        catch (SemaphoreFullException)
+        {
+        }
+    }
+
+    public async Task WaitTunnelAsync(TimeSpan timeout, CancellationToken cancellationToken)
+    {
+        await tunnelSignal.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -300,13 +300,15 @@ public sealed class MachineClientUpdateCoordinator
     private readonly ClientUpdateInstaller installer;
     private readonly ClientUpdateActivityStore activity;
     private readonly MachineControlWakeSignal wake;
+    private readonly WireGuardTunnelController tunnels;
     private readonly ILogger<MachineClientUpdateCoordinator> logger;
     private readonly SemaphoreSlim clientUpdateLock = new(1, 1);
 
     public MachineClientUpdateCoordinator(MachineManagementIdentityStore identityStore, MachineWireGuardKeyStore keyStore,
         ClientUpdateInstaller clientUpdateInstaller, ClientUpdateActivityStore activity, MachineControlWakeSignal wake,
-        ILogger<MachineClientUpdateCoordinator> logger)
+        WireGuardTunnelController tunnels, ILogger<MachineClientUpdateCoordinator> logger)
     {
+        this.tunnels = tunnels;
         this.identityStore = identityStore;
         this.keyStore = keyStore;
         installer = clientUpdateInstaller;
@@ -457,6 +459,8 @@ public sealed class MachineClientUpdateCoordinator
                     // take time, and a refusal raised meanwhile must still stop the launch.
                     var refusal = await identityStore.CheckClientUpdateAsync(
                         enrollmentId, command.TargetVersion, cancellationToken);
+                    if (refusal is null)
+                        await TunnelUpkeepService.SaveUpdateReconnectPlanAsync(tunnels, keyStore.StateDirectory, cancellationToken);
                     var preLaunch = refusal is not null
                         ? new TunnelServiceResponse(
                             false, refusal, null, null, null, null, null, null, null, null, null, null, false,

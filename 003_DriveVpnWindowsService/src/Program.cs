@@ -43,6 +43,8 @@ internal static class Program
         services.AddHostedService<MachineEnrollmentWorker>();
         services.AddHostedService<MachineEnvironmentMonitor>();
         services.AddHostedService<MachineControlWorker>();
+        services.AddHostedService<TunnelUpkeepService>();
+        services.AddHostedService<TunnelServicePipeServer>();
         await builder.Build().RunAsync();
         return 0;
     }

@@ -61,7 +61,7 @@ public sealed class TunnelUpkeepService(
             {
                 logger.LogError(exception, "Tunnel upkeep failed; retrying.");
             }
-            await wake.WaitAsync(TimeSpan.FromSeconds(30), stoppingToken);
+            await wake.WaitTunnelAsync(TimeSpan.FromSeconds(30), stoppingToken);
         }
     }
 
