@@ -16,7 +16,13 @@ internal static class Program
 
         var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(options => options.ServiceName = "DriveVpnTunnelService");
-        var services = builder.Services;
+        AddComponents(builder.Services);
+        await builder.Build().RunAsync();
+        return 0;
+    }
+
+    internal static void AddComponents(IServiceCollection services)
+    {
         services.AddSingleton<MachineWireGuardKeyStore>();
         services.AddSingleton<DeploymentIdentityContinuityVerifier>();
         services.AddSingleton<ClientUpdateActivityStore>();
@@ -45,7 +51,5 @@ internal static class Program
         services.AddHostedService<MachineControlWorker>();
         services.AddHostedService<TunnelUpkeepService>();
         services.AddHostedService<TunnelServicePipeServer>();
-        await builder.Build().RunAsync();
-        return 0;
     }
 }

@@ -276,7 +276,7 @@ internal sealed class MainWindow : Window
 
     private async Task CheckInIfDueAsync()
     {
-        if (checkingIn || !controlPlane.IsCheckInDue(DateTimeOffset.UtcNow))
+        if (checkingIn)
         {
             Refresh();
             return;
@@ -284,7 +284,12 @@ internal sealed class MainWindow : Window
         checkingIn = true;
         try
         {
-            await controlPlane.CheckInAsync();
+            // Between check-ins the tunnel service's state is still read, so the status stays
+            // current after a restart of the tray.
+            if (controlPlane.IsCheckInDue(DateTimeOffset.UtcNow))
+                await controlPlane.CheckInAsync();
+            else
+                await controlPlane.RefreshTunnelStateAsync(TimeSpan.FromSeconds(2));
         }
         catch (Exception exception)
         {
