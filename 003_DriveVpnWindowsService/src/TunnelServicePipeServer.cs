@@ -23,6 +23,7 @@ public sealed class TunnelServicePipeServer(
     ClientUpdateInstaller installer,
     ClientUninstaller uninstaller,
     MachineEnrollmentService enrollment,
+    DeploymentIdentityContinuityVerifier identityVerifier,
     MachineControlWakeSignal wake,
     MachineControlSelectionVerifier selection,
     ILogger<TunnelServicePipeServer> logger) : BackgroundService
@@ -152,8 +153,7 @@ public sealed class TunnelServicePipeServer(
             TunnelServiceCommand.UninstallClient => uninstaller.Uninstall(request.PurgeMachineState),
             // The tray restarts itself once the service has answered.
             TunnelServiceCommand.CycleClientApp => new(true, "The client application restart was accepted."),
-            TunnelServiceCommand.ConfigureMachineControl => new(true, "Machine control is configured.",
-                MachineManagementPublicKey: await identities.ConfigureAsync(Required(request.MachineControl), ct)),
+            TunnelServiceCommand.ConfigureMachineControl => await ConfigureMachineControlAsync(Required(request.MachineControl), ct),
             TunnelServiceCommand.CreateMachineUserSessionProof => new(true, "The user session proof was created.",
                 MachineUserSessionProof: identities.CreateUserSessionProof(sid)),
             TunnelServiceCommand.EnrollMachine => await enrollment.EnrollAsync(Required(request.MachineEnrollment), ct),
@@ -246,6 +246,22 @@ public sealed class TunnelServicePipeServer(
                 ? diagnostics with { AuthorizationCheck = catalog.DescribeAuthorization(sid, diagnostics.ActiveProfileId) }
                 : null
         });
+    }
+
+    private async Task<TunnelServiceResponse> ConfigureMachineControlAsync(MachineControlConfiguration configuration, CancellationToken ct)
+    {
+        var publicKey = await identities.ConfigureAsync(configuration, ct);
+        try
+        {
+            // What the verified identity supports sets the protocol version of the check-ins.
+            identityVerifier.Record(identities.ActiveEnrollmentId!.Value,
+                await identityVerifier.FetchAsync(identities.ServerAddress, configuration.DeploymentSigningPublicKey, ct));
+        }
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
+        {
+            logger.LogWarning(exception, "The deployment identity was not verified; check-ins use the base protocol.");
+        }
+        return new(true, "Machine control is configured.", MachineManagementPublicKey: publicKey);
     }
 
     private async Task<TunnelServiceResponse> SelectEnrollmentAsync(Guid id, CancellationToken ct)

@@ -20,7 +20,7 @@ public sealed class PipeServerTests : IDisposable
     public void Dispose() => Directory.Delete(directory, recursive: true);
 
     private TunnelServicePipeServer Server(MachineProfileCatalog catalog, PersistentConnectionStore store) =>
-        new(null!, null!, null!, catalog, store, new MachineFabricStatus(), null!, null!, null!,
+        new(null!, null!, null!, catalog, store, new MachineFabricStatus(), null!, null!, null!, null!,
             new MachineControlWakeSignal(), new MachineControlSelectionVerifier(), NullLogger<TunnelServicePipeServer>.Instance);
 
     private async Task<TunnelServiceResponse> SendAsync(string line, string? sid = User, bool administrator = false,
