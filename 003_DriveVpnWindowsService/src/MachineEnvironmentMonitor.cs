@@ -1,3 +1,5 @@
+using Drive.Vpn.Windows.Contracts;
+
 namespace Drive.Vpn.Windows.Service;
 
 public sealed class MachineEnvironmentMonitor(WindowsSessionInventoryCollector sessionInventoryCollector, MachineControlWakeSignal wakeSignal) : Microsoft.Extensions.Hosting.BackgroundService

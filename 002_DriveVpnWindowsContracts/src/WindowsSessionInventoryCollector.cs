@@ -1,14 +1,15 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Security.Principal;
-using Drive.Vpn.Windows.Contracts;
 
-namespace Drive.Vpn.Windows.Service;
+namespace Drive.Vpn.Windows.Contracts;
 
 /// <summary>
-/// Lists the Windows sessions of this machine that have a signed-in user. The console session is
-/// the foreground one.
+/// Lists the Windows sessions of this machine that have a signed-in user, for the service's and the
+/// tray's check-ins. The console session is the foreground one.
 /// </summary>
+[SupportedOSPlatform("windows")]
 public sealed class WindowsSessionInventoryCollector
 {
     private const int WtsUserName = 5;
