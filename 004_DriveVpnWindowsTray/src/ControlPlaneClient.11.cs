@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Drive.Vpn.Windows.Contracts;
@@ -287,32 +285,14 @@ internal sealed partial class ControlPlaneClient
         TryDeleteFile(resultPath);
         try
         {
-            var startInfo = new ProcessStartInfo(Environment.ProcessPath!)
-            {
-                UseShellExecute = true,
-                Verb = "runas",
-                WindowStyle = ProcessWindowStyle.Hidden,
-            };
-            startInfo.ArgumentList.Add(argument);
-            startInfo.ArgumentList.Add(deploymentId.ToString());
-            using var process = Process.Start(startInfo);
-            if (process is null)
-            {
-                return new TunnelServiceResponse(false, "Administrator approval is required to change this computer's organizations.");
-            }
-            await process.WaitForExitAsync().ConfigureAwait(false);
-            var message = File.Exists(resultPath)
-                ? (await File.ReadAllTextAsync(resultPath).ConfigureAwait(false)).Trim()
-                : string.Empty;
-            return new TunnelServiceResponse(
-                process.ExitCode == 0,
-                string.IsNullOrWhiteSpace(message)
-                    ? process.ExitCode == 0 ? "The organization change completed." : "The organization change did not complete."
-                    : message);
-        }
-        catch (Win32Exception)
-        {
-            return new TunnelServiceResponse(false, "Administrator approval is required to change this computer's organizations.");
+            return await RunElevatedCopyAsync(
+                    resultPath,
+                    "Administrator approval is required to change this computer's organizations.",
+                    "The organization change completed.",
+                    "The organization change did not complete.",
+                    argument,
+                    deploymentId.ToString())
+                .ConfigureAwait(false);
         }
         finally
         {

@@ -498,6 +498,33 @@ internal sealed partial class ControlPlaneClient
         try
         {
             await File.WriteAllTextAsync(invitationPath, invitationCode).ConfigureAwait(false);
+            return await RunElevatedCopyAsync(
+                    resultPath,
+                    "Administrator approval is required to enroll this computer.",
+                    "Machine enrollment completed.",
+                    "Machine enrollment did not complete.",
+                    ElevatedEnrollmentArgument,
+                    invitationPath)
+                .ConfigureAwait(false);
+        }
+        finally
+        {
+            // Both files are deleted even on failure, so the invitation code does not stay in the
+            // temp folder.
+            TryDeleteFile(invitationPath);
+            TryDeleteFile(resultPath);
+        }
+    }
+
+    private static async Task<TunnelServiceResponse> RunElevatedCopyAsync(
+        string resultPath,
+        string approvalRequiredMessage,
+        string completedMessage,
+        string notCompletedMessage,
+        params string[] arguments)
+    {
+        try
+        {
             // UseShellExecute is required for the "runas" verb to show the UAC prompt.
             var startInfo = new ProcessStartInfo(Environment.ProcessPath!)
             {
@@ -505,12 +532,14 @@ internal sealed partial class ControlPlaneClient
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden,
             };
-            startInfo.ArgumentList.Add(ElevatedEnrollmentArgument);
-            startInfo.ArgumentList.Add(invitationPath);
+            foreach (var argument in arguments)
+            {
+                startInfo.ArgumentList.Add(argument);
+            }
             using var process = Process.Start(startInfo);
             if (process is null)
             {
-                return new TunnelServiceResponse(false, "Administrator approval is required to enroll this computer.");
+                return new TunnelServiceResponse(false, approvalRequiredMessage);
             }
             // Exit code 0 means success. If no result text was written, a generic message is used.
             await process.WaitForExitAsync().ConfigureAwait(false);
@@ -520,19 +549,12 @@ internal sealed partial class ControlPlaneClient
             return new TunnelServiceResponse(
                 process.ExitCode == 0,
                 string.IsNullOrWhiteSpace(message)
-                    ? process.ExitCode == 0 ? "Machine enrollment completed." : "Machine enrollment did not complete."
+                    ? process.ExitCode == 0 ? completedMessage : notCompletedMessage
                     : message);
         }
         catch (Win32Exception)
         {
-            return new TunnelServiceResponse(false, "Administrator approval is required to enroll this computer.");
-        }
-        finally
-        {
-            // Both files are deleted even on failure, so the invitation code does not stay in the
-            // temp folder.
-            TryDeleteFile(invitationPath);
-            TryDeleteFile(resultPath);
+            return new TunnelServiceResponse(false, approvalRequiredMessage);
         }
     }
 
