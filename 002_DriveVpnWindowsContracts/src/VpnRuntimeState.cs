@@ -6,6 +6,9 @@ namespace Drive.Vpn.Windows.Contracts;
 /// </summary>
 public static class OrganizationTunnelIdentity
 {
+    /// <summary>WireGuard for Windows names a tunnel's adapter after the tunnel.</summary>
+    public const string TunnelNamePrefix = "dvc-";
+
     public static string RuntimeFileName(Guid deploymentId)
     {
         if (deploymentId == Guid.Empty)
@@ -21,7 +24,7 @@ public static class OrganizationTunnelIdentity
         // give 20 hex digits, making every name 24 characters.
         var bytes = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes($"{deploymentId:N}:{profileId:N}"));
         // WireGuard limits tunnel names to 32 characters, so a short hash of both identities is used.
-        return "dvc-" + Convert.ToHexString(bytes.AsSpan(0, 10)).ToLowerInvariant();
+        return TunnelNamePrefix + Convert.ToHexString(bytes.AsSpan(0, 10)).ToLowerInvariant();
     }
 }
 

@@ -1,17 +1,16 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Drive.Vpn.Windows.Contracts;
-
-namespace Drive.Vpn.Windows.Tray;
+namespace Drive.Vpn.Windows.Contracts;
 
 /// <summary>
 /// Evaluates a profile's off-fabric rules against the networks this computer is attached to. The
 /// first enabled rule that matches means the computer is on the fabric. A rule that cannot be
 /// evaluated makes the result indeterminate unless a later rule matches; with no match and no
-/// such rule the computer is off the fabric.
+/// such rule the computer is off the fabric. The VPN's own tunnel adapters are left out, so a
+/// rule never matches through the tunnel.
 /// </summary>
-internal static class UnderlayFabricDetector
+public static class UnderlayFabricDetector
 {
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(3);
 
@@ -91,5 +90,6 @@ internal static class UnderlayFabricDetector
     private static IEnumerable<NetworkInterface> ActiveInterfaces() =>
         NetworkInterface.GetAllNetworkInterfaces().Where(adapter =>
             adapter.OperationalStatus == OperationalStatus.Up &&
-            adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+            adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
+            !adapter.Name.StartsWith(OrganizationTunnelIdentity.TunnelNamePrefix, StringComparison.OrdinalIgnoreCase));
 }
