@@ -20,6 +20,15 @@ public static class DurableEnrollmentFile
         return File.Exists(backupPath) ? File.ReadAllText(backupPath) : null;
     }
 
+    /// <summary>
+    /// Deletes the file and its backup, so that Read does not bring the state back.
+    /// </summary>
+    public static void Delete(string path)
+    {
+        File.Delete(path);
+        File.Delete(path + ".bak");
+    }
+
     public static void Write(string path, string text, CancellationToken cancellationToken = default)
     {
         // The temporary file sits beside the target so the replace stays on one volume.

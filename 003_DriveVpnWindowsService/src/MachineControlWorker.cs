@@ -29,6 +29,8 @@ public sealed class MachineControlWorker : BackgroundService
     private readonly MachineControlSelectionVerifier selectionVerifier;
     private readonly MachineControlWakeSignal wake;
     private readonly MachineControlAuthorityGate authorityGate;
+    private readonly MachineFabricStatus fabric;
+    private readonly DeploymentIdentityContinuityVerifier identityVerifier;
     private readonly ILogger<MachineControlWorker> logger;
     private readonly SemaphoreSlim checkInLock = new(1, 1);
     private readonly ConcurrentDictionary<Guid, HubConnection> connections = new();
@@ -39,7 +41,8 @@ public sealed class MachineControlWorker : BackgroundService
         MachineProfileCatalog catalogs, WireGuardTunnelController tunnels, MachineClientUpdateCoordinator updates,
         MachinePostureCollector posture, MachineSystemInventoryCollector inventory,
         WindowsSessionInventoryCollector sessions, MachineControlSelectionVerifier selectionVerifier,
-        MachineControlWakeSignal wake, MachineControlAuthorityGate authorityGate, ILogger<MachineControlWorker> logger)
+        MachineControlWakeSignal wake, MachineControlAuthorityGate authorityGate, MachineFabricStatus fabric,
+        DeploymentIdentityContinuityVerifier identityVerifier, ILogger<MachineControlWorker> logger)
     {
         this.identityStore = identityStore;
         this.keyStore = keyStore;
@@ -52,6 +55,8 @@ public sealed class MachineControlWorker : BackgroundService
         this.selectionVerifier = selectionVerifier;
         this.wake = wake;
         this.authorityGate = authorityGate;
+        this.fabric = fabric;
+        this.identityVerifier = identityVerifier;
         this.logger = logger;
     }
 
@@ -141,6 +146,14 @@ public sealed class MachineControlWorker : BackgroundService
                 (request, response) = await InvokeCheckInAsync(enrollment, connection, assignedKeys, receivedChecks, stoppingToken);
 
             catalogs.ReplaceDeployment(enrollment.DeploymentId ?? Guid.Empty, response);
+            if (enrollment.DeploymentId is { } deploymentId)
+                await KeepActiveTunnelAsync(deploymentId, stoppingToken);
+            // The active organization's profiles carry the rules that tell whether this computer
+            // is on its fabric; a network change wakes a check-in, which detects again.
+            if (enrollment.IsActive)
+                fabric.Update(await UnderlayFabricDetector.DetectAsync(response.Profiles
+                    .SelectMany(profile => profile.FabricDetectionRules ?? []).DistinctBy(rule => rule.RuleId)),
+                    enrollment.DeploymentId);
             if (MachineProfileCatalog.ConfirmsPendingMachineBinding(response, request.ManagementPublicKey))
                 await identityStore.ConfirmBindingAsync(enrollment.EnrollmentId, stoppingToken);
             await identityStore.ReportCheckInHealthAsync(enrollment.EnrollmentId, DateTimeOffset.UtcNow, null,
@@ -160,6 +173,20 @@ public sealed class MachineControlWorker : BackgroundService
                 await RemoveUnknownRegistrationAsync(enrollment, stoppingToken);
             throw;
         }
+    }
+
+    /// <summary>
+    /// The fresh catalog renews the lease of the organization's running tunnel, or drops a profile
+    /// that it no longer lets this machine keep.
+    /// </summary>
+    private async Task KeepActiveTunnelAsync(Guid deploymentId, CancellationToken stoppingToken)
+    {
+        if (tunnels.GetOrganizationStatus(deploymentId).ActiveProfileId is not { } profileId) return;
+        var snapshot = catalogs.CreateDeploymentSnapshot(deploymentId);
+        if (snapshot.CanKeepActiveProfile(profileId))
+            await tunnels.RenewOrganizationLeaseAsync(deploymentId, profileId, snapshot.AuthoritativeLeaseExpiresAtUtc, stoppingToken);
+        else
+            await tunnels.DisconnectOrganizationAsync(deploymentId, stoppingToken);
     }
 
     private async Task<(MachineControlCheckInRequest Request, MachineControlCheckInResponse Response)> InvokeCheckInAsync(
@@ -213,11 +240,33 @@ public sealed class MachineControlWorker : BackgroundService
         }
         if (connection.State == HubConnectionState.Disconnected)
         {
+            await RefreshDeploymentIdentityAsync(enrollment, stoppingToken);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
             timeout.CancelAfter(HubTimeout);
             await connection.StartAsync(timeout.Token);
         }
         return connection;
+    }
+
+    /// <summary>
+    /// What the deployment supports sets the check-in protocol and may grow with its server, so
+    /// its identity, pinned to the enrolled signing key, is read again whenever the hub connection
+    /// opens. A failure keeps what was recorded before.
+    /// </summary>
+    private async Task RefreshDeploymentIdentityAsync(MachineControlEnrollmentContext enrollment, CancellationToken stoppingToken)
+    {
+        try
+        {
+            var identity = await identityVerifier.FetchAsync(enrollment.ServerAddress, enrollment.DeploymentSigningPublicKey, stoppingToken);
+            if (identity.DeploymentId != enrollment.DeploymentId)
+                throw new InvalidOperationException("The deployment identity names another organization.");
+            identityVerifier.Record(enrollment.EnrollmentId, identity);
+        }
+        catch (Exception exception) when (!stoppingToken.IsCancellationRequested && exception is
+            HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
+        {
+            logger.LogWarning(exception, "The deployment identity of enrollment {EnrollmentId} was not verified.", enrollment.EnrollmentId);
+        }
     }
 
     private Task RequestCheckIn(Guid? deploymentId)

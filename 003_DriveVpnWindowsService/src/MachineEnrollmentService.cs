@@ -93,7 +93,8 @@ public sealed class MachineEnrollmentService(
     }
 
     /// <summary>
-    /// A failure keeps the enrollment staged, so the worker retries it.
+    /// A failure keeps the enrollment staged, so the worker retries it; a grant that the identity
+    /// store refuses is dropped, since it never completes.
     /// </summary>
     public async Task CompletePendingAsync(CancellationToken stoppingToken)
     {
@@ -107,7 +108,18 @@ public sealed class MachineEnrollmentService(
             return;
         }
 
-        await identityStore.ConfigureAsync(staged.Configuration, stoppingToken);
+        try
+        {
+            await identityStore.ConfigureAsync(staged.Configuration, stoppingToken);
+        }
+        catch (InvalidOperationException)
+        {
+            lock (sync)
+            {
+                pending = null;
+            }
+            throw;
+        }
         var enrollment = (await identityStore.GetEnrollmentContextsAsync(stoppingToken))
             .Single(item => item.DeploymentId == staged.Identity.DeploymentId);
         identityVerifier.Record(enrollment.EnrollmentId, staged.Identity);

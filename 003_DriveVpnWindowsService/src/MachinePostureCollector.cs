@@ -29,7 +29,7 @@ public sealed class MachinePostureCollector
             return new(definition.SecurityCheckId, definition.ConfigurationFingerprint, satisfied, collected, CollectorVersion, summary);
         }
         catch (Exception exception) when (exception is ArgumentException or IOException or JsonException
-            or Win32Exception or UnauthorizedAccessException)
+            or Win32Exception or UnauthorizedAccessException or InvalidOperationException or ManagementException)
         {
             return new(definition.SecurityCheckId, definition.ConfigurationFingerprint, false, collected, CollectorVersion,
                 Truncate(exception.Message));

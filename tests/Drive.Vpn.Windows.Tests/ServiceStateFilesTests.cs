@@ -30,7 +30,7 @@ public sealed class ServiceStateFilesTests : IDisposable
     }
 
     [Fact]
-    public void DurableReadFallsBackToTheBackupWhenAReplaceLeftNoFile()
+    public void DurableReadFallsBackToTheBackupUnlessTheStateWasDeleted()
     {
         var path = PathOf("state.json");
         DurableEnrollmentFile.Write(path, "first");
@@ -38,6 +38,9 @@ public sealed class ServiceStateFilesTests : IDisposable
         File.Delete(path);
 
         Assert.Equal("first", DurableEnrollmentFile.Read(path));
+
+        DurableEnrollmentFile.Delete(path);
+        Assert.Null(DurableEnrollmentFile.Read(path));
     }
 
     [Fact]
