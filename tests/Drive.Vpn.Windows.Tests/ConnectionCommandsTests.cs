@@ -15,7 +15,7 @@ public class ConnectionCommandsTests
     private static readonly Guid Profile = Guid.Parse("0f4d7a55-2a39-4a0e-8c55-3b5a3a7e1b22");
 
     private static async Task<(int Code, string Output, TunnelServiceRequest? Request)> RunAsync(
-        string[] args, TunnelServiceResponse? reply)
+        string[] args, object? reply)
     {
         TunnelServiceRequest? received = null;
         using var server = new NamedPipeServerStream(TunnelServiceProtocol.PipeName, PipeDirection.InOut, 1,
@@ -27,7 +27,7 @@ public class ConnectionCommandsTests
             received = JsonSerializer.Deserialize<TunnelServiceRequest>((await reader.ReadLineAsync())!);
             if (reply is null) { server.Disconnect(); return; }
             await using var writer = new StreamWriter(server, leaveOpen: true) { AutoFlush = true };
-            await writer.WriteLineAsync(JsonSerializer.Serialize(reply));
+            await writer.WriteLineAsync(reply as string ?? JsonSerializer.Serialize(reply));
         });
         var output = new StringWriter();
         var original = Console.Out;
@@ -62,7 +62,7 @@ public class ConnectionCommandsTests
         var (code, output, request) = await RunAsync(args, new TunnelServiceResponse(true, "Done by service."));
 
         Assert.Equal(0, code);
-        Assert.Equal(expected with { AssignedProfileIds = null }, request! with { AssignedProfileIds = null });
+        Assert.Equal(expected, request);
         Assert.Contains("Done by service.", output);
     }
 
@@ -94,7 +94,7 @@ public class ConnectionCommandsTests
     [Theory]
     [InlineData("connect", "not-a-guid", "0f4d7a55-2a39-4a0e-8c55-3b5a3a7e1b22")]
     [InlineData("auto-connect", "6a0c8a3e-51b7-4b50-9c35-8a3f1f0d2a11", "On")]
-    [InlineData("disconnect", "00000000-0000-0000-0000-000000000000", "not-a-guid")]
+    [InlineData("disconnect", "00000000-0000-0000-0000-000000000000")]
     public async Task BadArgumentsExitTwoWithoutReachingTheService(params string[] args)
     {
         var output = new StringWriter();
@@ -102,16 +102,18 @@ public class ConnectionCommandsTests
         Console.SetOut(output);
         try { Assert.Equal(2, await ConnectionCommands.RunAsync(args)); }
         finally { Console.SetOut(original); }
-        Assert.Contains(args[0] == "connect" ? "non-empty organization/profile GUID" : "Usage: drivevpn", output.ToString());
+        Assert.Contains(args[0] == "auto-connect" ? "Usage: drivevpn" : "non-empty organization/profile GUID", output.ToString());
     }
 
-    [Fact]
-    public async Task ServiceClosingWithoutReplyIsATransportFailure()
+    [Theory]
+    [InlineData(null, "The service did not respond.")]
+    [InlineData("not json", "The service could not complete the request.")]
+    public async Task ServiceClosingWithoutReplyOrAnsweringOtherThanJsonIsATransportFailure(string? reply, string message)
     {
-        var (code, output, request) = await RunAsync(["disconnect-all"], null);
+        var (code, output, request) = await RunAsync(["disconnect-all"], reply);
 
         Assert.Equal(TunnelServiceCommand.DisconnectAllUserConnections, request!.Command);
         Assert.Equal(1, code);
-        Assert.Contains("The service did not respond.", output);
+        Assert.Contains(message, output);
     }
 }

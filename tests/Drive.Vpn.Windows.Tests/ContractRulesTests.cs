@@ -18,7 +18,7 @@ public class ContractRulesTests
     public void ConcurrencyPolicyRefusesOverlapsAndFullTunnels()
     {
         Assert.Null(ConcurrentTunnelPolicy.Validate(
-            [Tunnel(A, "10.1.0.0/16", "10.1.0.2/32", "a.example.com"), Tunnel(B, "10.2.0.0/16", "10.2.0.2/32", "myexample.com")],
+            [Tunnel(A, "10.1.0.0/16", "10.1.0.2/32", "example.com"), Tunnel(B, "10.2.0.0/16", "10.2.0.2/32", "myexample.com")],
             ["192.168.1.0/24"]));
         Assert.Equal("NetworkOverlap", ConcurrentTunnelPolicy.Validate(
             [Tunnel(A, "10.1.0.0/16", "10.1.0.2/32"), Tunnel(B, "10.1.128.0/17", "10.3.0.2/32")], [])!.Code);
