@@ -26,6 +26,7 @@ public sealed class TunnelServicePipeServer(
     DeploymentIdentityContinuityVerifier identityVerifier,
     MachineControlWakeSignal wake,
     MachineControlSelectionVerifier selection,
+    MachineClientUpdateCoordinator updates,
     ILogger<TunnelServicePipeServer> logger) : BackgroundService
 {
     private static readonly HttpClient ControlPlane = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -127,6 +128,7 @@ public sealed class TunnelServicePipeServer(
     private static bool RequiresAdministrator(TunnelServiceRequest request) =>
         request.Command is TunnelServiceCommand.EnrollMachine or TunnelServiceCommand.SelectMachineEnrollment
             or TunnelServiceCommand.RemoveMachineEnrollment or TunnelServiceCommand.DisableConcurrentConnections
+            or TunnelServiceCommand.RecoverClientUpdateAuthority
         || request.ConnectionOrigin == TunnelConnectionOrigins.Administrator;
 
     private async Task<TunnelServiceResponse> DispatchAsync(TunnelServiceRequest request, string sid, CancellationToken ct) =>
@@ -134,6 +136,7 @@ public sealed class TunnelServicePipeServer(
         {
             TunnelServiceCommand.EnsureKeys => new(true, "Machine connection credentials are ready.",
                 await keys.EnsureKeysAsync(request.DeploymentId, request.AssignedProfileIds ?? [], ct)),
+            TunnelServiceCommand.Connect => await ConnectConfigurationAsync(request, sid, ct),
             TunnelServiceCommand.ActivateProfile or TunnelServiceCommand.ConnectOrganizationProfile =>
                 await ConnectAsync(request, sid, ct),
             TunnelServiceCommand.Disconnect or TunnelServiceCommand.DisconnectOrganization =>
@@ -168,6 +171,10 @@ public sealed class TunnelServicePipeServer(
             TunnelServiceCommand.SetOrganizationAutoConnect =>
                 SetAutoConnect(sid, Deployment(request), Required(request.AutoConnectAllowed)),
             TunnelServiceCommand.DisableConcurrentConnections => await DisableConcurrencyAsync(ct),
+            TunnelServiceCommand.GetClientUpdateGovernance => new(true, "Client update governance was read.",
+                UpdateGovernance: await identities.GetUpdateGovernanceAsync(ct), SharedUpdate: await identities.GetSharedUpdateAsync(ct)),
+            TunnelServiceCommand.RecoverClientUpdateAuthority =>
+                await updates.RecoverAuthorityAsync(Required(request.DeploymentId), sid, ct),
             _ => new(false, $"The tunnel service does not serve the {request.Command} command.")
         };
 
@@ -206,6 +213,21 @@ public sealed class TunnelServicePipeServer(
             false, request.ConnectionOrigin ?? TunnelConnectionOrigins.UserManual, ct, sid);
         persistence.ManualConnected(sid, id, profile.ProfileId);
         return tunnels.GetOrganizationStatus(id) with { Succeeded = true, Message = $"{profile.DisplayName} is connected." };
+    }
+
+    /// <summary>
+    /// Connects the configuration the request carries, once the catalog has matched it to the issued profile.
+    /// </summary>
+    private async Task<TunnelServiceResponse> ConnectConfigurationAsync(TunnelServiceRequest request, string sid, CancellationToken ct)
+    {
+        var id = Deployment(request);
+        if (!catalog.CreateDeploymentSnapshot(id).AuthorizeConnect(sid, request, out var error))
+        {
+            return Refusal(error);
+        }
+        await tunnels.ConnectOrganizationAsync(id, request.ProfileId!.Value, request.EnablementLeaseExpiresAtUtc!.Value, request.Configuration!,
+            request.TunnelConfigurationRevision!, false, request.ConnectionOrigin ?? TunnelConnectionOrigins.UserManual, ct, sid);
+        return tunnels.GetOrganizationStatus(id) with { Succeeded = true, Message = "The VPN connection is connected." };
     }
 
     private async Task<TunnelServiceResponse> DisconnectAsync(Guid id, string sid, CancellationToken ct)

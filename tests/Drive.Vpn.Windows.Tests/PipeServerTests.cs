@@ -21,7 +21,7 @@ public sealed class PipeServerTests : IDisposable
 
     private TunnelServicePipeServer Server(MachineProfileCatalog catalog, PersistentConnectionStore store) =>
         new(null!, null!, null!, catalog, store, new MachineFabricStatus(), null!, null!, null!, null!,
-            new MachineControlWakeSignal(), new MachineControlSelectionVerifier(), NullLogger<TunnelServicePipeServer>.Instance);
+            new MachineControlWakeSignal(), new MachineControlSelectionVerifier(), null!, NullLogger<TunnelServicePipeServer>.Instance);
 
     private async Task<TunnelServiceResponse> SendAsync(string line, string? sid = User, bool administrator = false,
         MachineProfileCatalog? catalog = null, PersistentConnectionStore? store = null)
@@ -37,7 +37,7 @@ public sealed class PipeServerTests : IDisposable
     [Theory]
     [InlineData("not json", "not a valid tunnel service request")]
     [InlineData("null", "not a valid tunnel service request")]
-    [InlineData("{\"Command\":1}", "does not serve the Connect command")]
+    [InlineData("{\"Command\":21}", "does not serve the GetClientInformation command")]
     public async Task MalformedOrUnservedRequestsGetAPlainFailure(string line, string message)
     {
         var response = await SendAsync(line);
@@ -57,6 +57,15 @@ public sealed class PipeServerTests : IDisposable
         Assert.Equal("The calling Windows user could not be identified.", unidentified.Message);
         Assert.All([disable, administratorOrigin], response =>
             Assert.Equal("This request requires an elevated administrator.", response.Message));
+    }
+
+    [Fact]
+    public async Task ConnectIsRefusedByTheCatalogsCallerCheck()
+    {
+        var response = await SendAsync(Line(new(TunnelServiceCommand.Connect, ProfileId: Profile, DeploymentId: Organization)));
+
+        Assert.False(response.Succeeded);
+        Assert.Equal("The machine profile catalog is not authoritative.", response.Message);
     }
 
     [Fact]
