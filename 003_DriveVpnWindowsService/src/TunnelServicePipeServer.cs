@@ -115,7 +115,10 @@ public sealed class TunnelServicePipeServer(
                     ? new(false, "The calling Windows user could not be identified.")
                     : !administrator && RequiresAdministrator(request)
                         ? new(false, "This request requires an elevated administrator.")
-                        : await DispatchAsync(request, callerSid, cancellationToken);
+                        // Users cannot request the administrator origin; an unelevated caller is served as the user.
+                        : await DispatchAsync(administrator || request.ConnectionOrigin != TunnelConnectionOrigins.Administrator
+                            ? request
+                            : request with { ConnectionOrigin = TunnelConnectionOrigins.UserManual }, callerSid, cancellationToken);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
@@ -128,8 +131,7 @@ public sealed class TunnelServicePipeServer(
     private static bool RequiresAdministrator(TunnelServiceRequest request) =>
         request.Command is TunnelServiceCommand.EnrollMachine or TunnelServiceCommand.SelectMachineEnrollment
             or TunnelServiceCommand.RemoveMachineEnrollment or TunnelServiceCommand.DisableConcurrentConnections
-            or TunnelServiceCommand.RecoverClientUpdateAuthority
-        || request.ConnectionOrigin == TunnelConnectionOrigins.Administrator;
+            or TunnelServiceCommand.RecoverClientUpdateAuthority;
 
     private async Task<TunnelServiceResponse> DispatchAsync(TunnelServiceRequest request, string sid, CancellationToken ct) =>
         request.Command switch

@@ -51,18 +51,16 @@ public sealed class PipeServerTests : IDisposable
     {
         var unidentified = await SendAsync(Line(new(TunnelServiceCommand.ListOrganizationConnections)), sid: null);
         var disable = await SendAsync(Line(new(TunnelServiceCommand.DisableConcurrentConnections)));
-        var administratorOrigin = await SendAsync(Line(new(TunnelServiceCommand.ConnectOrganizationProfile,
-            ProfileId: Profile, ConnectionOrigin: TunnelConnectionOrigins.Administrator, DeploymentId: Organization)));
 
         Assert.Equal("The calling Windows user could not be identified.", unidentified.Message);
-        Assert.All([disable, administratorOrigin], response =>
-            Assert.Equal("This request requires an elevated administrator.", response.Message));
+        Assert.Equal("This request requires an elevated administrator.", disable.Message);
     }
 
     [Fact]
-    public async Task ConnectIsRefusedByTheCatalogsCallerCheck()
+    public async Task UnelevatedAdministratorOriginConnectMeetsTheCatalogsCallerCheck()
     {
-        var response = await SendAsync(Line(new(TunnelServiceCommand.Connect, ProfileId: Profile, DeploymentId: Organization)));
+        var response = await SendAsync(Line(new(TunnelServiceCommand.Connect, ProfileId: Profile,
+            ConnectionOrigin: TunnelConnectionOrigins.Administrator, DeploymentId: Organization)));
 
         Assert.False(response.Succeeded);
         Assert.Equal("The machine profile catalog is not authoritative.", response.Message);
