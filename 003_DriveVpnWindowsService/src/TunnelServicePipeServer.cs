@@ -274,6 +274,11 @@ public sealed class TunnelServicePipeServer(
 
     private async Task<TunnelServiceResponse> ConfigureMachineControlAsync(MachineControlConfiguration configuration, CancellationToken ct)
     {
+        // The tray repeats this on every check-in; a bound enrollment for the same device stays as it is.
+        if (identities.IsPinnedTo(configuration))
+        {
+            return new(true, "Machine control is configured.", MachineManagementPublicKey: identities.PublicKey);
+        }
         var publicKey = await identities.ConfigureAsync(configuration, ct);
         try
         {
@@ -284,6 +289,15 @@ public sealed class TunnelServicePipeServer(
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
         {
             logger.LogWarning(exception, "The deployment identity was not verified; check-ins use the base protocol.");
+        }
+        // The control worker checks in at once, which binds the enrollment.
+        if (identities.DeploymentId is { } id)
+        {
+            wake.RequestOrganizationRefresh(id);
+        }
+        else
+        {
+            wake.Set();
         }
         return new(true, "Machine control is configured.", MachineManagementPublicKey: publicKey);
     }
