@@ -247,9 +247,18 @@ public sealed class TunnelServicePipeServer(
 
     private async Task<TunnelServiceResponse> DisconnectAllAsync(string sid, CancellationToken ct)
     {
-        await tunnels.DisconnectAllAsync(ct);
-        persistence.Pause(sid);
-        return new(true, "All VPN connections were disconnected.");
+        // Each organization follows the rule of its own disconnect, so a profile that forbids it stays connected.
+        var kept = new List<string>();
+        foreach (var organization in identities.GetEnrollments())
+        {
+            if (organization.DeploymentId is { } id && !(await DisconnectAsync(id, sid, ct)).Succeeded)
+            {
+                kept.Add(organization.OrganizationName);
+            }
+        }
+        return kept.Count == 0
+            ? new(true, "All VPN connections were disconnected.")
+            : new(false, $"The other VPN connections were disconnected; these stayed connected: {string.Join(", ", kept)}.");
     }
 
     private async Task<TunnelServiceResponse> RenewLeaseAsync(TunnelServiceRequest request, string sid, CancellationToken ct)
