@@ -26,6 +26,7 @@ public sealed class TunnelServicePipeServer(
     DeploymentIdentityContinuityVerifier identityVerifier,
     MachineControlWakeSignal wake,
     MachineControlSelectionVerifier selection,
+    MachineClientUpdateCoordinator updates,
     ILogger<TunnelServicePipeServer> logger) : BackgroundService
 {
     private static readonly HttpClient ControlPlane = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -114,7 +115,10 @@ public sealed class TunnelServicePipeServer(
                     ? new(false, "The calling Windows user could not be identified.")
                     : !administrator && RequiresAdministrator(request)
                         ? new(false, "This request requires an elevated administrator.")
-                        : await DispatchAsync(request, callerSid, cancellationToken);
+                        // Users cannot request the administrator origin; an unelevated caller is served as the user.
+                        : await DispatchAsync(administrator || request.ConnectionOrigin != TunnelConnectionOrigins.Administrator
+                            ? request
+                            : request with { ConnectionOrigin = TunnelConnectionOrigins.UserManual }, callerSid, cancellationToken);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
@@ -127,13 +131,14 @@ public sealed class TunnelServicePipeServer(
     private static bool RequiresAdministrator(TunnelServiceRequest request) =>
         request.Command is TunnelServiceCommand.EnrollMachine or TunnelServiceCommand.SelectMachineEnrollment
             or TunnelServiceCommand.RemoveMachineEnrollment or TunnelServiceCommand.DisableConcurrentConnections
-        || request.ConnectionOrigin == TunnelConnectionOrigins.Administrator;
+            or TunnelServiceCommand.RecoverClientUpdateAuthority;
 
     private async Task<TunnelServiceResponse> DispatchAsync(TunnelServiceRequest request, string sid, CancellationToken ct) =>
         request.Command switch
         {
             TunnelServiceCommand.EnsureKeys => new(true, "Machine connection credentials are ready.",
                 await keys.EnsureKeysAsync(request.DeploymentId, request.AssignedProfileIds ?? [], ct)),
+            TunnelServiceCommand.Connect => await ConnectConfigurationAsync(request, sid, ct),
             TunnelServiceCommand.ActivateProfile or TunnelServiceCommand.ConnectOrganizationProfile =>
                 await ConnectAsync(request, sid, ct),
             TunnelServiceCommand.Disconnect or TunnelServiceCommand.DisconnectOrganization =>
@@ -168,6 +173,10 @@ public sealed class TunnelServicePipeServer(
             TunnelServiceCommand.SetOrganizationAutoConnect =>
                 SetAutoConnect(sid, Deployment(request), Required(request.AutoConnectAllowed)),
             TunnelServiceCommand.DisableConcurrentConnections => await DisableConcurrencyAsync(ct),
+            TunnelServiceCommand.GetClientUpdateGovernance => new(true, "Client update governance was read.",
+                UpdateGovernance: await identities.GetUpdateGovernanceAsync(ct), SharedUpdate: await identities.GetSharedUpdateAsync(ct)),
+            TunnelServiceCommand.RecoverClientUpdateAuthority =>
+                await updates.RecoverAuthorityAsync(Required(request.DeploymentId), sid, ct),
             _ => new(false, $"The tunnel service does not serve the {request.Command} command.")
         };
 
@@ -208,6 +217,21 @@ public sealed class TunnelServicePipeServer(
         return tunnels.GetOrganizationStatus(id) with { Succeeded = true, Message = $"{profile.DisplayName} is connected." };
     }
 
+    /// <summary>
+    /// Connects the configuration the request carries, once the catalog has matched it to the issued profile.
+    /// </summary>
+    private async Task<TunnelServiceResponse> ConnectConfigurationAsync(TunnelServiceRequest request, string sid, CancellationToken ct)
+    {
+        var id = Deployment(request);
+        if (!catalog.CreateDeploymentSnapshot(id).AuthorizeConnect(sid, request, out var error))
+        {
+            return Refusal(error);
+        }
+        await tunnels.ConnectOrganizationAsync(id, request.ProfileId!.Value, request.EnablementLeaseExpiresAtUtc!.Value, request.Configuration!,
+            request.TunnelConfigurationRevision!, false, request.ConnectionOrigin ?? TunnelConnectionOrigins.UserManual, ct, sid);
+        return tunnels.GetOrganizationStatus(id) with { Succeeded = true, Message = "The VPN connection is connected." };
+    }
+
     private async Task<TunnelServiceResponse> DisconnectAsync(Guid id, string sid, CancellationToken ct)
     {
         if (tunnels.GetOrganizationStatus(id).ActiveProfileId is { } active &&
@@ -223,9 +247,18 @@ public sealed class TunnelServicePipeServer(
 
     private async Task<TunnelServiceResponse> DisconnectAllAsync(string sid, CancellationToken ct)
     {
-        await tunnels.DisconnectAllAsync(ct);
-        persistence.Pause(sid);
-        return new(true, "All VPN connections were disconnected.");
+        // Each organization follows the rule of its own disconnect, so a profile that forbids it stays connected.
+        var kept = new List<string>();
+        foreach (var organization in identities.GetEnrollments())
+        {
+            if (organization.DeploymentId is { } id && !(await DisconnectAsync(id, sid, ct)).Succeeded)
+            {
+                kept.Add(organization.OrganizationName);
+            }
+        }
+        return kept.Count == 0
+            ? new(true, "All VPN connections were disconnected.")
+            : new(false, $"The other VPN connections were disconnected; these stayed connected: {string.Join(", ", kept)}.");
     }
 
     private async Task<TunnelServiceResponse> RenewLeaseAsync(TunnelServiceRequest request, string sid, CancellationToken ct)
@@ -250,6 +283,11 @@ public sealed class TunnelServicePipeServer(
 
     private async Task<TunnelServiceResponse> ConfigureMachineControlAsync(MachineControlConfiguration configuration, CancellationToken ct)
     {
+        // The tray repeats this on every check-in; a bound enrollment for the same device stays as it is.
+        if (identities.IsPinnedTo(configuration))
+        {
+            return new(true, "Machine control is configured.", MachineManagementPublicKey: identities.PublicKey);
+        }
         var publicKey = await identities.ConfigureAsync(configuration, ct);
         try
         {
@@ -260,6 +298,15 @@ public sealed class TunnelServicePipeServer(
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
         {
             logger.LogWarning(exception, "The deployment identity was not verified; check-ins use the base protocol.");
+        }
+        // The control worker checks in at once, which binds the enrollment.
+        if (identities.DeploymentId is { } id)
+        {
+            wake.RequestOrganizationRefresh(id);
+        }
+        else
+        {
+            wake.Set();
         }
         return new(true, "Machine control is configured.", MachineManagementPublicKey: publicKey);
     }
