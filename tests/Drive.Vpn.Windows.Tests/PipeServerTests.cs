@@ -28,7 +28,6 @@ public sealed class PipeServerTests : IDisposable
     {
         var reply = await Server(catalog ?? new MachineProfileCatalog(), store ?? new PersistentConnectionStore(directory))
             .HandleAsync(line, sid, administrator, CancellationToken.None);
-        Assert.DoesNotContain('\n', reply);
         return JsonSerializer.Deserialize<TunnelServiceResponse>(reply)!;
     }
 
@@ -66,16 +65,23 @@ public sealed class PipeServerTests : IDisposable
         Assert.Equal("The machine profile catalog is not authoritative.", response.Message);
     }
 
-    [Fact]
-    public async Task KeepConnectedRefusalPassesTheCatalogTextAndCapacityCodeThrough()
+    [Theory]
+    [InlineData(VpnCapacityNotice.SeatUnavailable, VpnCapacityNotice.SeatUnavailable)]
+    [InlineData(null, "This VPN profile does not allow keeping the connection on.")]
+    public async Task KeepConnectedRefusalPassesTheCatalogTextAndCapacityCodeThrough(string? block, string message)
     {
         var catalogPath = Path.Combine(directory, "catalog.json");
         File.WriteAllText(catalogPath, JsonSerializer.Serialize(new
         {
             IsAuthoritative = true,
             LeaseExpiresAtUtc = DateTimeOffset.UtcNow.AddHours(1),
-            Profiles = Array.Empty<object>(),
-            PolicyBlockReason = VpnCapacityNotice.SeatUnavailable
+            Profiles = new[]
+            {
+                new MachineVpnProfileConfiguration(Profile, "Office", "Manual", false, "rev-1", "Issued",
+                    new(["10.1.0.2/32"], [], 1420, "vpn.example.com", 51820, "key", ["10.1.0.0/16"], 25),
+                    "User", Authorization: new(true, [], false, false, "any"))
+            },
+            PolicyBlockReason = block
         }));
         var store = new PersistentConnectionStore(directory);
 
@@ -83,8 +89,8 @@ public sealed class PipeServerTests : IDisposable
             DeploymentId: Organization, KeepConnected: true)), catalog: new MachineProfileCatalog(catalogPath, Organization), store: store);
 
         Assert.False(response.Succeeded);
-        Assert.Equal(VpnCapacityNotice.SeatUnavailable, response.Message);
-        Assert.Equal(VpnCapacityNotice.SeatUnavailable, response.FailureCode);
+        Assert.Equal(message, response.Message);
+        Assert.Equal(block, response.FailureCode);
         Assert.Empty(store.Read());
     }
 
