@@ -191,7 +191,7 @@ internal sealed partial class ControlPlaneClient
         // method never leaves an unverified file at installerPath.
         var temporaryPath = installerPath + ".download";
         ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-            command.TargetVersion, true, "Downloading the verified client update...", "Downloading", 0));
+            command.TargetVersion, true, "Downloading the verified client update...", "Downloading", 0, true));
         await ReportClientUpdateStageAsync(
             sourceConnection, command, "Downloading", "Downloading the verified client update...")
             .ConfigureAwait(false);
@@ -249,7 +249,7 @@ internal sealed partial class ControlPlaneClient
                             lastProgress = progress;
                             var detail = $"Downloading verified client update: {progress}%";
                             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                                command.TargetVersion, true, detail, "Downloading", progress));
+                                command.TargetVersion, true, detail, "Downloading", progress, true));
                         }
                     }
                 }
@@ -272,7 +272,7 @@ internal sealed partial class ControlPlaneClient
             // Overwrites an earlier installer kept for the same version.
             File.Move(temporaryPath, installerPath, true);
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                command.TargetVersion, true, "Preparing the verified client installer...", "Installing"));
+                command.TargetVersion, true, "Preparing the verified client installer...", "Installing", null, true));
             await ReportClientUpdateStageAsync(
                 sourceConnection, command, "Installing", "Preparing the verified client installer...")
                 .ConfigureAwait(false);
@@ -285,7 +285,7 @@ internal sealed partial class ControlPlaneClient
             }
 
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                command.TargetVersion, true, normalServiceResult.Message, "Installing"));
+                command.TargetVersion, true, normalServiceResult.Message, "Installing", null, true));
             // The tray is asked to shut down only when the service started or staged an installer.
             if (normalServiceResult.ClientUpdateProcessId.HasValue
                 || normalServiceResult.StagedInstallerPath != null)
