@@ -284,12 +284,12 @@ internal sealed class MainWindow : Window
         checkingIn = true;
         try
         {
-            // Between check-ins the tunnel service's state is still read, so the status stays
-            // current after a restart of the tray.
+            // The tunnel service's state is read on every tick, after a due check-in too, so the
+            // status stays current after a restart of the tray and the server's connection status
+            // stays fresh.
             if (controlPlane.IsCheckInDue(DateTimeOffset.UtcNow))
                 await controlPlane.CheckInAsync();
-            else
-                await controlPlane.RefreshTunnelStateAsync(TimeSpan.FromSeconds(2));
+            await controlPlane.RefreshTunnelStateAsync(TimeSpan.FromSeconds(2));
         }
         catch (Exception exception)
         {
