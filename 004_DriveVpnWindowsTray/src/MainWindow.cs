@@ -304,8 +304,13 @@ internal sealed class MainWindow : Window
 
     private void Refresh()
     {
+        var previous = snapshot;
         snapshot = controlPlane.GetSnapshot();
         var current = snapshot;
+        // The settings follow the active organization, so Save never writes back another one's
+        // server address.
+        if (current.ServerAddress != previous.ServerAddress || current.DeviceIdentifier != previous.DeviceIdentifier)
+            LoadSettings();
         var signedIn = current.MicrosoftEntraSessionActive || current.ClientIdentitySessionActive;
         statusText.Text = string.Join(Environment.NewLine,
             $"Organization: {current.OrganizationName} {current.ServerAddress}",
