@@ -96,6 +96,12 @@ internal sealed partial class ControlPlaneClient
                 new ClientUpdateCommandResult(command.CommandId, result.Succeeded, result.Message))
                 .ConfigureAwait(false);
         }
+        // The shutdown is requested only after the result has been sent, so the report is not
+        // lost when the tray process exits.
+        if (result.ReasonCode == ClientUpdateLaunchedReason)
+        {
+            ClientUpdateShutdownRequested?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     private async Task<ClientOperationResult> DownloadAndLaunchClientUpdateAsync(
@@ -286,13 +292,12 @@ internal sealed partial class ControlPlaneClient
 
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
                 command.TargetVersion, true, normalServiceResult.Message, "Installing", null, true));
-            // The tray is asked to shut down only when the service started or staged an installer.
-            if (normalServiceResult.ClientUpdateProcessId.HasValue
-                || normalServiceResult.StagedInstallerPath != null)
-            {
-                ClientUpdateShutdownRequested?.Invoke(this, EventArgs.Empty);
-            }
-            return ClientOperationResult.Success(normalServiceResult.Message);
+            // The tray is asked to shut down only when the service started or staged an installer;
+            // the caller asks once it has reported the result.
+            return normalServiceResult.ClientUpdateProcessId.HasValue
+                || normalServiceResult.StagedInstallerPath != null
+                ? new ClientOperationResult(true, normalServiceResult.Message, ClientUpdateLaunchedReason)
+                : ClientOperationResult.Success(normalServiceResult.Message);
         }
         finally
         {

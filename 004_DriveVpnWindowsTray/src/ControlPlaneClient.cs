@@ -50,6 +50,7 @@ internal sealed partial class ControlPlaneClient
     internal const string ElevatedEnrollmentArgument = "--enroll-machine-file";
     internal const string ElevatedSelectionArgument = "--select-machine-deployment";
     internal const string ElevatedRemovalArgument = "--remove-machine-deployment";
+    private const string ClientUpdateLaunchedReason = "ClientUpdateLaunched";
 
     public event EventHandler<ProfileUpdateNotification>? ProfileUpdateNotification;
     public event EventHandler<ClientUpdateNotification>? ClientUpdateNotification;
