@@ -126,6 +126,21 @@ internal sealed partial class ControlPlaneClient
             // used. Every later persist in this call passes false for both, so one call counts
             // once.
             PersistAcceptedCheckIn(checkIn, usedInvitation, true);
+            // A registration gives the state its deployment. The connection built without it is
+            // rebuilt here, not in a later call of this check-in, and checked in again so the
+            // server's events reach handlers that act for the new deployment.
+            if (hubDeploymentId != state.DeploymentId)
+            {
+                connection = await GetHubConnectionAsync(endpoint).ConfigureAwait(false);
+                checkIn = state.ManagementPublicKey is null
+                    ? await InvokeMachineUserSessionCheckInAsync(connection, null).ConfigureAwait(false)
+                    : await InvokeCheckInAsync(connection).ConfigureAwait(false);
+                if (checkIn.DeploymentId != state.DeploymentId)
+                {
+                    return ClientOperationResult.Failure(
+                        "The control plane returned state for a different organization. Select the organization again and retry.");
+                }
+            }
             // While authorization is pending, key sync is skipped and reported as unchanged with
             // no error.
             var wireGuardKeySynchronization = string.Equals(

@@ -142,10 +142,11 @@ internal sealed partial class ControlPlaneClient
     private async Task<HubConnection> GetHubConnectionAsync(Uri endpoint)
     {
         var targetEndpoint = new Uri(endpoint, "/hubs/device-control").ToString();
-        // The connection is rebuilt only when the hub address changes, compared
-        // case-insensitively. The old one is disposed first so two connections never both deliver
-        // commands.
-        if (hubConnection is null || !string.Equals(hubEndpoint, targetEndpoint, StringComparison.OrdinalIgnoreCase))
+        // The connection is rebuilt when the hub address changes, compared case-insensitively, or
+        // when the deployment it was built for is no longer the state's, as after a registration.
+        // The old one is disposed first so two connections never both deliver commands.
+        if (hubConnection is null || !string.Equals(hubEndpoint, targetEndpoint, StringComparison.OrdinalIgnoreCase)
+            || hubDeploymentId != state.DeploymentId)
         {
             if (hubConnection is not null)
             {
@@ -189,6 +190,7 @@ internal sealed partial class ControlPlaneClient
             createdConnection.HandshakeTimeout = TimeSpan.FromSeconds(20);
             createdConnection.KeepAliveInterval = TimeSpan.FromSeconds(15);
             hubEndpoint = targetEndpoint;
+            hubDeploymentId = connectionDeploymentId;
             createdConnection.On("AuthorizationChanged", async () =>
             {
                 if (IsActiveHubConnection(createdConnection, connectionDeploymentId))

@@ -23,6 +23,7 @@ internal sealed partial class ControlPlaneClient
     private ClientState state;
     private HubConnection? hubConnection;
     private string? hubEndpoint;
+    private Guid? hubDeploymentId;
     private CancellationTokenSource? scheduledReconnectCancellation;
     private CancellationTokenSource? automaticConnectRecoveryCancellation;
     private bool preLogonHandoverPending;
