@@ -114,7 +114,7 @@ internal sealed partial class ControlPlaneClient
 
     /// <summary>
     /// Runs while checkInLock is held, so nothing here may take it. Returns the message of a
-    /// connection attempt, or null when none was made.
+    /// connection attempt or a pre-logon disconnect, or null when neither was made.
     /// </summary>
     private async Task<string?> TryAutoConnectAsync()
     {
@@ -140,6 +140,43 @@ internal sealed partial class ControlPlaneClient
             .OrderBy(GetAutomaticConnectionPriority)
             .ThenBy(GetProfileDisplayName, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
+        // A pre-logon tunnel is handed over by the guarded rule, on the service's fabric state
+        // once it computes one and otherwise on the tray's own detection over the candidate's
+        // rules. The tray runs in the signed-in user's session, so a user is present.
+        if (preLogonHandoverPending)
+        {
+            var fabric = Enum.TryParse<FabricDetectionState>(fabricState, out var serviceFabric) && serviceFabric != FabricDetectionState.Indeterminate
+                ? serviceFabric
+                : Enum.Parse<FabricDetectionState>((await UnderlayFabricDetector.DetectAsync(
+                    (candidate?.OffFabricDetectionRules ?? []).Select(ToMachineFabricDetectionRule)).ConfigureAwait(false)).State.ToString());
+            var handover = AutomaticTunnelHandoverPolicy.Decide(
+                state.ConnectionState == ClientConnectionState.Connected,
+                true,
+                fabric,
+                candidate is not null,
+                !state.AvailableProfiles.Any(profile => IsAutomaticConnectionCandidate(profile) && IsAutomaticUserSessionProfile(profile)));
+            if (handover == GuardedHandoverAction.KeepPreLogonAndRetry)
+            {
+                return RecordAutomaticDecision("No automatic connection: the pre-logon connection is kept until the handover can be made.");
+            }
+            if (handover == GuardedHandoverAction.DisconnectPreLogon)
+            {
+                var response = await tunnelServiceClient.DisconnectAsync().ConfigureAwait(false);
+                if (response.Succeeded)
+                {
+                    ClearActiveConnection();
+                    SaveState();
+                    ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
+                }
+                var handoverDecision = response.Succeeded
+                    ? "The pre-logon connection was disconnected for the signed-in user."
+                    : "The pre-logon connection was not disconnected: " + response.Message;
+                RecordAutomaticDecision(handoverDecision);
+                return handoverDecision;
+            }
+            // ReplaceWithUserProfile goes on to connect the candidate, which replaces the pre-logon
+            // tunnel below.
+        }
         if (candidate is null)
         {
             return RecordAutomaticDecision("No automatic connection: no assigned profile connects automatically.");
