@@ -222,6 +222,9 @@ internal sealed partial class ControlPlaneClient
     /// </summary>
     private async Task<ClientOperationResult> RedeemUserInvitationAsync(string invitationCode)
     {
+        // A link that starts the tray arrives before the first check-in, so the machine's active
+        // enrollment is synchronized before the link's server is compared with the state's.
+        await SynchronizeActiveMachineEnrollmentAsync().ConfigureAwait(false);
         if (!TryGetUserInvitationServerAddress(invitationCode, out var endpoint) ||
             !string.Equals(endpoint!.GetLeftPart(UriPartial.Authority), state.ServerAddress.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
         {
