@@ -317,7 +317,8 @@ internal sealed partial class ControlPlaneClient
 
     /// <summary>
     /// Launches the elevated copy to select or remove a machine enrollment, as
-    /// EnrollMachineElevatedAsync does for enrollment.
+    /// EnrollMachineElevatedAsync does for enrollment. The full result path goes to the copy,
+    /// which may run under another account with another temporary folder.
     /// </summary>
     private static async Task<TunnelServiceResponse> RunElevatedMachineEnrollmentActionAsync(string argument, Guid deploymentId)
     {
@@ -331,7 +332,8 @@ internal sealed partial class ControlPlaneClient
                     "The organization change completed.",
                     "The organization change did not complete.",
                     argument,
-                    deploymentId.ToString())
+                    deploymentId.ToString(),
+                    resultPath)
                 .ConfigureAwait(false);
         }
         finally
@@ -343,7 +345,7 @@ internal sealed partial class ControlPlaneClient
     /// <summary>
     /// The elevated copy's half of the selection and removal above.
     /// </summary>
-    internal static async Task<int> RunElevatedMachineEnrollmentActionAsync(string argument, string deploymentId)
+    internal static async Task<int> RunElevatedMachineEnrollmentActionAsync(string argument, string deploymentId, string resultPath)
     {
         if (!Guid.TryParse(deploymentId, out var id))
         {
@@ -354,10 +356,7 @@ internal sealed partial class ControlPlaneClient
         var response = removal
             ? await tunnelService.RemoveMachineEnrollmentAsync(id).ConfigureAwait(false)
             : await tunnelService.SelectMachineEnrollmentAsync(id).ConfigureAwait(false);
-        return await CompleteElevatedActionAsync(
-                GetElevatedActionResultPath(removal ? ElevatedRemovalArgument : ElevatedSelectionArgument, id),
-                response)
-            .ConfigureAwait(false);
+        return await CompleteElevatedActionAsync(resultPath, response).ConfigureAwait(false);
     }
 
     private static string GetElevatedActionResultPath(string argument, Guid deploymentId) =>

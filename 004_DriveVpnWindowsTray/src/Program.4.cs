@@ -14,7 +14,8 @@ static class Program
     static void Main(string[] args)
     {
         // Elevated commands are checked before the single-instance mutex so they can run alongside
-        // a running tray. Each one needs exactly two arguments, and a match ends the process.
+        // a running tray. Each one needs its exact number of arguments, and a match ends the
+        // process.
         if (TryHandleElevatedTermination(args))
         {
             return;
@@ -310,7 +311,7 @@ static class Program
 
     static bool TryHandleElevatedMachineEnrollmentAction(string[] args)
     {
-        if (args.Length != 2 ||
+        if (args.Length != 3 ||
             (!string.Equals(args[0], "--select-machine-deployment", StringComparison.OrdinalIgnoreCase) &&
              !string.Equals(args[0], "--remove-machine-deployment", StringComparison.OrdinalIgnoreCase)))
         {
@@ -318,7 +319,7 @@ static class Program
         }
 
         Environment.ExitCode = ControlPlaneClient
-            .RunElevatedMachineEnrollmentActionAsync(args[0], args[1])
+            .RunElevatedMachineEnrollmentActionAsync(args[0], args[1], args[2])
             .GetAwaiter()
             .GetResult();
         return true;
