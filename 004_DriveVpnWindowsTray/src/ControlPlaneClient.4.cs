@@ -453,7 +453,14 @@ internal sealed partial class ControlPlaneClient
             commandState.DeploymentId,
             profile.ProfileId,
             phase.ToString(),
-            () => RunLifecycleCommandsAsync(commandState, profile, phase));
+            async () =>
+            {
+                RecordUserNotification(phase + " administrator script is waiting for an elevated execution slot.");
+                ActivityLogChanged?.Invoke(this, EventArgs.Empty);
+                await RunLifecycleCommandsAsync(commandState, profile, phase).ConfigureAwait(false);
+                RecordUserNotification(phase + " administrator script finished.");
+                ActivityLogChanged?.Invoke(this, EventArgs.Empty);
+            });
     }
 
     private void RecordLifecycleCommandActivity(string message)
