@@ -90,10 +90,10 @@ static class Program
                 // Only the shared mutex name can receive second launches, so preview gets no
                 // listener.
                 BackgroundTaskObserver.Observe(
-                    ListenForActivationRequestsAsync(mainWindow),
+                    ListenForSecondLaunchesAsync(mainWindow, ActivationPipeName),
                     "Activation listener");
                 BackgroundTaskObserver.Observe(
-                    ListenForInvitationLinksAsync(mainWindow),
+                    ListenForSecondLaunchesAsync(mainWindow, InvitationPipeName),
                     "Invitation listener");
             }
             if (invitationLink is not null)
@@ -223,59 +223,37 @@ static class Program
         }
     }
 
-    static async Task ListenForActivationRequestsAsync(MainWindow mainWindow)
+    static async Task ListenForSecondLaunchesAsync(MainWindow mainWindow, string pipeName)
     {
         while (!mainWindow.IsClosed)
         {
             try
             {
                 // A new single-instance pipe is created for each iteration, so every connection is
-                // one activation.
+                // one request.
                 await using var pipe = new NamedPipeServerStream(
-                    ActivationPipeName,
+                    pipeName,
                     PipeDirection.In,
                     1,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync();
-                mainWindow.OpenFromSecondLaunch();
-            }
-            catch (IOException)
-            {
-            }
-            catch (UnauthorizedAccessException)
-            {
-                // Backs off instead of retrying in a tight loop when the pipe cannot be created.
-                await Task.Delay(TimeSpan.FromSeconds(5));
-            }
-            catch (InvalidOperationException) when (mainWindow.IsClosed)
-            {
-                break;
-            }
-        }
-    }
-
-    static async Task ListenForInvitationLinksAsync(MainWindow mainWindow)
-    {
-        while (!mainWindow.IsClosed)
-        {
-            try
-            {
-                // A second launch writes its link and closes; the client checks the link.
-                await using var pipe = new NamedPipeServerStream(
-                    InvitationPipeName,
-                    PipeDirection.In,
-                    1,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous);
-                await pipe.WaitForConnectionAsync();
-                using var reader = new StreamReader(pipe);
-                var invitationLink = await reader.ReadToEndAsync();
-                if (!string.IsNullOrWhiteSpace(invitationLink))
+                // An activation is the connection alone. A second launch with a link writes it
+                // and closes; the client checks the link.
+                if (pipeName == ActivationPipeName)
                 {
-                    BackgroundTaskObserver.Observe(
-                        mainWindow.AcceptInvitationLinkAsync(invitationLink),
-                        "Invitation activation");
+                    mainWindow.OpenFromSecondLaunch();
+                }
+                else
+                {
+                    using var reader = new StreamReader(pipe);
+                    var invitationLink = await reader.ReadToEndAsync();
+                    if (!string.IsNullOrWhiteSpace(invitationLink))
+                    {
+                        BackgroundTaskObserver.Observe(
+                            mainWindow.AcceptInvitationLinkAsync(invitationLink),
+                            "Invitation activation");
+                    }
                 }
             }
             catch (IOException)
@@ -283,6 +261,7 @@ static class Program
             }
             catch (UnauthorizedAccessException)
             {
+                // Backs off instead of retrying in a tight loop when the pipe cannot be created.
                 await Task.Delay(TimeSpan.FromSeconds(5));
             }
             catch (InvalidOperationException) when (mainWindow.IsClosed)
