@@ -10,13 +10,6 @@ using CheckBox = System.Windows.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using Cursors = System.Windows.Input.Cursors;
-using DrawingBitmap = System.Drawing.Bitmap;
-using DrawingBrushes = System.Drawing.Brushes;
-using DrawingFont = System.Drawing.Font;
-using DrawingFontStyle = System.Drawing.FontStyle;
-using DrawingGraphics = System.Drawing.Graphics;
-using DrawingIcon = System.Drawing.Icon;
-using DrawingPen = System.Drawing.Pen;
 using GroupBox = System.Windows.Controls.GroupBox;
 using ListBox = System.Windows.Controls.ListBox;
 using MessageBox = System.Windows.MessageBox;
@@ -39,7 +32,6 @@ internal sealed class MainWindow : Window
     private readonly nint windowHandle;
     private readonly System.Windows.Forms.NotifyIcon trayIcon;
     private readonly ToolStripMenuItem connectMenuItem;
-    private readonly Dictionary<ClientConnectionState, DrawingIcon> stateIcons = [];
     private readonly DispatcherTimer checkInTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private readonly DockPanel root = new();
     private readonly TextBlock statusText = new() { TextWrapping = TextWrapping.Wrap };
@@ -164,7 +156,7 @@ internal sealed class MainWindow : Window
             Notify(await RunAsync(snapshot.ActiveProfileId is null ? connectSelected : disconnect)));
         menu.Items.Add(connectMenuItem);
         menu.Items.Add(new ToolStripMenuItem("Exit", null, (_, _) => Exit()));
-        trayIcon = new System.Windows.Forms.NotifyIcon { ContextMenuStrip = menu, Visible = true };
+        trayIcon = new System.Windows.Forms.NotifyIcon { ContextMenuStrip = menu, Icon = System.Drawing.SystemIcons.Application, Visible = true };
         trayIcon.MouseClick += (_, eventArgs) =>
         {
             if (eventArgs.Button == System.Windows.Forms.MouseButtons.Left)
@@ -335,9 +327,6 @@ internal sealed class MainWindow : Window
             .Select(entry => $"{entry.OccurredAtUtc.ToLocalTime():g}  {entry.Message}" +
                 (entry.OccurrenceCount > 1 ? $" ({entry.OccurrenceCount}x)" : string.Empty))
             .ToList();
-        if (!stateIcons.TryGetValue(current.ConnectionState, out var icon))
-            stateIcons[current.ConnectionState] = icon = DrawStateIcon(current.ConnectionState);
-        trayIcon.Icon = icon;
         trayIcon.Text = $"DRIVE VPN: {current.ConnectionState}";
     }
 
@@ -353,28 +342,6 @@ internal sealed class MainWindow : Window
         resetButton.IsEnabled = connected;
         connectMenuItem.Text = connected ? "Disconnect" : "Connect";
         connectMenuItem.Enabled = connected ? disconnectButton.IsEnabled : connectButton.IsEnabled;
-    }
-
-    private static DrawingIcon DrawStateIcon(ClientConnectionState state)
-    {
-        using var bitmap = new DrawingBitmap(32, 32);
-        using (var graphics = DrawingGraphics.FromImage(bitmap))
-        using (var pen = new DrawingPen(Color.White, 2))
-        using (var font = new DrawingFont("Segoe UI", 18, DrawingFontStyle.Bold, GraphicsUnit.Pixel))
-        using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-        {
-            graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            graphics.FillEllipse(state switch
-            {
-                ClientConnectionState.Connected => DrawingBrushes.SeaGreen,
-                ClientConnectionState.Connecting or ClientConnectionState.Recovering => DrawingBrushes.DarkOrange,
-                ClientConnectionState.Disabled => DrawingBrushes.Firebrick,
-                _ => DrawingBrushes.SlateGray
-            }, 1, 1, 30, 30);
-            graphics.DrawEllipse(pen, 2, 2, 28, 28);
-            graphics.DrawString("D", font, DrawingBrushes.White, new RectangleF(0, 0, 32, 32), format);
-        }
-        return DrawingIcon.FromHandle(bitmap.GetHicon());
     }
 
     private void Notify(string message, bool failed = false)
