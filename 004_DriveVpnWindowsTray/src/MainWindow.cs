@@ -276,12 +276,12 @@ internal sealed class MainWindow : Window
         checkingIn = true;
         try
         {
-            // The tunnel service's state is read on every tick, after a due check-in too, so the
+            // The tunnel service's state is read on every tick, before a due check-in too, so the
             // status stays current after a restart of the tray and the server's connection status
-            // stays fresh.
+            // is still fresh when the check-in reports.
+            await controlPlane.RefreshTunnelStateAsync(TimeSpan.FromSeconds(2));
             if (controlPlane.IsCheckInDue(DateTimeOffset.UtcNow))
                 await controlPlane.CheckInAsync();
-            await controlPlane.RefreshTunnelStateAsync(TimeSpan.FromSeconds(2));
         }
         catch (Exception exception)
         {
