@@ -114,7 +114,7 @@ internal sealed partial class ControlPlaneClient
 
     /// <summary>
     /// Runs while checkInLock is held, so nothing here may take it. Returns the message of a
-    /// connection attempt, or null when none was made.
+    /// connection attempt or a pre-logon disconnect, or null when neither was made.
     /// </summary>
     private async Task<string?> TryAutoConnectAsync()
     {
@@ -140,6 +140,43 @@ internal sealed partial class ControlPlaneClient
             .OrderBy(GetAutomaticConnectionPriority)
             .ThenBy(GetProfileDisplayName, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
+        // A pre-logon tunnel is handed over by the guarded rule, on the service's fabric state
+        // once it computes one and otherwise on the tray's own detection over the candidate's
+        // rules. The tray runs in the signed-in user's session, so a user is present.
+        if (preLogonHandoverPending)
+        {
+            var fabric = Enum.TryParse<FabricDetectionState>(fabricState, out var serviceFabric) && serviceFabric != FabricDetectionState.Indeterminate
+                ? serviceFabric
+                : Enum.Parse<FabricDetectionState>((await UnderlayFabricDetector.DetectAsync(
+                    (candidate?.OffFabricDetectionRules ?? []).Select(ToMachineFabricDetectionRule)).ConfigureAwait(false)).State.ToString());
+            var handover = AutomaticTunnelHandoverPolicy.Decide(
+                state.ConnectionState == ClientConnectionState.Connected,
+                true,
+                fabric,
+                candidate is not null,
+                !state.AvailableProfiles.Any(profile => IsAutomaticConnectionCandidate(profile) && IsAutomaticUserSessionProfile(profile)));
+            if (handover == GuardedHandoverAction.KeepPreLogonAndRetry)
+            {
+                return RecordAutomaticDecision("No automatic connection: the pre-logon connection is kept until the handover can be made.");
+            }
+            if (handover == GuardedHandoverAction.DisconnectPreLogon)
+            {
+                var response = await tunnelServiceClient.DisconnectAsync().ConfigureAwait(false);
+                if (response.Succeeded)
+                {
+                    ClearActiveConnection();
+                    SaveState();
+                    ConnectionStateChanged?.Invoke(this, EventArgs.Empty);
+                }
+                var handoverDecision = response.Succeeded
+                    ? "The pre-logon connection was disconnected for the signed-in user."
+                    : "The pre-logon connection was not disconnected: " + response.Message;
+                RecordAutomaticDecision(handoverDecision);
+                return handoverDecision;
+            }
+            // ReplaceWithUserProfile goes on to connect the candidate, which replaces the pre-logon
+            // tunnel below.
+        }
         if (candidate is null)
         {
             return RecordAutomaticDecision("No automatic connection: no assigned profile connects automatically.");
@@ -185,6 +222,9 @@ internal sealed partial class ControlPlaneClient
     /// </summary>
     private async Task<ClientOperationResult> RedeemUserInvitationAsync(string invitationCode)
     {
+        // A link that starts the tray arrives before the first check-in, so the machine's active
+        // enrollment is synchronized before the link's server is compared with the state's.
+        await SynchronizeActiveMachineEnrollmentAsync().ConfigureAwait(false);
         if (!TryGetUserInvitationServerAddress(invitationCode, out var endpoint) ||
             !string.Equals(endpoint!.GetLeftPart(UriPartial.Authority), state.ServerAddress.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
         {
@@ -277,7 +317,8 @@ internal sealed partial class ControlPlaneClient
 
     /// <summary>
     /// Launches the elevated copy to select or remove a machine enrollment, as
-    /// EnrollMachineElevatedAsync does for enrollment.
+    /// EnrollMachineElevatedAsync does for enrollment. The full result path goes to the copy,
+    /// which may run under another account with another temporary folder.
     /// </summary>
     private static async Task<TunnelServiceResponse> RunElevatedMachineEnrollmentActionAsync(string argument, Guid deploymentId)
     {
@@ -291,7 +332,8 @@ internal sealed partial class ControlPlaneClient
                     "The organization change completed.",
                     "The organization change did not complete.",
                     argument,
-                    deploymentId.ToString())
+                    deploymentId.ToString(),
+                    resultPath)
                 .ConfigureAwait(false);
         }
         finally
@@ -303,7 +345,7 @@ internal sealed partial class ControlPlaneClient
     /// <summary>
     /// The elevated copy's half of the selection and removal above.
     /// </summary>
-    internal static async Task<int> RunElevatedMachineEnrollmentActionAsync(string argument, string deploymentId)
+    internal static async Task<int> RunElevatedMachineEnrollmentActionAsync(string argument, string deploymentId, string resultPath)
     {
         if (!Guid.TryParse(deploymentId, out var id))
         {
@@ -314,10 +356,7 @@ internal sealed partial class ControlPlaneClient
         var response = removal
             ? await tunnelService.RemoveMachineEnrollmentAsync(id).ConfigureAwait(false)
             : await tunnelService.SelectMachineEnrollmentAsync(id).ConfigureAwait(false);
-        return await CompleteElevatedActionAsync(
-                GetElevatedActionResultPath(removal ? ElevatedRemovalArgument : ElevatedSelectionArgument, id),
-                response)
-            .ConfigureAwait(false);
+        return await CompleteElevatedActionAsync(resultPath, response).ConfigureAwait(false);
     }
 
     private static string GetElevatedActionResultPath(string argument, Guid deploymentId) =>

@@ -96,6 +96,12 @@ internal sealed partial class ControlPlaneClient
                 new ClientUpdateCommandResult(command.CommandId, result.Succeeded, result.Message))
                 .ConfigureAwait(false);
         }
+        // The shutdown is requested only after the result has been sent, so the report is not
+        // lost when the tray process exits.
+        if (result.ReasonCode == ClientUpdateLaunchedReason)
+        {
+            ClientUpdateShutdownRequested?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     private async Task<ClientOperationResult> DownloadAndLaunchClientUpdateAsync(
@@ -191,7 +197,7 @@ internal sealed partial class ControlPlaneClient
         // method never leaves an unverified file at installerPath.
         var temporaryPath = installerPath + ".download";
         ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-            command.TargetVersion, true, "Downloading the verified client update...", "Downloading", 0));
+            command.TargetVersion, true, "Downloading the verified client update...", "Downloading", 0, true));
         await ReportClientUpdateStageAsync(
             sourceConnection, command, "Downloading", "Downloading the verified client update...")
             .ConfigureAwait(false);
@@ -249,7 +255,7 @@ internal sealed partial class ControlPlaneClient
                             lastProgress = progress;
                             var detail = $"Downloading verified client update: {progress}%";
                             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                                command.TargetVersion, true, detail, "Downloading", progress));
+                                command.TargetVersion, true, detail, "Downloading", progress, true));
                         }
                     }
                 }
@@ -272,7 +278,7 @@ internal sealed partial class ControlPlaneClient
             // Overwrites an earlier installer kept for the same version.
             File.Move(temporaryPath, installerPath, true);
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                command.TargetVersion, true, "Preparing the verified client installer...", "Installing"));
+                command.TargetVersion, true, "Preparing the verified client installer...", "Installing", null, true));
             await ReportClientUpdateStageAsync(
                 sourceConnection, command, "Installing", "Preparing the verified client installer...")
                 .ConfigureAwait(false);
@@ -285,14 +291,13 @@ internal sealed partial class ControlPlaneClient
             }
 
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                command.TargetVersion, true, normalServiceResult.Message, "Installing"));
-            // The tray is asked to shut down only when the service started or staged an installer.
-            if (normalServiceResult.ClientUpdateProcessId.HasValue
-                || normalServiceResult.StagedInstallerPath != null)
-            {
-                ClientUpdateShutdownRequested?.Invoke(this, EventArgs.Empty);
-            }
-            return ClientOperationResult.Success(normalServiceResult.Message);
+                command.TargetVersion, true, normalServiceResult.Message, "Installing", null, true));
+            // The tray is asked to shut down only when the service started or staged an installer;
+            // the caller asks once it has reported the result.
+            return normalServiceResult.ClientUpdateProcessId.HasValue
+                || normalServiceResult.StagedInstallerPath != null
+                ? new ClientOperationResult(true, normalServiceResult.Message, ClientUpdateLaunchedReason)
+                : ClientOperationResult.Success(normalServiceResult.Message);
         }
         finally
         {

@@ -23,6 +23,7 @@ internal sealed partial class ControlPlaneClient
     private ClientState state;
     private HubConnection? hubConnection;
     private string? hubEndpoint;
+    private Guid? hubDeploymentId;
     private CancellationTokenSource? scheduledReconnectCancellation;
     private CancellationTokenSource? automaticConnectRecoveryCancellation;
     private bool preLogonHandoverPending;
@@ -50,6 +51,7 @@ internal sealed partial class ControlPlaneClient
     internal const string ElevatedEnrollmentArgument = "--enroll-machine-file";
     internal const string ElevatedSelectionArgument = "--select-machine-deployment";
     internal const string ElevatedRemovalArgument = "--remove-machine-deployment";
+    private const string ClientUpdateLaunchedReason = "ClientUpdateLaunched";
 
     public event EventHandler<ProfileUpdateNotification>? ProfileUpdateNotification;
     public event EventHandler<ClientUpdateNotification>? ClientUpdateNotification;

@@ -14,7 +14,8 @@ static class Program
     static void Main(string[] args)
     {
         // Elevated commands are checked before the single-instance mutex so they can run alongside
-        // a running tray. Each one needs exactly two arguments, and a match ends the process.
+        // a running tray. Each one needs its exact number of arguments, and a match ends the
+        // process.
         if (TryHandleElevatedTermination(args))
         {
             return;
@@ -89,10 +90,10 @@ static class Program
                 // Only the shared mutex name can receive second launches, so preview gets no
                 // listener.
                 BackgroundTaskObserver.Observe(
-                    ListenForActivationRequestsAsync(mainWindow),
+                    ListenForSecondLaunchesAsync(mainWindow, ActivationPipeName),
                     "Activation listener");
                 BackgroundTaskObserver.Observe(
-                    ListenForInvitationLinksAsync(mainWindow),
+                    ListenForSecondLaunchesAsync(mainWindow, InvitationPipeName),
                     "Invitation listener");
             }
             if (invitationLink is not null)
@@ -222,59 +223,37 @@ static class Program
         }
     }
 
-    static async Task ListenForActivationRequestsAsync(MainWindow mainWindow)
+    static async Task ListenForSecondLaunchesAsync(MainWindow mainWindow, string pipeName)
     {
         while (!mainWindow.IsClosed)
         {
             try
             {
                 // A new single-instance pipe is created for each iteration, so every connection is
-                // one activation.
+                // one request.
                 await using var pipe = new NamedPipeServerStream(
-                    ActivationPipeName,
+                    pipeName,
                     PipeDirection.In,
                     1,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync();
-                mainWindow.OpenFromSecondLaunch();
-            }
-            catch (IOException)
-            {
-            }
-            catch (UnauthorizedAccessException)
-            {
-                // Backs off instead of retrying in a tight loop when the pipe cannot be created.
-                await Task.Delay(TimeSpan.FromSeconds(5));
-            }
-            catch (InvalidOperationException) when (mainWindow.IsClosed)
-            {
-                break;
-            }
-        }
-    }
-
-    static async Task ListenForInvitationLinksAsync(MainWindow mainWindow)
-    {
-        while (!mainWindow.IsClosed)
-        {
-            try
-            {
-                // A second launch writes its link and closes; the client checks the link.
-                await using var pipe = new NamedPipeServerStream(
-                    InvitationPipeName,
-                    PipeDirection.In,
-                    1,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous);
-                await pipe.WaitForConnectionAsync();
-                using var reader = new StreamReader(pipe);
-                var invitationLink = await reader.ReadToEndAsync();
-                if (!string.IsNullOrWhiteSpace(invitationLink))
+                // An activation is the connection alone. A second launch with a link writes it
+                // and closes; the client checks the link.
+                if (pipeName == ActivationPipeName)
                 {
-                    BackgroundTaskObserver.Observe(
-                        mainWindow.AcceptInvitationLinkAsync(invitationLink),
-                        "Invitation activation");
+                    mainWindow.OpenFromSecondLaunch();
+                }
+                else
+                {
+                    using var reader = new StreamReader(pipe);
+                    var invitationLink = await reader.ReadToEndAsync();
+                    if (!string.IsNullOrWhiteSpace(invitationLink))
+                    {
+                        BackgroundTaskObserver.Observe(
+                            mainWindow.AcceptInvitationLinkAsync(invitationLink),
+                            "Invitation activation");
+                    }
                 }
             }
             catch (IOException)
@@ -282,6 +261,7 @@ static class Program
             }
             catch (UnauthorizedAccessException)
             {
+                // Backs off instead of retrying in a tight loop when the pipe cannot be created.
                 await Task.Delay(TimeSpan.FromSeconds(5));
             }
             catch (InvalidOperationException) when (mainWindow.IsClosed)
@@ -310,7 +290,7 @@ static class Program
 
     static bool TryHandleElevatedMachineEnrollmentAction(string[] args)
     {
-        if (args.Length != 2 ||
+        if (args.Length != 3 ||
             (!string.Equals(args[0], "--select-machine-deployment", StringComparison.OrdinalIgnoreCase) &&
              !string.Equals(args[0], "--remove-machine-deployment", StringComparison.OrdinalIgnoreCase)))
         {
@@ -318,7 +298,7 @@ static class Program
         }
 
         Environment.ExitCode = ControlPlaneClient
-            .RunElevatedMachineEnrollmentActionAsync(args[0], args[1])
+            .RunElevatedMachineEnrollmentActionAsync(args[0], args[1], args[2])
             .GetAwaiter()
             .GetResult();
         return true;
