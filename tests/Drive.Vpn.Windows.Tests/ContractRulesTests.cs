@@ -115,6 +115,19 @@ public class ContractRulesTests
         Assert.Equal("Handoff rejected: expired request or authority revision changed.", stale.LastResult);
     }
 
+    [Theory]
+    [InlineData(FabricDetectionState.Indeterminate, true, false, GuardedHandoverAction.KeepPreLogonAndRetry)]
+    [InlineData(FabricDetectionState.OffFabric, true, false, GuardedHandoverAction.ReplaceWithUserProfile)]
+    [InlineData(FabricDetectionState.OffFabric, false, false, GuardedHandoverAction.KeepPreLogonAndRetry)]
+    [InlineData(FabricDetectionState.OffFabric, false, true, GuardedHandoverAction.DisconnectPreLogon)]
+    [InlineData(FabricDetectionState.OnFabric, true, false, GuardedHandoverAction.DisconnectPreLogon)]
+    public void PreLogonHandoverFollowsTheFabricAndTheUsersProfiles(
+        FabricDetectionState fabric, bool eligible, bool manualOnly, GuardedHandoverAction expected)
+    {
+        Assert.Equal(expected, AutomaticTunnelHandoverPolicy.Decide(true, true, fabric, eligible, manualOnly));
+        Assert.Equal(GuardedHandoverAction.None, AutomaticTunnelHandoverPolicy.Decide(false, true, fabric, eligible, manualOnly));
+    }
+
     [Fact]
     public void NetworkQualityCountsLossAndOnlyNeighbouringSuccessesForJitter()
     {
