@@ -234,8 +234,13 @@ public sealed class MachineControlWorker : BackgroundService
             created.On<string>("RefreshBootstrapToken", token =>
                 identityStore.RefreshBootstrapTokenAsync(enrollmentId, token, stoppingToken));
             created.On("RefreshProfiles", () => RequestCheckIn(deploymentId));
-            // The server knows a connection only after it checks in.
-            created.Reconnected += _ => RequestCheckIn(deploymentId);
+            // The server knows a connection only after it checks in, and may have been upgraded
+            // while the connection was down.
+            created.Reconnected += async _ =>
+            {
+                await RefreshDeploymentIdentityAsync(enrollment, stoppingToken);
+                await RequestCheckIn(deploymentId);
+            };
             connection = connections[enrollmentId] = created;
         }
         if (connection.State == HubConnectionState.Disconnected)

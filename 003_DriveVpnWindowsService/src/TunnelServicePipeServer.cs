@@ -283,12 +283,14 @@ public sealed class TunnelServicePipeServer(
 
     private async Task<TunnelServiceResponse> ConfigureMachineControlAsync(MachineControlConfiguration configuration, CancellationToken ct)
     {
-        // The tray repeats this on every check-in; a bound enrollment for the same device stays as it is.
-        if (identities.IsPinnedTo(configuration))
-        {
-            return new(true, "Machine control is configured.", MachineManagementPublicKey: identities.PublicKey);
-        }
+        // The tray repeats this on every check-in; a bound enrollment for the same device still
+        // takes the organization's metadata, but is neither verified again nor checked in at once.
+        var pinned = identities.IsPinnedTo(configuration);
         var publicKey = await identities.ConfigureAsync(configuration, ct);
+        if (pinned)
+        {
+            return new(true, "Machine control is configured.", MachineManagementPublicKey: publicKey);
+        }
         try
         {
             // What the verified identity supports sets the protocol version of the check-ins.
