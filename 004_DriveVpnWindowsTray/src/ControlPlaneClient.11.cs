@@ -154,7 +154,7 @@ internal sealed partial class ControlPlaneClient
                 true,
                 fabric,
                 candidate is not null,
-                !state.AvailableProfiles.Any(profile => IsAutomaticConnectionCandidate(profile) && IsAutomaticUserSessionProfile(profile)));
+                state.ClientIdentitySessionActive && !state.AvailableProfiles.Any(profile => IsAutomaticConnectionCandidate(profile) && IsAutomaticUserSessionProfile(profile)));
             if (handover == GuardedHandoverAction.KeepPreLogonAndRetry)
             {
                 return RecordAutomaticDecision("No automatic connection: the pre-logon connection is kept until the handover can be made.");
