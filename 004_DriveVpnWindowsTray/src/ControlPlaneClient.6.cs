@@ -278,7 +278,7 @@ internal sealed partial class ControlPlaneClient
             // Overwrites an earlier installer kept for the same version.
             File.Move(temporaryPath, installerPath, true);
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                command.TargetVersion, true, "Preparing the verified client installer...", "Installing", null, true));
+                command.TargetVersion, true, "Preparing the verified client installer...", "Installing", null, false));
             await ReportClientUpdateStageAsync(
                 sourceConnection, command, "Installing", "Preparing the verified client installer...")
                 .ConfigureAwait(false);
