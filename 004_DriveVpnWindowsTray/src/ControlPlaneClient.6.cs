@@ -87,20 +87,27 @@ internal sealed partial class ControlPlaneClient
             }
         }
 
-        if (sourceConnection.State == HubConnectionState.Connected)
+        try
         {
-            await SendHubAsync(
-                sourceConnection,
-                "ReportClientUpdateCommandResult",
-                HubInvocationTimeout,
-                new ClientUpdateCommandResult(command.CommandId, result.Succeeded, result.Message))
-                .ConfigureAwait(false);
+            if (sourceConnection.State == HubConnectionState.Connected)
+            {
+                await SendHubAsync(
+                    sourceConnection,
+                    "ReportClientUpdateCommandResult",
+                    HubInvocationTimeout,
+                    new ClientUpdateCommandResult(command.CommandId, result.Succeeded, result.Message))
+                    .ConfigureAwait(false);
+            }
         }
-        // The shutdown is requested only after the result has been sent, so the report is not
-        // lost when the tray process exits.
-        if (result.ReasonCode == ClientUpdateLaunchedReason)
+        finally
         {
-            ClientUpdateShutdownRequested?.Invoke(this, EventArgs.Empty);
+            // The shutdown is requested after the result has been sent, so the report is not lost
+            // when the tray process exits, and also when sending it failed, so the old tray does
+            // not stay up while the installer runs.
+            if (result.ReasonCode == ClientUpdateLaunchedReason)
+            {
+                ClientUpdateShutdownRequested?.Invoke(this, EventArgs.Empty);
+            }
         }
     }
 
