@@ -197,7 +197,9 @@ public sealed class MachineProfileCatalog
             this.deploymentId = Guid.Empty;
             profiles = new Dictionary<Guid, MachineVpnProfileConfiguration>();
             leaseExpiresAtUtc = DateTimeOffset.MinValue;
+            policyBlockReason = null;
             IsAuthoritative = false;
+            AllowConcurrentVpnConnections = false;
             SaveCatalogs();
         }
     }
@@ -243,9 +245,11 @@ public sealed class MachineProfileCatalog
                 Replace(response);
                 return;
             }
-            // Deployments that are not selected store the response as received. The authoritative
-            // flag and the Authorization check are applied only when SelectDeployment loads the
-            // entry.
+            // As in Replace, a non-authoritative response never replaces an authoritative entry.
+            if (!response.ProfileCatalogAuthoritative &&
+                catalogs.TryGetValue(target, out var stored) && stored.IsAuthoritative) { return; }
+            // Otherwise deployments that are not selected store the response as received. The
+            // Authorization check is applied only when SelectDeployment loads the entry.
             catalogs[target] = new CatalogState(
                 response.ProfileCatalogAuthoritative,
                 response.LeaseExpiresAtUtc,
@@ -444,8 +448,10 @@ public sealed class MachineProfileCatalog
             {
                 return false;
             }
-            // A null requested lease skips this check.
-            if (requestedLease is DateTimeOffset lease && lease <= DateTimeOffset.UtcNow)
+            // A null requested lease skips this check. A given lease must lie in the future and
+            // within the catalog lease.
+            if (requestedLease is DateTimeOffset lease &&
+                (lease <= DateTimeOffset.UtcNow || lease > leaseExpiresAtUtc))
             {
                 error = "The requested tunnel lease is outside the server-issued authorization lease.";
                 return false;
@@ -478,7 +484,7 @@ public sealed class MachineProfileCatalog
         }
         if (profileId is null || !profiles.TryGetValue(profileId.Value, out var candidate) || !IsAuthorizedUserProfile(candidate, callerSecurityIdentifier))
         {
-            error = policyBlockReason ?? "This Windows user is not authorized for the requested VPN profile.";
+            error = "This Windows user is not authorized for the requested VPN profile.";
             return false;
         }
         profile = candidate;
@@ -519,10 +525,9 @@ public sealed class MachineProfileCatalog
                 error = "The requested tunnel configuration does not match the server-issued profile catalog.";
                 return false;
             }
-            // The requested lease only has to lie in the future. It is not compared with the
-            // catalog lease.
+            // The requested lease must lie in the future and within the catalog lease.
             if (request.EnablementLeaseExpiresAtUtc is not { } requestedLease ||
-                requestedLease <= DateTimeOffset.UtcNow)
+                requestedLease <= DateTimeOffset.UtcNow || requestedLease > leaseExpiresAtUtc)
             {
                 error = "The requested tunnel lease is outside the server-issued authorization lease.";
                 return false;

@@ -66,6 +66,12 @@ public class ContractRulesTests
         Assert.False(catalog.AuthorizeLocalDisconnect(Sid, locked, out var disconnect));
         Assert.Equal("The active VPN profile does not allow local user disconnect.", disconnect);
         Assert.False(catalog.AuthorizeProfileOperation(Sid, open, DateTimeOffset.UtcNow.AddMinutes(-1), out _));
+        Assert.False(catalog.AuthorizeProfileOperation(Sid, open, live.AddMinutes(1), out _));
+        var connect = new TunnelServiceRequest(TunnelServiceCommand.Connect, ProfileId: open, EnablementLeaseExpiresAtUtc: live,
+            Configuration: profile.WireGuard, TunnelConfigurationRevision: "rev-1");
+        Assert.True(catalog.AuthorizeConnect(Sid, connect, out _));
+        Assert.False(catalog.AuthorizeConnect(Sid, connect with { EnablementLeaseExpiresAtUtc = live.AddMinutes(1) }, out var outside));
+        Assert.Equal("The requested tunnel lease is outside the server-issued authorization lease.", outside);
 
         Assert.False(Catalog(live, "Posture check failed.", Profile(open, new(true, [], false, false, "any")))
             .AuthorizeLocalActivation(Sid, open, null, out _, out _, out var blocked));
@@ -84,6 +90,20 @@ public class ContractRulesTests
         Assert.True(catalog.IsAuthoritative);
         Assert.False(catalog.HasAuthorizedUserProfile(Sid));
         Assert.Empty(catalog.GetClientProfileInformation());
+    }
+
+    [Fact]
+    public void NonAuthoritativeCheckInKeepsAnUnselectedDeploymentsAuthoritativeCatalog()
+    {
+        var id = Guid.NewGuid();
+        var catalog = new MachineProfileCatalog();
+        catalog.ReplaceDeployment(B, new(DateTimeOffset.UtcNow.AddHours(1), [Profile(id, new(true, [], false, false, "any"))],
+            ProfileCatalogAuthoritative: true));
+        catalog.ReplaceDeployment(B, new(DateTimeOffset.UtcNow.AddHours(1), []));
+        catalog.SelectDeployment(B);
+
+        Assert.True(catalog.IsAuthoritative);
+        Assert.True(catalog.HasAuthorizedUserProfile(Sid));
     }
 
     [Fact]
