@@ -144,13 +144,15 @@ internal sealed partial class ControlPlaneClient
         var targetEndpoint = new Uri(endpoint, "/hubs/device-control").ToString();
         // The connection is rebuilt when the hub address changes, compared case-insensitively, or
         // when the deployment it was built for is no longer the state's, as after a registration.
-        // The old one is disposed first so two connections never both deliver commands.
+        // The old one is disposed first so two connections never both deliver commands, and it is
+        // taken out of the field before that, so its Closed event is not handled as an outage.
         if (hubConnection is null || !string.Equals(hubEndpoint, targetEndpoint, StringComparison.OrdinalIgnoreCase)
             || hubDeploymentId != state.DeploymentId)
         {
-            if (hubConnection is not null)
+            if (hubConnection is { } previousConnection)
             {
-                await hubConnection.DisposeAsync().ConfigureAwait(false);
+                hubConnection = null;
+                await previousConnection.DisposeAsync().ConfigureAwait(false);
             }
             // The deployment is captured at build time so handlers of a connection built for an
             // earlier organization ignore events after the deployment changes.
