@@ -54,11 +54,13 @@ internal sealed partial class ControlPlaneClient
         }
         finally
         {
-            // Clears the shared field only while it still holds this source, so a recovery started
-            // after this one keeps its own cancellation. Disposal follows because this loop owns
-            // the source once it ends.
-            Interlocked.CompareExchange(ref automaticConnectRecoveryCancellation, null, cancellation);
-            cancellation.Dispose();
+            // Clears the shared field and disposes the source only while the field still holds
+            // it, so a recovery started after this one keeps its own cancellation, and a source
+            // that CancelAutomaticConnectRecovery already took is not disposed under its Cancel.
+            if (ReferenceEquals(Interlocked.CompareExchange(ref automaticConnectRecoveryCancellation, null, cancellation), cancellation))
+            {
+                cancellation.Dispose();
+            }
         }
     }
     private void CancelAutomaticConnectRecovery()
