@@ -738,17 +738,20 @@ internal sealed partial class ControlPlaneClient
         }
         finally
         {
-            // Clears the field only if it still holds this token source. CancelScheduledReconnect
-            // only cancels, so this run always disposes its own source.
-            System.Threading.Interlocked.CompareExchange(ref scheduledReconnectCancellation, null, cancellation);
-            cancellation.Dispose();
+            // Clears the field and disposes the token source only if the field still holds it. A
+            // source that CancelScheduledReconnect already took is left undisposed, so its Cancel
+            // cannot run on a disposed source.
+            if (ReferenceEquals(System.Threading.Interlocked.CompareExchange(ref scheduledReconnectCancellation, null, cancellation), cancellation))
+            {
+                cancellation.Dispose();
+            }
         }
     }
 
     private void CancelScheduledReconnect()
     {
-        // Cancels without disposing. The cancelled ReconnectAfterDelayAsync run disposes its own
-        // token source.
+        // Cancels without disposing. The cancelled ReconnectAfterDelayAsync run no longer finds
+        // its source in the field and leaves it undisposed.
         System.Threading.Interlocked.Exchange(ref scheduledReconnectCancellation, null)?.Cancel();
     }
 
