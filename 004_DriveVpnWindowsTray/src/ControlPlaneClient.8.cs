@@ -227,6 +227,11 @@ internal sealed partial class ControlPlaneClient
                 new object[] { new MicrosoftEntraAuthorizationRequest(profile?.ProfileId, userSid, authentication.IdToken, true) }).ConfigureAwait(false);
         }
 
+        if (!IsActiveDeployment(deploymentId))
+        {
+            return OrganizationChangedResult();
+        }
+
         // A capacity failure is returned without recording activity or saving state.
         ClientOperationResult capacityFailure = authorization.CapacityFailure();
         if (capacityFailure != null)
