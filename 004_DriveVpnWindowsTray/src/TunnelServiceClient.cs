@@ -221,7 +221,7 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
             await writer.WriteLineAsync(JsonSerializer.Serialize(request));
             var line = await reader.ReadLineAsync(cancellation.Token);
             // A null line means the service closed the pipe without replying. A response line that
-            // deserializes to null becomes a failure with its own message.
+            // deserializes to null, or is not valid JSON, becomes a failure with its own message.
             var response = line is null
                 ? new TunnelServiceResponse(false,
                     "The DRIVE VPN tunnel service returned no response.")
@@ -247,6 +247,12 @@ internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelServi
             DevelopmentLog.WriteException("The DRIVE VPN tunnel service denied this request.", exception);
             return new TunnelServiceResponse(false,
                 "The DRIVE VPN tunnel service denied this request.");
+        }
+        catch (JsonException exception)
+        {
+            DevelopmentLog.WriteException("The DRIVE VPN tunnel service returned an invalid response.", exception);
+            return new TunnelServiceResponse(false,
+                "The DRIVE VPN tunnel service returned an invalid response.");
         }
     }
 }
