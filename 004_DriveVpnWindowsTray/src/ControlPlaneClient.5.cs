@@ -54,11 +54,13 @@ internal sealed partial class ControlPlaneClient
         }
         finally
         {
-            // Clears the shared field only while it still holds this source, so a recovery started
-            // after this one keeps its own cancellation. Disposal follows because this loop owns
-            // the source once it ends.
-            Interlocked.CompareExchange(ref automaticConnectRecoveryCancellation, null, cancellation);
-            cancellation.Dispose();
+            // Clears the shared field and disposes the source only while the field still holds
+            // it, so a recovery started after this one keeps its own cancellation, and a source
+            // that CancelAutomaticConnectRecovery already took is not disposed under its Cancel.
+            if (ReferenceEquals(Interlocked.CompareExchange(ref automaticConnectRecoveryCancellation, null, cancellation), cancellation))
+            {
+                cancellation.Dispose();
+            }
         }
     }
     private void CancelAutomaticConnectRecovery()
@@ -144,13 +146,15 @@ internal sealed partial class ControlPlaneClient
         var targetEndpoint = new Uri(endpoint, "/hubs/device-control").ToString();
         // The connection is rebuilt when the hub address changes, compared case-insensitively, or
         // when the deployment it was built for is no longer the state's, as after a registration.
-        // The old one is disposed first so two connections never both deliver commands.
+        // The old one is disposed first so two connections never both deliver commands, and it is
+        // taken out of the field before that, so its Closed event is not handled as an outage.
         if (hubConnection is null || !string.Equals(hubEndpoint, targetEndpoint, StringComparison.OrdinalIgnoreCase)
             || hubDeploymentId != state.DeploymentId)
         {
-            if (hubConnection is not null)
+            if (hubConnection is { } previousConnection)
             {
-                await hubConnection.DisposeAsync().ConfigureAwait(false);
+                hubConnection = null;
+                await previousConnection.DisposeAsync().ConfigureAwait(false);
             }
             // The deployment is captured at build time so handlers of a connection built for an
             // earlier organization ignore events after the deployment changes.
