@@ -76,10 +76,11 @@ public sealed class MachinePostureCollector
         if (rebootKey is not null)
             return (false, "Windows Update requires a restart.");
         using var searcher = new ManagementObjectSearcher("SELECT InstalledOn FROM Win32_QuickFixEngineering");
-        // Entries whose InstalledOn does not parse are skipped. Max over nullables ignores nulls
-        // and is null only when nothing parsed.
+        // InstalledOn is month/day/year whatever the service's culture, so it is parsed with the
+        // invariant culture. Entries whose InstalledOn does not parse are skipped. Max over
+        // nullables ignores nulls and is null only when nothing parsed.
         var latestUpday = searcher.Get().Cast<ManagementBaseObject>()
-            .Select(item => DateTimeOffset.TryParse(item["InstalledOn"]?.ToString(), out var value) ? value : (DateTimeOffset?)null)
+            .Select(item => DateTimeOffset.TryParse(item["InstalledOn"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value : (DateTimeOffset?)null)
             .Max();
         // With the default of 30, an update installed 31 days ago fails and one installed 30 days
         // ago passes.
