@@ -205,9 +205,9 @@ public sealed class MachinePostureCollector
     /// Out-of-range or non-integer values fall back silently. For example, 0 or 400 both become the
     /// fallback.
     /// </summary>
-    private static int OptionalInteger(JsonElement configuration, string name, int fallback, int minimum, int maximum) =>
-        configuration.TryGetProperty(name, out var element) && element.TryGetInt32(out var number) &&
-        number >= minimum && number <= maximum ? number : fallback;
+    internal static int OptionalInteger(JsonElement configuration, string name, int fallback, int minimum, int maximum) =>
+        configuration.TryGetProperty(name, out var element) && element.ValueKind == JsonValueKind.Number &&
+        element.TryGetInt32(out var number) && number >= minimum && number <= maximum ? number : fallback;
     /// <summary>
     /// Caps exception messages at 512 characters.
     /// </summary>

@@ -4,8 +4,8 @@ using Drive.Vpn.Windows.Service;
 namespace Drive.Vpn.Windows.Tests;
 
 /// <summary>
-/// The service's durable state file, the persistent connection choices kept in it, and the fabric
-/// status that the service reports.
+/// The service's durable state file, the persistent connection choices kept in it, the fabric
+/// status that the service reports, and its posture check settings.
 /// </summary>
 public sealed class ServiceStateFilesTests : IDisposable
 {
@@ -148,5 +148,14 @@ public sealed class ServiceStateFilesTests : IDisposable
 
         status.Update(FabricDetectionResult.Indeterminate("No network."));
         Assert.Equal("No network.", status.Detail);
+    }
+
+    [Theory]
+    [InlineData("""{"maximumPatchAgeDays":"7"}""")]
+    [InlineData("""{"maximumPatchAgeDays":null}""")]
+    public void PostureSettingThatIsNotANumberUsesTheFallback(string configuration)
+    {
+        using var document = System.Text.Json.JsonDocument.Parse(configuration);
+        Assert.Equal(30, MachinePostureCollector.OptionalInteger(document.RootElement, "maximumPatchAgeDays", 30, 1, 365));
     }
 }
