@@ -61,7 +61,8 @@ public sealed class MachinePostureCollector
     {
         using var searcher = new ManagementObjectSearcher(@"root\Microsoft\Windows\Defender",
             "SELECT AntivirusEnabled, RealTimeProtectionEnabled FROM MSFT_MpComputerStatus");
-        var status = searcher.Get().Cast<ManagementBaseObject>().FirstOrDefault();
+        using var results = searcher.Get();
+        using var status = results.Cast<ManagementBaseObject>().FirstOrDefault();
         // A missing status instance or a null property counts as disabled.
         var enabled = ((bool?)status?["AntivirusEnabled"] ?? false) && ((bool?)status?["RealTimeProtectionEnabled"] ?? false);
         return (enabled, enabled ? "Microsoft Defender antivirus and real-time protection are enabled." :
@@ -79,7 +80,8 @@ public sealed class MachinePostureCollector
         // InstalledOn is month/day/year whatever the service's culture, so it is parsed with the
         // invariant culture. Entries whose InstalledOn does not parse are skipped. Max over
         // nullables ignores nulls and is null only when nothing parsed.
-        var latestUpday = searcher.Get().Cast<ManagementBaseObject>()
+        using var results = searcher.Get();
+        var latestUpday = results.Cast<ManagementBaseObject>()
             .Select(item => DateTimeOffset.TryParse(item["InstalledOn"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value : (DateTimeOffset?)null)
             .Max();
         // With the default of 30, an update installed 31 days ago fails and one installed 30 days
@@ -98,7 +100,8 @@ public sealed class MachinePostureCollector
             return (false, "BitLocker volume evidence is unavailable.");
         using var searcher = new ManagementObjectSearcher(@"root\CIMV2\Security\MicrosoftVolumeEncryption",
             "SELECT * FROM Win32_EncryptableVolume WHERE DriveLetter = '" + driveLetter.Replace("'", string.Empty, StringComparison.Ordinal) + "'");
-        var volume = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
+        using var results = searcher.Get();
+        using var volume = results.Cast<ManagementObject>().FirstOrDefault();
         if (volume is null)
             return (false, "BitLocker volume evidence is unavailable.");
         // Protection status 1 means protected; 0 or 2 indicate an unhealthy or undeterminable state.
@@ -108,7 +111,8 @@ public sealed class MachinePostureCollector
     private static (bool Satisfied, string Summary) EvaluateFirewall()
     {
         using var searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT Name, Enabled FROM MSFT_NetFirewallProfile");
-        var profiles = searcher.Get().Cast<ManagementBaseObject>()
+        using var results = searcher.Get();
+        var profiles = results.Cast<ManagementBaseObject>()
             .Select(profile => new
             {
                 Name = profile["Name"]?.ToString() ?? "Unknown",
