@@ -212,13 +212,16 @@ public sealed partial class ClientUpdateInstaller
             }
             // This releases only this process's handle; the helper keeps running on its own.
             recovery.Dispose();
+            // The id is read first: an installer that has already exited is disposed by the
+            // tracking's exit handler, after which its id can no longer be read.
+            int installerId = startedInstaller.Id;
             TrackInstaller(startedInstaller);
             return new TunnelServiceResponse(
                 true,
                 repair
                     ? $"The verified {targetVersion} installer was launched in background repair mode."
                     : $"The verified {targetVersion} installer was launched in the background.",
-                ClientUpdateProcessId: startedInstaller.Id
+                ClientUpdateProcessId: installerId
             );
         }
         catch (Exception error)
