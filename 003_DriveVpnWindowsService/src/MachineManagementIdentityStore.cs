@@ -443,13 +443,21 @@ public sealed class MachineManagementIdentityStore
             throw new InvalidOperationException("Machine control is not configured.");
         }
 
-        return CreateCheckInRequest(
-            state,
-            publicKeys,
-            postureEvidence,
-            userSessions,
-            inventory,
-            catalog.Enrollments.Count);
+        stateLock.Wait();
+        try
+        {
+            return CreateCheckInRequest(
+                state,
+                publicKeys,
+                postureEvidence,
+                userSessions,
+                inventory,
+                catalog.Enrollments.Count);
+        }
+        finally
+        {
+            stateLock.Release();
+        }
     }
 
     public async Task<MachineControlCheckInRequest> CreateCheckInRequestAsync(
