@@ -622,8 +622,10 @@ public sealed class MachineManagementIdentityStore
     public async Task ConfirmBindingAsync(CancellationToken cancellationToken)
     {
         // When no enrollment is active, state is a detached empty object whose BindingPending is
-        // false. The call then returns without saving.
-        if (!state.BindingPending)
+        // false. The call then returns without saving. The enrollment found pending is the one
+        // confirmed, even if another becomes active before the lock is taken.
+        var pending = state;
+        if (!pending.BindingPending)
         {
             return;
         }
@@ -631,9 +633,9 @@ public sealed class MachineManagementIdentityStore
         await stateLock.WaitAsync(cancellationToken);
         try
         {
-            state.BindingPending = false;
-            state.ProtectedBootstrapToken = null;
-            state.BootstrapTokenExpiresAtUtc = null;
+            pending.BindingPending = false;
+            pending.ProtectedBootstrapToken = null;
+            pending.BootstrapTokenExpiresAtUtc = null;
             await SaveAsync(cancellationToken);
         }
         finally
