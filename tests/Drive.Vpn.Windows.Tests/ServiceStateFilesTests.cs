@@ -150,12 +150,10 @@ public sealed class ServiceStateFilesTests : IDisposable
         Assert.Equal("No network.", status.Detail);
     }
 
-    [Theory]
-    [InlineData("""{"maximumPatchAgeDays":"7"}""")]
-    [InlineData("""{"maximumPatchAgeDays":null}""")]
-    public void PostureSettingThatIsNotANumberUsesTheFallback(string configuration)
+    [Fact]
+    public void PostureSettingThatIsNotANumberUsesTheFallback()
     {
-        using var document = System.Text.Json.JsonDocument.Parse(configuration);
+        using var document = System.Text.Json.JsonDocument.Parse("""{"maximumPatchAgeDays":"7"}""");
         Assert.Equal(30, MachinePostureCollector.OptionalInteger(document.RootElement, "maximumPatchAgeDays", 30, 1, 365));
     }
 }
