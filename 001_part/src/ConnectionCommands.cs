@@ -11,7 +11,7 @@ static class ConnectionCommands {
         try { request = ConnectionCommandLine.Parse(args); }
         catch (ArgumentException ex) { Print(false, ex.Message, null, json: json); return 2; }
         try {
-            await using var pipe = new NamedPipeClientStream(".", "DriveVpnTunnelService", PipeDirection.InOut, PipeOptions.Asynchronous);
+            await using var pipe = new NamedPipeClientStream(".", TunnelServiceProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             // One three-minute budget covers connecting, sending and reading the reply together.
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(3));
             await pipe.ConnectAsync(timeout.Token);
