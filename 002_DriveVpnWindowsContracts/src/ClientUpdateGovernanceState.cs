@@ -87,7 +87,7 @@ public sealed class ClientUpdateGovernanceState
         { Revision++; Offer = new(directive.Id, issuer, directive.TargetDeploymentId, Revision, directive.ExpiresAtUtc); LastResult = "Authority handoff offered; awaiting acceptance by the receiving organization."; return; }
         // Only the offered organization can accept, and its policy must be fresh and still accept
         // the installed version.
-        if (directive.Action is "Accept" && Offer is { } ace && ace.ToDeploymentId == issuer && directive.TargetDeploymentId == issuer && ace.Revision == Revision && ace.ExpiresAtUtc > now && target?.Policy is { } acf && target.ObservedAtUtc >= now.AddHours(-24) && Supports(acf, installedVersion))
+        if (directive.Action is "Accept" && Offer is { } offer && offer.ToDeploymentId == issuer && directive.TargetDeploymentId == issuer && offer.Revision == Revision && offer.ExpiresAtUtc > now && target?.Policy is { } acceptingPolicy && target.ObservedAtUtc >= now.AddHours(-24) && Supports(acceptingPolicy, installedVersion))
         { AuthorityDeploymentId = issuer; Revision++; Offer = null; LastResult = "Update authority handoff completed."; return; }
         if (directive.Action is "Cancel" && issuer == AuthorityDeploymentId && Offer is not null)
         { Revision++; Offer = null; LastResult = "Authority handoff canceled."; return; }
