@@ -38,10 +38,10 @@ public static class MachineControlProtocol
                 item.CollectorVersion,
                 item.Detail
             })));
-        string unsigned = $"DRIVE-VPN-MACHINE-CHECK-IN\n{request.DeviceIdentifier}\n{request.TimestampUnixSeconds}\n{request.Nonce}\n{request.ManagementPublicKey}\n{peerSection}\nPOSTURE-EVIDENCE\n{postureSection}";
+        string head = $"DRIVE-VPN-MACHINE-CHECK-IN\n{request.DeviceIdentifier}\n{request.TimestampUnixSeconds}\n{request.Nonce}\n{request.ManagementPublicKey}\n{peerSection}\nPOSTURE-EVIDENCE\n{postureSection}";
         // Each later protocol only appends sections, so a version's payload is always a prefix of
         // every higher version's payload. Versions 1, 0 and below sign just this head.
-        if (request.ProtocolVersion < 2) return unsigned;
+        if (request.ProtocolVersion < 2) return head;
 
         // Field-order contract for protocol 2:
         // DRIVE-VPN-MACHINE-CHECK-IN, device identifier, timestamp, nonce,
@@ -73,7 +73,7 @@ public static class MachineControlProtocol
         string sessionsBase64 = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(sessions));
         // The version number is signed, so changing it alters the payload. Capabilities were
         // trimmed, deduplicated and sorted ordinally: [" b", "a", "b", ""] signs as "a\nb".
-        string withSessions = $"{unsigned}\nCLIENT-CAPABILITIES\n{request.ProtocolVersion}\n{request.ClientVersion}\n{capabilities}\nWINDOWS-SESSIONS\n{sessionsBase64}";
+        string withSessions = $"{head}\nCLIENT-CAPABILITIES\n{request.ProtocolVersion}\n{request.ClientVersion}\n{capabilities}\nWINDOWS-SESSIONS\n{sessionsBase64}";
         // A null bootstrap token signs the same as an empty one.
         string withBootstrap = request.ProtocolVersion < 3
             ? withSessions
