@@ -25,7 +25,7 @@ public static class ConnectionCommandLine
         if (args is ["connect", var organization, var profile])
         {
             return new(TunnelServiceCommand.ConnectOrganizationProfile, ProfileId: Id(profile),
-                ConnectionOrigin: "UserManual", DeploymentId: Id(organization));
+                ConnectionOrigin: TunnelConnectionOrigins.UserManual, DeploymentId: Id(organization));
         }
         if (args is ["disconnect", var target])
             return new(TunnelServiceCommand.DisconnectOrganization, DeploymentId: Id(target));

@@ -80,7 +80,7 @@ public static class AutomaticTunnelHandoverPolicy
         && string.Equals(activeExecutionScope, "PreLogon", StringComparison.Ordinal);
 
     public static bool PreservesActiveConnection(string connectionOrigin) =>
-        connectionOrigin is "UserManual" or "UserPersistent" or "Administrator";
+        connectionOrigin is TunnelConnectionOrigins.UserManual or TunnelConnectionOrigins.UserPersistent or TunnelConnectionOrigins.Administrator;
 }
 
 public sealed record ClientInformation(
