@@ -56,6 +56,6 @@ public static class NetworkQualityAnalysis
         // P95 uses the nearest rank on the sorted values. With 20 successes it takes index
         // ceil(19) - 1 = 18, the 19th smallest. Loss counts every sample that is not a valid
         // success.
-        return new NetworkQualityStatistics(samples.Count, successful.Length, samples.Count == 0 ? 0 : 100d * (samples.Count - successful.Length) / (double)samples.Count, successful.Length == 0 ? null : successful[0], successful.Length == 0 ? null : successful.Average(), successful.Length == 0 ? null : successful[^1], successful.Length == 0 ? null : successful[(int)Math.Ceiling(successful.Length * .95) - 1], consecutive.Count == 0 ? null : consecutive.Average());
+        return new NetworkQualityStatistics(samples.Count, successful.Length, samples.Count == 0 ? 0 : 100d * (samples.Count - successful.Length) / samples.Count, successful.Length == 0 ? null : successful[0], successful.Length == 0 ? null : successful.Average(), successful.Length == 0 ? null : successful[^1], successful.Length == 0 ? null : successful[(int)Math.Ceiling(successful.Length * .95) - 1], consecutive.Count == 0 ? null : consecutive.Average());
     }
 }
