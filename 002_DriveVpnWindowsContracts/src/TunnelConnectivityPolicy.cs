@@ -10,10 +10,9 @@ public static class TunnelConnectivityPolicy
     {
         // Handshakes stamped later than now are rejected; one exactly three minutes old still
         // counts.
-        return handshake is var observed &&
-            observed is not null &&
-            observed.Value <= now &&
-            observed.Value >= now - Freshness;
+        return handshake is not null &&
+            handshake.Value <= now &&
+            handshake.Value >= now - Freshness;
     }
 
     public static bool IsVerified(
