@@ -62,7 +62,7 @@ public static class TunnelServiceProtocol
 }
 
 /// <summary>
-/// Values of <see cref="ClientConnectionOptions.ConnectionOrigin"/>. The
+/// Values of <see cref="TunnelServiceRequest.ConnectionOrigin"/>. The
 /// service rewrites the value on connections it starts; the others describe
 /// clients that report their own context.
 /// </summary>
@@ -94,7 +94,7 @@ public static class TunnelConnectionOrigins
     public const string Administrator = "Administrator";
 }
 
-/// <summary>Values of <see cref="MachineEnrollmentState.State"/>.</summary>
+/// <summary>Values of <see cref="TunnelServiceResponse.MachineEnrollmentState"/>.</summary>
 public static class MachineEnrollmentStates
 {
     /// <summary>No enrollment request has been accepted.</summary>
