@@ -135,8 +135,8 @@ public static class WindowsProductVersion
     /// The part after the first '+' is dropped, e.g. "2.4.1+abc123" becomes "2.4.1"; a missing or
     /// blank attribute gives "Unknown".
     /// </summary>
-    public static string For(System.Reflection.Assembly assembly) =>
-        assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+    public static string For(Assembly assembly) =>
+        assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             is { } informational && !string.IsNullOrWhiteSpace(informational)
             ? informational.Split('+')[0]
             : "Unknown";
