@@ -62,7 +62,7 @@ public static class TunnelServiceProtocol
 }
 
 /// <summary>
-/// Values of <see cref="ClientConnectionOptions.ConnectionOrigin"/>. The
+/// Values of <see cref="TunnelServiceRequest.ConnectionOrigin"/>. The
 /// service rewrites the value on connections it starts; the others describe
 /// clients that report their own context.
 /// </summary>
@@ -94,7 +94,7 @@ public static class TunnelConnectionOrigins
     public const string Administrator = "Administrator";
 }
 
-/// <summary>Values of <see cref="MachineEnrollmentState.State"/>.</summary>
+/// <summary>Values of <see cref="TunnelServiceResponse.MachineEnrollmentState"/>.</summary>
 public static class MachineEnrollmentStates
 {
     /// <summary>No enrollment request has been accepted.</summary>
@@ -135,8 +135,8 @@ public static class WindowsProductVersion
     /// The part after the first '+' is dropped, e.g. "2.4.1+abc123" becomes "2.4.1"; a missing or
     /// blank attribute gives "Unknown".
     /// </summary>
-    public static string For(System.Reflection.Assembly assembly) =>
-        assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+    public static string For(Assembly assembly) =>
+        assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             is { } informational && !string.IsNullOrWhiteSpace(informational)
             ? informational.Split('+')[0]
             : "Unknown";
