@@ -74,7 +74,7 @@ internal sealed partial class ControlPlaneClient
         Func<IntPtr>? parentWindowProvider = null,
         TunnelServiceClient? tunnelServiceClient = null)
     {
-        this.tunnelServiceClient = tunnelServiceClient ?? new TunnelServiceClient("DriveVpnTunnelService");
+        this.tunnelServiceClient = tunnelServiceClient ?? new TunnelServiceClient(TunnelServiceProtocol.PipeName);
         this.statePath = statePath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "DRIVE VPN",

@@ -12,7 +12,7 @@ namespace Drive.Vpn.Windows.Tray;
 /// <summary>
 /// Sends privileged operations to the local DRIVE VPN service.
 /// </summary>
-internal sealed class TunnelServiceClient(string pipeName = "DriveVpnTunnelService")
+internal sealed class TunnelServiceClient(string pipeName = TunnelServiceProtocol.PipeName)
 {
     /// <summary>
     /// Supplies the latest active deployment context. Every
