@@ -640,7 +640,7 @@ internal sealed partial class ControlPlaneClient
     {
         // Requires schema 2, at least one state, unique non-empty ids and an active id that
         // matches a state, which GetActiveState's Single relies on.
-        if (value.SchemaVersion != 2 || value.States.Count == 0 ||
+        if (value.SchemaVersion != CurrentStateSchemaVersion || value.States.Count == 0 ||
             value.States.Any(item => item.StateId == Guid.Empty) ||
             value.States.Select(item => item.StateId).Distinct().Count() != value.States.Count ||
             value.States.All(item => item.StateId != value.ActiveStateId))

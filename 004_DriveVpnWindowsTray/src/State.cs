@@ -10,7 +10,7 @@ namespace Drive.Vpn.Windows.Tray;
 /// </summary>
 internal sealed class ClientStateCatalog
 {
-    public int SchemaVersion { get; set; } = 2;
+    public int SchemaVersion { get; set; } = ControlPlaneClient.CurrentStateSchemaVersion;
     public Guid ActiveStateId { get; set; }
     public string? LastObservedClientVersion { get; set; }
     /// <summary>
