@@ -274,7 +274,7 @@ static class Program
     static bool TryHandleElevatedEnrollment(string[] args)
     {
         if (args.Length != 2 ||
-            !string.Equals(args[0], "--enroll-machine-file", StringComparison.OrdinalIgnoreCase))
+            !string.Equals(args[0], ControlPlaneClient.ElevatedEnrollmentArgument, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -291,8 +291,8 @@ static class Program
     static bool TryHandleElevatedMachineEnrollmentAction(string[] args)
     {
         if (args.Length != 3 ||
-            (!string.Equals(args[0], "--select-machine-deployment", StringComparison.OrdinalIgnoreCase) &&
-             !string.Equals(args[0], "--remove-machine-deployment", StringComparison.OrdinalIgnoreCase)))
+            (!string.Equals(args[0], ControlPlaneClient.ElevatedSelectionArgument, StringComparison.OrdinalIgnoreCase) &&
+             !string.Equals(args[0], ControlPlaneClient.ElevatedRemovalArgument, StringComparison.OrdinalIgnoreCase)))
         {
             return false;
         }
