@@ -83,9 +83,9 @@ internal sealed partial class ControlPlaneClient
                 await ReconcileTunnelServiceStateAsync().ConfigureAwait(false);
                 var enrollmentMessage = machineEnrollmentState switch
                 {
-                    "Pending" =>
+                    MachineEnrollmentStates.Pending =>
                         "This computer is enrolled. The DRIVE VPN service is still completing registration with the control plane.",
-                    "Enrolled" =>
+                    MachineEnrollmentStates.Enrolled =>
                         "This computer is registered and is waiting for administrator authorization.",
                     _ =>
                         "No machine-wide DRIVE VPN registration is available. Enter an invitation only if this computer has not been enrolled.",

@@ -47,7 +47,7 @@ internal sealed partial class ControlPlaneClient
     private HubConnection? lastFabricReportConnection;
     private string fabricState = "Indeterminate";
     private string fabricDetail = "Fabric detection has not completed.";
-    private string machineEnrollmentState = "NotEnrolled";
+    private string machineEnrollmentState = MachineEnrollmentStates.NotEnrolled;
     internal const string ElevatedEnrollmentArgument = "--enroll-machine-file";
     internal const string ElevatedSelectionArgument = "--select-machine-deployment";
     internal const string ElevatedRemovalArgument = "--remove-machine-deployment";
@@ -284,7 +284,7 @@ internal sealed partial class ControlPlaneClient
     }
 
     internal bool IsMachineEnrolled =>
-        machineEnrollmentState is "Enrolled" or "Pending";
+        machineEnrollmentState is MachineEnrollmentStates.Enrolled or MachineEnrollmentStates.Pending;
 
     public ClientSnapshot GetSnapshot()
     {
