@@ -507,7 +507,7 @@ internal sealed partial class ControlPlaneClient
         bool waitForGateway = true,
         bool skipUserAuthentication = false,
         bool allowInteractiveUserAuthentication = true,
-        string connectionOrigin = "UserManual")
+        string connectionOrigin = TunnelConnectionOrigins.UserManual)
     {
         if (!tunnelServiceAvailable)
         {

@@ -380,12 +380,12 @@ internal sealed partial class ControlPlaneClient
             {
                 "OpenClient" => OpenClientWindow(),
                 "Connect" when command.ProfileId is { } profileId =>
-                    await ConnectProfileAsync(profileId, command.BypassOffFabricDetection, true, command.SkipUserAuthentication, true, "Administrator").ConfigureAwait(false),
+                    await ConnectProfileAsync(profileId, command.BypassOffFabricDetection, true, command.SkipUserAuthentication, true, TunnelConnectionOrigins.Administrator).ConfigureAwait(false),
                 "Disconnect" => await DisconnectAsync().ConfigureAwait(false),
                 "Cycle" when command.ProfileId is { } profileId =>
-                    await ConnectProfileAsync(profileId, command.BypassOffFabricDetection, true, command.SkipUserAuthentication, true, "Administrator").ConfigureAwait(false),
+                    await ConnectProfileAsync(profileId, command.BypassOffFabricDetection, true, command.SkipUserAuthentication, true, TunnelConnectionOrigins.Administrator).ConfigureAwait(false),
                 "RefreshAndReconnect" when command.ProfileId is { } profileId =>
-                    await RefreshAndReconnectProfileAsync(profileId, command.SkipUserAuthentication, "Administrator").ConfigureAwait(false),
+                    await RefreshAndReconnectProfileAsync(profileId, command.SkipUserAuthentication, TunnelConnectionOrigins.Administrator).ConfigureAwait(false),
                 "CycleClientApp" => await CycleClientAppAsync().ConfigureAwait(false),
                 "Resync" => await CheckInCoreAsync(false, false).ConfigureAwait(false),
                 "CollectDiagnostics" => await CollectDiagnosticsAsync().ConfigureAwait(false),
@@ -506,7 +506,7 @@ internal sealed partial class ControlPlaneClient
         return ClientOperationResult.Success("The DRIVE VPN app was opened for the signed-in user.");
     }
 
-    private async Task<ClientOperationResult> RefreshAndReconnectProfileAsync(Guid profileId, bool skipUserAuthentication = false, string connectionOrigin = "UserManual")
+    private async Task<ClientOperationResult> RefreshAndReconnectProfileAsync(Guid profileId, bool skipUserAuthentication = false, string connectionOrigin = TunnelConnectionOrigins.UserManual)
     {
         // Check-in runs first so the refreshed profile is in place before provisioning is awaited.
         // A null readiness result means the profile is ready.
