@@ -209,7 +209,7 @@ internal sealed partial class ControlPlaneClient
 
         // This matches the service's exact error text, so any wording change there stops this
         // branch from matching.
-        if (string.Equals(enrollment.LastError, "This device is pending server authorization.", StringComparison.Ordinal) ||
+        if (string.Equals(enrollment.LastError, ClientMachineEnrollment.PendingAuthorizationStatus, StringComparison.Ordinal) ||
             clientState?.IsEnrollmentPending == true)
         {
             return ("Waiting for authorization", "Warning");
