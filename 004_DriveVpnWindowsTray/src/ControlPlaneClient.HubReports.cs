@@ -36,9 +36,9 @@ internal sealed partial class ControlPlaneClient
             // yet.
             await InvokeHubAsync(hubConnection, "ReportConnectionState",
                 HubInvocationTimeout,
-                [new DeviceConnectionReport(reportedState.isConnected,
+                new DeviceConnectionReport(reportedState.isConnected,
                     reportedState.activeProfileId,
-                    lastReportedConnectionState == null)])
+                    lastReportedConnectionState == null))
                     .ConfigureAwait(continueOnCapturedContext: false);
             // Recorded only after the hub accepts, so a failed report is retried on the next call.
             lastReportedConnectionState = reportedState;
@@ -80,7 +80,7 @@ internal sealed partial class ControlPlaneClient
         try
         {
             await InvokeHubAsync(connection, "ReportFabricDetection",
-                TimeSpan.FromSeconds(5), [observation]).ConfigureAwait(false);
+                TimeSpan.FromSeconds(5), observation).ConfigureAwait(false);
             lastReportedFabricObservationAtUtc = observation.ObservedAtUtc;
             lastFabricReportConnection = connection;
         }

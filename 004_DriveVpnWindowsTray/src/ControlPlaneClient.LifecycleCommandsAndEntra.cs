@@ -175,7 +175,7 @@ internal sealed partial class ControlPlaneClient
             connection,
             "AuthorizeMicrosoftEntraUser",
             HubAuthorizationTimeout,
-            new object[] { new MicrosoftEntraAuthorizationRequest(profile?.ProfileId, userSid, authentication.IdToken, interactive) }).ConfigureAwait(false);
+            new MicrosoftEntraAuthorizationRequest(profile?.ProfileId, userSid, authentication.IdToken, interactive)).ConfigureAwait(false);
 
         Stopwatch synchronizationTimer = Stopwatch.StartNew();
         // Retries happen only on non-capacity failures whose message marks a machine-session sync.
@@ -186,13 +186,13 @@ internal sealed partial class ControlPlaneClient
                IsMachineSessionSynchronizationError(authorization.Message) &&
                synchronizationTimer.Elapsed < HubSessionSynchronizationBudget)
         {
-            await InvokeHubAsync(connection, "RefreshMachineSession", HubInvocationTimeout, Array.Empty<object>()).ConfigureAwait(false);
+            await InvokeHubAsync(connection, "RefreshMachineSession", HubInvocationTimeout).ConfigureAwait(false);
             await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
             authorization = await InvokeHubAsync<MicrosoftEntraAuthorizationResult>(
                 connection,
                 "AuthorizeMicrosoftEntraUser",
                 HubAuthorizationTimeout,
-                new object[] { new MicrosoftEntraAuthorizationRequest(profile?.ProfileId, userSid, authentication.IdToken, interactive) }).ConfigureAwait(false);
+                new MicrosoftEntraAuthorizationRequest(profile?.ProfileId, userSid, authentication.IdToken, interactive)).ConfigureAwait(false);
         }
 
         // The server wants interactive sign-in but this attempt was silent. One interactive
@@ -224,7 +224,7 @@ internal sealed partial class ControlPlaneClient
                 connection,
                 "AuthorizeMicrosoftEntraUser",
                 HubAuthorizationTimeout,
-                new object[] { new MicrosoftEntraAuthorizationRequest(profile?.ProfileId, userSid, authentication.IdToken, true) }).ConfigureAwait(false);
+                new MicrosoftEntraAuthorizationRequest(profile?.ProfileId, userSid, authentication.IdToken, true)).ConfigureAwait(false);
         }
 
         if (!IsActiveDeployment(deploymentId))
