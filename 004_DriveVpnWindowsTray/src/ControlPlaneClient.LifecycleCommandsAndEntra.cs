@@ -71,10 +71,9 @@ internal sealed partial class ControlPlaneClient
             }
         }
 
-        IReadOnlyList<ClientLifecycleCommand> commands = profile.LifecycleCommands;
         // Phase is matched by exact enum name, case-sensitive. OrderBy is stable, so commands with
         // equal SortOrder keep their profile order.
-        foreach (ClientLifecycleCommand item in commands
+        foreach (ClientLifecycleCommand item in profile.LifecycleCommands
                      .Where(command => string.Equals(command.Phase, phase.ToString(), StringComparison.Ordinal))
                      .OrderBy(command => command.SortOrder))
         {

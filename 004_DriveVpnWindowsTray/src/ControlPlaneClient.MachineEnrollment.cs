@@ -436,11 +436,10 @@ internal sealed partial class ControlPlaneClient
             stateCatalog.States.RemoveAll(item => item.DeploymentId == deploymentId);
             var enrollments = await GetMachineEnrollmentsAsync().ConfigureAwait(false);
             activeDeploymentId = enrollments.SingleOrDefault(item => item.IsActive)?.DeploymentId;
-            var selectedDeploymentId = activeDeploymentId;
             // The fallback order is the active deployment's state, then any remaining state, then
             // a new empty state. The empty state is added below so ActiveStateId always names a
             // listed state.
-            state = stateCatalog.States.FirstOrDefault(item => item.DeploymentId == selectedDeploymentId)
+            state = stateCatalog.States.FirstOrDefault(item => item.DeploymentId == activeDeploymentId)
                 ?? stateCatalog.States.FirstOrDefault()
                 ?? new ClientState();
             ClientNotificationSuppressionChanged?.Invoke(this, state.SuppressClientNotifications);
