@@ -21,9 +21,9 @@ internal sealed partial class ControlPlaneClient
 
     private async Task<bool> SynchronizeActiveMachineEnrollmentCoreAsync()
     {
-        var authorization = await tunnelServiceClient.ListMachineEnrollmentsAsync().ConfigureAwait(false);
-        var activeEnrollment = authorization.Succeeded
-            ? authorization.MachineEnrollments?.SingleOrDefault(item => item.IsActive)
+        var response = await tunnelServiceClient.ListMachineEnrollmentsAsync().ConfigureAwait(false);
+        var activeEnrollment = response.Succeeded
+            ? response.MachineEnrollments?.SingleOrDefault(item => item.IsActive)
             : null;
         // Returns false with nothing changed when the service call fails, reports no active
         // enrollment, or already matches the current deployment. SingleOrDefault throws if more

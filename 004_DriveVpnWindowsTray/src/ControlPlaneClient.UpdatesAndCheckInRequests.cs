@@ -289,22 +289,22 @@ internal sealed partial class ControlPlaneClient
             await ReportClientUpdateStageAsync(
                 sourceConnection, command, "Installing", "Preparing the verified client installer...")
                 .ConfigureAwait(false);
-            var normalServiceResult = await tunnelServiceClient.InstallClientUpdateAsync(
+            var installResult = await tunnelServiceClient.InstallClientUpdateAsync(
                 installerPath, command.TargetVersion, command.Sha256, command.Repair)
                 .ConfigureAwait(false);
-            if (!normalServiceResult.Succeeded)
+            if (!installResult.Succeeded)
             {
-                return ClientOperationResult.Failure(normalServiceResult.Message);
+                return ClientOperationResult.Failure(installResult.Message);
             }
 
             ClientUpdateNotification?.Invoke(this, new ClientUpdateNotification(
-                command.TargetVersion, true, normalServiceResult.Message, "Installing", null, true));
+                command.TargetVersion, true, installResult.Message, "Installing", null, true));
             // The tray is asked to shut down only when the service started or staged an installer;
             // the caller asks once it has reported the result.
-            return normalServiceResult.ClientUpdateProcessId.HasValue
-                || normalServiceResult.StagedInstallerPath != null
-                ? new ClientOperationResult(true, normalServiceResult.Message, ClientUpdateLaunchedReason)
-                : ClientOperationResult.Success(normalServiceResult.Message);
+            return installResult.ClientUpdateProcessId.HasValue
+                || installResult.StagedInstallerPath != null
+                ? new ClientOperationResult(true, installResult.Message, ClientUpdateLaunchedReason)
+                : ClientOperationResult.Success(installResult.Message);
         }
         finally
         {
@@ -327,10 +327,10 @@ internal sealed partial class ControlPlaneClient
 
     private async Task DisconnectUnassignedActiveProfileAsync()
     {
-        var activeOrganization = await tunnelServiceClient.GetStatusAsync().ConfigureAwait(false);
+        var status = await tunnelServiceClient.GetStatusAsync().ConfigureAwait(false);
         // If another organization's deployment owns the tunnel, only local state is cleared and
         // the tunnel stays up. It is disconnected when either id is missing or both match.
-        if (activeOrganization.ActiveDeploymentId is { } activeDeploymentId
+        if (status.ActiveDeploymentId is { } activeDeploymentId
             && state.DeploymentId is { } localDeploymentId
             && activeDeploymentId != localDeploymentId)
         {
