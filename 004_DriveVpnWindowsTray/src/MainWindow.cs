@@ -163,7 +163,7 @@ internal sealed class MainWindow : Window
                 ShowFromTray();
         };
 
-        // CPC raises its events on worker threads, so each handler moves to the dispatcher.
+        // ControlPlaneClient raises its events on worker threads, so each handler moves to the dispatcher.
         controlPlane.ConnectionStateChanged += (_, _) => OnUi(Refresh);
         controlPlane.ActivityLogChanged += (_, _) => OnUi(Refresh);
         controlPlane.CheckInSucceeded += (_, result) => OnUi(() => { messageText.Text = result.Message; Refresh(); });
