@@ -29,7 +29,7 @@ using Microsoft.Win32;
 using Drive.Vpn.Windows.Contracts;
 using WpfMenuItem = System.Windows.Controls.MenuItem;
 using IOPath = System.IO.Path;
-using SdSize = System.Windows.Size;
+using WpfSize = System.Windows.Size;
 using Svg;
 using System.Net.Http.Json;
 
