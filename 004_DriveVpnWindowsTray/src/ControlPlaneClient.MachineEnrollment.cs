@@ -209,7 +209,7 @@ internal sealed partial class ControlPlaneClient
 
         // This matches the service's exact error text, so any wording change there stops this
         // branch from matching.
-        if (string.Equals(enrollment.LastError, "This device is pending server authorization.", StringComparison.Ordinal) ||
+        if (string.Equals(enrollment.LastError, ClientMachineEnrollment.PendingAuthorizationStatus, StringComparison.Ordinal) ||
             clientState?.IsEnrollmentPending == true)
         {
             return ("Waiting for authorization", "Warning");
@@ -436,11 +436,10 @@ internal sealed partial class ControlPlaneClient
             stateCatalog.States.RemoveAll(item => item.DeploymentId == deploymentId);
             var enrollments = await GetMachineEnrollmentsAsync().ConfigureAwait(false);
             activeDeploymentId = enrollments.SingleOrDefault(item => item.IsActive)?.DeploymentId;
-            var selectedDeploymentId = activeDeploymentId;
             // The fallback order is the active deployment's state, then any remaining state, then
             // a new empty state. The empty state is added below so ActiveStateId always names a
             // listed state.
-            state = stateCatalog.States.FirstOrDefault(item => item.DeploymentId == selectedDeploymentId)
+            state = stateCatalog.States.FirstOrDefault(item => item.DeploymentId == activeDeploymentId)
                 ?? stateCatalog.States.FirstOrDefault()
                 ?? new ClientState();
             ClientNotificationSuppressionChanged?.Invoke(this, state.SuppressClientNotifications);
