@@ -81,15 +81,15 @@ public sealed class MachinePostureCollector
         // invariant culture. Entries whose InstalledOn does not parse are skipped. Max over
         // nullables ignores nulls and is null only when nothing parsed.
         using var results = searcher.Get();
-        var latestUpday = results.Cast<ManagementBaseObject>()
+        var latestUpdate = results.Cast<ManagementBaseObject>()
             .Select(item => DateTimeOffset.TryParse(item["InstalledOn"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value : (DateTimeOffset?)null)
             .Max();
         // With the default of 30, an update installed 31 days ago fails and one installed 30 days
         // ago passes.
-        var compliant = latestUpday is not null &&
-            DateTimeOffset.UtcNow - latestUpday <= TimeSpan.FromDays(maximumPatchAge);
-        return (compliant, latestUpday is null ? "No installed Windows update evidence was found." :
-            $"Latest installed update was {latestUpday.Value.UtcDateTime:yyyy-MM-dd}.");
+        var compliant = latestUpdate is not null &&
+            DateTimeOffset.UtcNow - latestUpdate <= TimeSpan.FromDays(maximumPatchAge);
+        return (compliant, latestUpdate is null ? "No installed Windows update evidence was found." :
+            $"Latest installed update was {latestUpdate.Value.UtcDateTime:yyyy-MM-dd}.");
     }
     private static (bool Satisfied, string Summary) EvaluateBitLocker(JsonElement configuration)
     {
@@ -105,8 +105,8 @@ public sealed class MachinePostureCollector
         if (volume is null)
             return (false, "BitLocker volume evidence is unavailable.");
         // Protection status 1 means protected; 0 or 2 indicate an unhealthy or undeterminable state.
-        var protected_ = Convert.ToUInt32(volume["ProtectionStatus"] ?? 0, CultureInfo.InvariantCulture) == 1;
-        return (protected_, protected_ ? "BitLocker protection is enabled." : "BitLocker protection is not enabled.");
+        var isProtected = Convert.ToUInt32(volume["ProtectionStatus"] ?? 0, CultureInfo.InvariantCulture) == 1;
+        return (isProtected, isProtected ? "BitLocker protection is enabled." : "BitLocker protection is not enabled.");
     }
     private static (bool Satisfied, string Summary) EvaluateFirewall()
     {
