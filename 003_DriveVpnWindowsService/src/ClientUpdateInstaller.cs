@@ -291,7 +291,7 @@ public sealed partial class ClientUpdateInstaller
     }
 
     /// <summary>Stops the most recently launched installer.</summary>
-    public TunnelServiceResponse CancelAsync()
+    public TunnelServiceResponse Cancel()
     {
         lock (installerLock)
         {

@@ -154,7 +154,7 @@ public sealed class TunnelServicePipeServer(
             TunnelServiceCommand.WaitForConnectionReady => await tunnels.WaitForConnectionReadyAsync(ct),
             TunnelServiceCommand.CollectDiagnostics => await CollectDiagnosticsAsync(sid, ct),
             TunnelServiceCommand.InstallClientUpdate => await installer.InstallAsync(Required(request.ClientUpdate), ct),
-            TunnelServiceCommand.CancelClientUpdate => installer.CancelAsync(),
+            TunnelServiceCommand.CancelClientUpdate => installer.Cancel(),
             TunnelServiceCommand.UninstallClient => uninstaller.Uninstall(request.PurgeMachineState),
             // The tray restarts itself once the service has answered.
             TunnelServiceCommand.CycleClientApp => new(true, "The client application restart was accepted."),
