@@ -13,11 +13,11 @@ public sealed class MachineManagementIdentityStore
     /// </summary>
     private static readonly IReadOnlyList<string> ClientCapabilities =
     [
-        "machine-identity-promotion",
-        "machine-profile-control",
-        "foreground-session-reporting",
-        "authoritative-profile-catalog",
-        "effective-profile-authorization"
+        MachineControlProtocol.Capabilities.MachineIdentityPromotion,
+        MachineControlProtocol.Capabilities.MachineProfileControl,
+        MachineControlProtocol.Capabilities.ForegroundSessionReporting,
+        MachineControlProtocol.Capabilities.AuthoritativeProfileCatalog,
+        MachineControlProtocol.Capabilities.EffectiveProfileAuthorization
     ];
     private readonly MachineWireGuardKeyStore keyStore;
     private readonly string statePath;
