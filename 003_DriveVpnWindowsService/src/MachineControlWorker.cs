@@ -313,7 +313,7 @@ public sealed class MachineControlWorker : BackgroundService
                 if (!snapshot.TryGetLeasedPreLogonProfile(profileId, out var profile))
                     return new(command.CommandId, false, "The profile is not issued with a current pre-logon grant for this machine.");
                 await tunnels.ConnectOrganizationAsync(deploymentId, profileId, snapshot.AuthoritativeLeaseExpiresAtUtc,
-                    profile.WireGuard, profile.TunnelConfigurationRevision, true, "Administrator", stoppingToken);
+                    profile.WireGuard, profile.TunnelConfigurationRevision, true, TunnelConnectionOrigins.Administrator, stoppingToken);
                 return new(command.CommandId, true, $"{profile.DisplayName} connected.");
             case "Disconnect":
                 await tunnels.DisconnectOrganizationAsync(deploymentId, stoppingToken);

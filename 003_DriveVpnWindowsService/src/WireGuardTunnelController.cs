@@ -137,7 +137,7 @@ public sealed class WireGuardTunnelController
         // The flag is set before the reconnect below, because ConnectOrganizationAsync refuses
         // until it is true.
         await legacy.ReconcileOrphanedTunnelServicesAsync(ct);startupReconciled=true;
-        if(vpn is not null && preLogon?.ActiveDeploymentId is {} startId) await ConnectOrganizationAsync(startId,vpn.ProfileId,snapshot!.AuthoritativeLeaseExpiresAtUtc,vpn.WireGuard,vpn.TunnelConfigurationRevision,true,"PreLogonAutomatic",ct);
+        if(vpn is not null && preLogon?.ActiveDeploymentId is {} startId) await ConnectOrganizationAsync(startId,vpn.ProfileId,snapshot!.AuthoritativeLeaseExpiresAtUtc,vpn.WireGuard,vpn.TunnelConfigurationRevision,true,TunnelConnectionOrigins.PreLogonAutomatic,ct);
     }
     public async Task DisconnectIfLeaseExpiredAsync(CancellationToken ct){
         await mutation.WaitAsync(ct);try{await runtimes.ExpireLeasesAsync(ct);
