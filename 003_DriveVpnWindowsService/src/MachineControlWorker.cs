@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Drive.Vpn.Windows;
 using Drive.Vpn.Windows.Contracts;
 
 namespace Drive.Vpn.Windows.Service;
