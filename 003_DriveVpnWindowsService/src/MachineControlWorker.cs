@@ -515,9 +515,7 @@ public sealed class MachineClientUpdateCoordinator
                     if (refusal is null)
                         await TunnelUpkeepService.SaveUpdateReconnectPlanAsync(tunnels, keyStore.StateDirectory, cancellationToken);
                     var preLaunch = refusal is not null
-                        ? new TunnelServiceResponse(
-                            false, refusal, null, null, null, null, null, null, null, null, null, null, false,
-                            "Indeterminate")
+                        ? new TunnelServiceResponse(false, refusal)
                         : installer.LaunchStaged(
                             stagedInstallerPath, command.TargetVersion, command.Repair);
                     if (!preLaunch.Succeeded)
