@@ -1,26 +1,28 @@
+using Drive.Vpn.Windows.Contracts;
+
 namespace Drive.Vpn.Windows.Service;
 
 public sealed class MachineFabricStatus
 {
-    public Drive.Vpn.Windows.Contracts.FabricState State { get; private set; } = Drive.Vpn.Windows.Contracts.FabricState.Indeterminate;
+    public FabricState State { get; private set; } = FabricState.Indeterminate;
     public string Detail { get; private set; } = "Fabric detection has not completed.";
-    public Drive.Vpn.Windows.Contracts.FabricDetectionObservation? Observation { get; private set; }
+    public FabricDetectionObservation? Observation { get; private set; }
 
-    public void Update(Drive.Vpn.Windows.Contracts.FabricDetectionResult result, System.Guid? deploymentId = null)
+    public void Update(FabricDetectionResult result, Guid? deploymentId = null)
     {
         State = result.State;
         // Detail is rebuilt from the state, and result.Detail is used only for states other than
         // OnFabric and OffFabric.
         Detail = result.State switch
         {
-            Drive.Vpn.Windows.Contracts.FabricState.OnFabric => result.MatchingRule is null ? "A trusted fabric rule matched." : $"Trusted fabric: {result.MatchingRule.DisplayName}",
-            Drive.Vpn.Windows.Contracts.FabricState.OffFabric => "No trusted fabric rule matched.",
+            FabricState.OnFabric => result.MatchingRule is null ? "A trusted fabric rule matched." : $"Trusted fabric: {result.MatchingRule.DisplayName}",
+            FabricState.OffFabric => "No trusted fabric rule matched.",
             _ => result.Detail ?? "The network location could not be determined.",
         };
         // When the result has no observation, one is built from the current time and the values
         // just computed.
-        var observation = result.Observation ?? new Drive.Vpn.Windows.Contracts.FabricDetectionObservation(
-            System.DateTimeOffset.UtcNow,
+        var observation = result.Observation ?? new FabricDetectionObservation(
+            DateTimeOffset.UtcNow,
             State.ToString(),
             Detail,
             result.MatchingRule?.RuleId,
