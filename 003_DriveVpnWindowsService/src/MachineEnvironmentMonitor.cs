@@ -7,9 +7,6 @@ namespace Drive.Vpn.Windows.Service;
 
 public sealed class MachineEnvironmentMonitor(WindowsSessionInventoryCollector sessionInventoryCollector, MachineControlWakeSignal wakeSignal) : BackgroundService
 {
-    private readonly WindowsSessionInventoryCollector _sessionInventoryCollector = sessionInventoryCollector;
-    private readonly MachineControlWakeSignal _wakeSignal = wakeSignal;
-
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // The handler is removed in the finally block, so the static event holds no reference once
@@ -19,12 +16,12 @@ public sealed class MachineEnvironmentMonitor(WindowsSessionInventoryCollector s
         {
             // The baselines are taken before the first tick, so the state at startup never raises
             // a wake.
-            var previousFingerprint = SessionFingerprint(_sessionInventoryCollector.Collect());
+            var previousFingerprint = SessionFingerprint(sessionInventoryCollector.Collect());
             var previousFirewallPolicyFingerprint = FirewallPolicyFingerprint();
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(2));
             while (await timer.WaitForNextTickAsync(stoppingToken))
             {
-                var currentFingerprint = SessionFingerprint(_sessionInventoryCollector.Collect());
+                var currentFingerprint = SessionFingerprint(sessionInventoryCollector.Collect());
                 var currentFirewallPolicyFingerprint = FirewallPolicyFingerprint();
                 // A change in either fingerprint updates both baselines and raises a single wake.
                 if (!string.Equals(previousFingerprint, currentFingerprint, StringComparison.Ordinal)
@@ -32,7 +29,7 @@ public sealed class MachineEnvironmentMonitor(WindowsSessionInventoryCollector s
                 {
                     previousFingerprint = currentFingerprint;
                     previousFirewallPolicyFingerprint = currentFirewallPolicyFingerprint;
-                    _wakeSignal.Set();
+                    wakeSignal.Set();
                 }
             }
         }
@@ -48,7 +45,7 @@ public sealed class MachineEnvironmentMonitor(WindowsSessionInventoryCollector s
     /// <summary>
     /// An address change wakes immediately, with no comparison against earlier state.
     /// </summary>
-    private void HandleNetworkAddressChanged(object? sender, EventArgs eventArgs) => _wakeSignal.Set();
+    private void HandleNetworkAddressChanged(object? sender, EventArgs eventArgs) => wakeSignal.Set();
 
     /// <summary>
     /// A null inventory maps to "unavailable", which differs from an empty list's "". Sorting makes
