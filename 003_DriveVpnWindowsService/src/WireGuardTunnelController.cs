@@ -9,7 +9,7 @@ public sealed class WireGuardTunnelController
     private readonly MachineProfileCatalog catalogs;
     private readonly OrganizationDnsPolicy dns;
     private readonly OrganizationTunnelRuntimes runtimes;
-    private readonly OrganizationWireGuardTunnel legacy=null!;
+    private readonly OrganizationWireGuardTunnel legacy;
     /// <summary>
     /// Serializes every state change. SemaphoreSlim is not reentrant, so code holding it must not
     /// call another method that acquires it.
