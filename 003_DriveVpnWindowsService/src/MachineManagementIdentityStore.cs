@@ -941,8 +941,7 @@ public sealed class MachineManagementIdentityStore
         // enrollments.
         ReconcileUpdateGovernance();
         ValidateCatalog(catalog);
-        var serialized = JsonSerializer.Serialize(catalog);
-        DurableEnrollmentFile.Write(statePath, serialized, cancellationToken);
+        DurableEnrollmentFile.Write(statePath, JsonSerializer.Serialize(catalog), cancellationToken);
         return Task.CompletedTask;
     }
 
