@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using Drive.Vpn.Windows;
 using Drive.Vpn.Windows.Contracts;
 
 namespace Drive.Vpn.Windows.Service;
@@ -313,7 +312,7 @@ public sealed class MachineControlWorker : BackgroundService
                 if (!snapshot.TryGetLeasedPreLogonProfile(profileId, out var profile))
                     return new(command.CommandId, false, "The profile is not issued with a current pre-logon grant for this machine.");
                 await tunnels.ConnectOrganizationAsync(deploymentId, profileId, snapshot.AuthoritativeLeaseExpiresAtUtc,
-                    profile.WireGuard, profile.TunnelConfigurationRevision, true, "Administrator", stoppingToken);
+                    profile.WireGuard, profile.TunnelConfigurationRevision, true, TunnelConnectionOrigins.Administrator, stoppingToken);
                 return new(command.CommandId, true, $"{profile.DisplayName} connected.");
             case "Disconnect":
                 await tunnels.DisconnectOrganizationAsync(deploymentId, stoppingToken);
@@ -516,9 +515,7 @@ public sealed class MachineClientUpdateCoordinator
                     if (refusal is null)
                         await TunnelUpkeepService.SaveUpdateReconnectPlanAsync(tunnels, keyStore.StateDirectory, cancellationToken);
                     var preLaunch = refusal is not null
-                        ? new TunnelServiceResponse(
-                            false, refusal, null, null, null, null, null, null, null, null, null, null, false,
-                            "Indeterminate")
+                        ? new TunnelServiceResponse(false, refusal)
                         : installer.LaunchStaged(
                             stagedInstallerPath, command.TargetVersion, command.Repair);
                     if (!preLaunch.Succeeded)

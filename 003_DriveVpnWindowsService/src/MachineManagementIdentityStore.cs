@@ -13,11 +13,11 @@ public sealed class MachineManagementIdentityStore
     /// </summary>
     private static readonly IReadOnlyList<string> ClientCapabilities =
     [
-        "machine-identity-promotion",
-        "machine-profile-control",
-        "foreground-session-reporting",
-        "authoritative-profile-catalog",
-        "effective-profile-authorization"
+        MachineControlProtocol.Capabilities.MachineIdentityPromotion,
+        MachineControlProtocol.Capabilities.MachineProfileControl,
+        MachineControlProtocol.Capabilities.ForegroundSessionReporting,
+        MachineControlProtocol.Capabilities.AuthoritativeProfileCatalog,
+        MachineControlProtocol.Capabilities.EffectiveProfileAuthorization
     ];
     private readonly MachineWireGuardKeyStore keyStore;
     private readonly string statePath;
@@ -941,8 +941,7 @@ public sealed class MachineManagementIdentityStore
         // enrollments.
         ReconcileUpdateGovernance();
         ValidateCatalog(catalog);
-        var serialized = JsonSerializer.Serialize(catalog);
-        DurableEnrollmentFile.Write(statePath, serialized, cancellationToken);
+        DurableEnrollmentFile.Write(statePath, JsonSerializer.Serialize(catalog), cancellationToken);
         return Task.CompletedTask;
     }
 

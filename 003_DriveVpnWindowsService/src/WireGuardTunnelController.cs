@@ -9,7 +9,7 @@ public sealed class WireGuardTunnelController
     private readonly MachineProfileCatalog catalogs;
     private readonly OrganizationDnsPolicy dns;
     private readonly OrganizationTunnelRuntimes runtimes;
-    private readonly OrganizationWireGuardTunnel legacy=null!;
+    private readonly OrganizationWireGuardTunnel legacy;
     /// <summary>
     /// Serializes every state change. SemaphoreSlim is not reentrant, so code holding it must not
     /// call another method that acquires it.
@@ -89,7 +89,7 @@ public sealed class WireGuardTunnelController
     /// and it allows concurrent connections.
     /// </summary>
     private ConcurrentTunnelCandidate Candidate(Guid id,Guid profile,WireGuardTunnelConfiguration config){var snapshot=catalogs.CreateDeploymentSnapshot(id);return new(id,profile,snapshot.IsAuthoritative && snapshot.AuthoritativeLeaseExpiresAtUtc>DateTimeOffset.UtcNow && snapshot.AllowConcurrentVpnConnections,config.AllowedIps,config.InterfaceAddresses,config.DnsSearchDomains ?? Array.Empty<string>());}
-    private static IReadOnlyList<string> LocalNetworks()=>NetworkInterface.GetAllNetworkInterfaces().Where(adapter=>adapter.OperationalStatus==OperationalStatus.Up&&adapter.NetworkInterfaceType!=NetworkInterfaceType.Loopback&&!adapter.Name.StartsWith("dvc-",StringComparison.OrdinalIgnoreCase)&&!adapter.Name.StartsWith("dv-",StringComparison.OrdinalIgnoreCase)&&!adapter.Name.StartsWith("drvpn-",StringComparison.OrdinalIgnoreCase)).SelectMany(adapter=>adapter.GetIPProperties().UnicastAddresses).Where(address=>!address.Address.IsIPv6LinkLocal).Select(address=>$"{address.Address}/{address.PrefixLength}").ToArray();
+    private static IReadOnlyList<string> LocalNetworks()=>NetworkInterface.GetAllNetworkInterfaces().Where(adapter=>adapter.OperationalStatus==OperationalStatus.Up&&adapter.NetworkInterfaceType!=NetworkInterfaceType.Loopback&&!adapter.Name.StartsWith(OrganizationTunnelIdentity.TunnelNamePrefix,StringComparison.OrdinalIgnoreCase)&&!adapter.Name.StartsWith("dv-",StringComparison.OrdinalIgnoreCase)&&!adapter.Name.StartsWith("drvpn-",StringComparison.OrdinalIgnoreCase)).SelectMany(adapter=>adapter.GetIPProperties().UnicastAddresses).Where(address=>!address.Address.IsIPv6LinkLocal).Select(address=>$"{address.Address}/{address.PrefixLength}").ToArray();
     public Task DisconnectAsync(CancellationToken ct)=>DisconnectOrganizationAsync(Selected,ct);
     /// <summary>
     /// The marker is written before disconnecting, so a connect that runs straight after the
@@ -137,7 +137,7 @@ public sealed class WireGuardTunnelController
         // The flag is set before the reconnect below, because ConnectOrganizationAsync refuses
         // until it is true.
         await legacy.ReconcileOrphanedTunnelServicesAsync(ct);startupReconciled=true;
-        if(vpn is not null && preLogon?.ActiveDeploymentId is {} startId) await ConnectOrganizationAsync(startId,vpn.ProfileId,snapshot!.AuthoritativeLeaseExpiresAtUtc,vpn.WireGuard,vpn.TunnelConfigurationRevision,true,"PreLogonAutomatic",ct);
+        if(vpn is not null && preLogon?.ActiveDeploymentId is {} startId) await ConnectOrganizationAsync(startId,vpn.ProfileId,snapshot!.AuthoritativeLeaseExpiresAtUtc,vpn.WireGuard,vpn.TunnelConfigurationRevision,true,TunnelConnectionOrigins.PreLogonAutomatic,ct);
     }
     public async Task DisconnectIfLeaseExpiredAsync(CancellationToken ct){
         await mutation.WaitAsync(ct);try{await runtimes.ExpireLeasesAsync(ct);
